@@ -1,0 +1,26 @@
+using Pelrilia.Domain.Common.Contracts;
+
+namespace Pelrilia.Domain.Common.Events;
+
+/// <summary>
+/// A non-generic factory, so that WithEntity(x) infers TEntity and callers need no type argument.
+/// </summary>
+public static class EntityDeletedEvent
+{
+    public static EntityDeletedEvent<TEntity> WithEntity<TEntity>(
+        TEntity entity)
+        where TEntity : IEntity =>
+        new(entity);
+}
+
+public class EntityDeletedEvent<TEntity> : DomainEvent
+    where TEntity : IEntity
+{
+    /// <summary>
+    /// Internal, so code outside this assembly must create the event through
+    /// EntityDeletedEvent.WithEntity.
+    /// </summary>
+    internal EntityDeletedEvent(TEntity entity) => Entity = entity;
+
+    public TEntity Entity { get; }
+}

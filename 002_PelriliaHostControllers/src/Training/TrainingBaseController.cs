@@ -1,0 +1,5 @@
+namespace Pelrilia.Host.Controllers.Training;
+
+public abstract class TrainingBaseController : BaseApiController
+{
+}

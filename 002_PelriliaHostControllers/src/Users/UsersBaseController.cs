@@ -1,0 +1,7 @@
+namespace Pelrilia.Host.Controllers.Users;
+
+[UsersApi]
+[ApiVersionNeutral]
+public abstract class UsersBaseController : BaseApiController
+{
+}
