@@ -11,6 +11,14 @@ namespace Pelrilia.Domain.Common
         [Description(".jpg,.png,.jpeg")]
         Image = 0,
         [Description(".pdf,.webhelp,.zip")]
-        Document = 1
+        Document = 1,
+        [Description(".mp4,.mov,.avi,.webm")]
+        Video = 2,
+        [Description(".pdf,.doc,.docx,.xls,.xlsx,.txt,.jpg,.png,.jpeg,.mp4,.mov")]
+        File = 3,
+        [Description(".pdf,.webhelp,.zip,.doc,.docx,.xls,.xlsx,.ppt,.pptx,.txt,.html,.htm,.md")]
+        PublishingDocument = 4,
+        [Description(".pdf")]
+        PDF = 5
     }
 }

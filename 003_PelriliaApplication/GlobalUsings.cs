@@ -1,0 +1,10 @@
+global using Ardalis.Specification;
+global using MediatR;
+global using Microsoft.Extensions.Localization;
+global using Pelrilia.Application.Common.FileStorage;
+global using Pelrilia.Application.Common.Interfaces;
+global using Pelrilia.Application.Common.Validation;
+global using Pelrilia.Core.Domain.Schema;
+global using Pelrilia.Domain.Common;
+global using Pelrilia.Domain.Schema;
+global using DefaultIdType = System.Guid;

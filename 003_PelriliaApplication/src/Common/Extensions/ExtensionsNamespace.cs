@@ -1,0 +1,2 @@
+// Imported by CreateOccurrenceRequestHandler.
+namespace Pelrilia.Application.Common.Extensions;
