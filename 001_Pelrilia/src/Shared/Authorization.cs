@@ -132,6 +132,17 @@ public static class WingsManPermissions
     public static IReadOnlyList<WingsManPermission> All { get; } = new ReadOnlyCollection<WingsManPermission>(_all);
     public static IReadOnlyList<WingsManPermission> Root { get; } = new ReadOnlyCollection<WingsManPermission>(_all.Where(p => p.IsRoot).ToArray());
     public static IReadOnlyList<WingsManPermission> Admin { get; } = new ReadOnlyCollection<WingsManPermission>(_all.Where(p => !p.IsRoot).ToArray());
+    /// <summary>
+    /// The operator administrators' role: everything an admin has, short of the platform's own
+    /// dashboard, jobs, subscription plans and the creating or deleting of operators.
+    /// </summary>
+    public static IReadOnlyList<WingsManPermission> Operator { get; } = new ReadOnlyCollection<WingsManPermission>(_all
+        .Where(p => !p.IsRoot
+            && p.Resource is not (PelriliaResource.Dashboard or PelriliaResource.Hangfire)
+            && !(p.Resource is PelriliaResource.SubscriptionPlans && p.Action != PelriliaAction.View)
+            && !(p.Resource is PelriliaResource.Operators && p.Action is PelriliaAction.Create or PelriliaAction.Delete))
+        .ToArray());
+
     public static IReadOnlyList<WingsManPermission> Basic { get; } = new ReadOnlyCollection<WingsManPermission>(_all.Where(p => p.IsBasic).ToArray());
 }
 
@@ -143,35 +154,4 @@ public static class WingsManRoles
     public static IReadOnlyList<string> DefaultRoles { get; } = new ReadOnlyCollection<string>(new[] { Admin, Operator });
 
     public static bool IsDefault(string roleName) => DefaultRoles.Any(r => r == roleName);
-}
-
-/// <summary>
-/// Operator-scoped roles are stored under "{operatorId}:{name}" so that two operators may use the
-/// same display name; users see the display name (or the part after the prefix).
-/// </summary>
-public static class OperatorRoleNames
-{
-    private const char Separator = ':';
-
-    public static string BuildInternalName(Guid operatorId, string name) =>
-        $"{operatorId:N}{Separator}{name.Trim()}";
-
-    public static string GetUserFacingLabel(Guid? operatorId, string? name, string? displayName)
-    {
-        if (!string.IsNullOrWhiteSpace(displayName))
-        {
-            return displayName;
-        }
-
-        if (operatorId.HasValue && name is not null)
-        {
-            var prefix = $"{operatorId.Value:N}{Separator}";
-            if (name.StartsWith(prefix, StringComparison.Ordinal))
-            {
-                return name[prefix.Length..];
-            }
-        }
-
-        return name ?? string.Empty;
-    }
 }

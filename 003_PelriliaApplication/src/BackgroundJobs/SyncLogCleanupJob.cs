@@ -132,11 +132,11 @@ public class SyncLogCleanupJob
                 // Mark as failed with a descriptive error message
                 log.Complete(
                     DateTime.UtcNow,
-                    itemsFetched: 0,
-                    itemsAdded: 0,
-                    itemsUpdated: 0,
-                    itemsDeleted: 0,
-                    itemsSkipped: 0,
+                    documentsProcessed: 0,
+                    documentsAdded: 0,
+                    documentsUpdated: 0,
+                    documentsDeleted: 0,
+                    documentsSkipped: 0,
                     "Sync was abandoned due to system restart or background job failure",
                     "Auto-cleaned by SyncLogCleanupJob");
 

@@ -1,0 +1,17 @@
+global using Asp.Versioning;
+global using Microsoft.AspNetCore.Authorization;
+global using Microsoft.AspNetCore.Mvc;
+global using NSwag.Annotations;
+global using Pelrilia.Application.Common.Interfaces;
+global using Pelrilia.Application.Identity.Roles;
+global using Pelrilia.Application.Identity.Users;
+global using Pelrilia.Host.Controllers;
+global using Pelrilia.Infrastructure.Auth.Permissions;
+global using Pelrilia.Infrastructure.OpenApi;
+global using Pelrilia.Shared.Authorization;
+global using Action = Pelrilia.Shared.Authorization.PelriliaAction;
+global using ActionConst = Pelrilia.Shared.Authorization.PelriliaAction;
+global using ApplicationAction = Pelrilia.Shared.Authorization.PelriliaAction;
+global using ApplicationResource = Pelrilia.Shared.Authorization.PelriliaResource;
+global using Resource = Pelrilia.Shared.Authorization.PelriliaResource;
+global using ResourceConst = Pelrilia.Shared.Authorization.PelriliaResource;

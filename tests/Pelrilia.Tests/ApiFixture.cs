@@ -1,0 +1,111 @@
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Npgsql;
+
+namespace Pelrilia.Tests;
+
+/// <summary>
+/// The real host, as Program.cs builds it, on a fresh PostgreSQL database of its own
+/// (DatabaseSettings__ConnectionString, as a user would set it).
+/// </summary>
+public sealed class ApiFixture : WebApplicationFactory<Program>, IAsyncLifetime
+{
+    public ApiFixture()
+    {
+        var settings = new NpgsqlConnectionStringBuilder(
+            Environment.GetEnvironmentVariable("PELRILIA_TEST_DB")
+            ?? "Host=127.0.0.1;Port=5432;Username=pelrilia;Password=pelrilia")
+        {
+            Database = "pelrilia_test"
+        };
+        ConnectionString = settings.ConnectionString;
+        Environment.SetEnvironmentVariable("DatabaseSettings__ConnectionString", ConnectionString);
+    }
+
+    public string ConnectionString { get; }
+
+    public IConfiguration Configuration => Services.GetRequiredService<IConfiguration>();
+
+    public string RootTenant => Configuration["MultitenancySettings:DefaultTenantId"]!;
+
+    public string AdminEmail => Configuration["MultitenancySettings:RootAdminEmail"]!;
+
+    public string AdminPassword => Configuration["MultitenancySettings:DefaultAdminPassword"]!;
+
+    public async Task InitializeAsync()
+    {
+        var admin = new NpgsqlConnectionStringBuilder(ConnectionString) { Database = "postgres" };
+        await using (var connection = new NpgsqlConnection(admin.ConnectionString))
+        {
+            await connection.OpenAsync();
+            await using var drop = new NpgsqlCommand("DROP DATABASE IF EXISTS pelrilia_test WITH (FORCE)", connection);
+            await drop.ExecuteNonQueryAsync();
+        }
+
+        _ = Services; // starts the host: schema, seed, jobs
+    }
+
+    Task IAsyncLifetime.DisposeAsync() => Task.CompletedTask;
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder) =>
+        builder.UseEnvironment("Testing");
+
+    /// <summary>A client signed in as the given user (the root admin by default).</summary>
+    public async Task<HttpClient> LoginAsync(string? email = null, string? password = null, string? tenant = null)
+    {
+        var client = Client(tenant);
+        var response = await client.PostAsJsonAsync("/api/v1/auth/tokens/login", new { email = email ?? AdminEmail, password = password ?? AdminPassword });
+        var body = await response.Json();
+        Assert.True(response.IsSuccessStatusCode, body.ToString());
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", body.GetProperty("token").GetString());
+        return client;
+    }
+
+    public HttpClient Client(string? tenant = null)
+    {
+        var client = CreateClient();
+        client.DefaultRequestHeaders.Add("tenantid", tenant ?? RootTenant);
+        return client;
+    }
+
+    /// <summary>Runs one SQL query (with parameters) against the test database.</summary>
+    public async Task<object?> ScalarAsync(string sql, params (string Name, object Value)[] parameters)
+    {
+        await using var connection = new NpgsqlConnection(ConnectionString);
+        await connection.OpenAsync();
+        await using var command = new NpgsqlCommand(sql, connection);
+        foreach (var (name, value) in parameters)
+        {
+            command.Parameters.AddWithValue(name, value);
+        }
+
+        return await command.ExecuteScalarAsync();
+    }
+}
+
+[CollectionDefinition("api")]
+public class ApiCollection : ICollectionFixture<ApiFixture>
+{
+}
+
+public static class HttpExtensions
+{
+    public static async Task<JsonElement> Json(this HttpResponseMessage response)
+    {
+        var text = await response.Content.ReadAsStringAsync();
+        return string.IsNullOrEmpty(text) ? default : JsonDocument.Parse(text).RootElement;
+    }
+
+    /// <summary>The "data" of an ApiResponse, after checking the status.</summary>
+    public static async Task<JsonElement> Data(this HttpResponseMessage response)
+    {
+        var body = await response.Json();
+        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {body}");
+        return body.GetProperty("data");
+    }
+}
