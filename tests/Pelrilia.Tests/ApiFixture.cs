@@ -21,7 +21,7 @@ public sealed class ApiFixture : WebApplicationFactory<Program>, IAsyncLifetime
             Environment.GetEnvironmentVariable("PELRILIA_TEST_DB")
             ?? "Host=127.0.0.1;Port=5432;Username=pelrilia;Password=pelrilia")
         {
-            Database = "pelrilia_test"
+            Database = Environment.GetEnvironmentVariable("PELRILIA_TEST_DATABASE") ?? "pelrilia_test"
         };
         ConnectionString = settings.ConnectionString;
         Environment.SetEnvironmentVariable("DatabaseSettings__ConnectionString", ConnectionString);
@@ -43,14 +43,34 @@ public sealed class ApiFixture : WebApplicationFactory<Program>, IAsyncLifetime
         await using (var connection = new NpgsqlConnection(admin.ConnectionString))
         {
             await connection.OpenAsync();
-            await using var drop = new NpgsqlCommand("DROP DATABASE IF EXISTS pelrilia_test WITH (FORCE)", connection);
+            var name = new NpgsqlCommandBuilder().QuoteIdentifier(new NpgsqlConnectionStringBuilder(ConnectionString).Database!);
+            await using var drop = new NpgsqlCommand($"DROP DATABASE IF EXISTS {name} WITH (FORCE)", connection);
             await drop.ExecuteNonQueryAsync();
         }
+
+        Directory.CreateDirectory(StandInData);
+        _standIn = StandIn.StandInServer.Build(["--urls", "http://127.0.0.1:0", "--data", StandInData]);
+        await _standIn.StartAsync();
+        StandInUrl = _standIn.Urls.First();
 
         _ = Services; // starts the host: schema, seed, jobs
     }
 
-    Task IAsyncLifetime.DisposeAsync() => Task.CompletedTask;
+    async Task IAsyncLifetime.DisposeAsync()
+    {
+        if (_standIn is not null)
+        {
+            await _standIn.DisposeAsync();
+        }
+    }
+
+    private Microsoft.AspNetCore.Builder.WebApplication? _standIn;
+
+    /// <summary>The stand-in server for the outside services (stubs/StandIn), on a loopback port.</summary>
+    public string StandInUrl { get; private set; } = string.Empty;
+
+    /// <summary>The stand-in's data folder: files put here are what the outside services serve.</summary>
+    public string StandInData { get; } = Path.Combine(Path.GetTempPath(), "pelrilia-standin-" + Guid.NewGuid().ToString("N"));
 
     protected override void ConfigureWebHost(IWebHostBuilder builder) =>
         builder.UseEnvironment("Testing");

@@ -5,6 +5,9 @@ public class SecuritySettings
     public bool RequireConfirmedAccount { get; set; }
 
     public JwtSettings JwtSettings { get; set; } = new();
+
+    /// <summary>The key stored secrets are encrypted under; it comes from settings only.</summary>
+    public string CredentialEncryptionKey { get; set; } = string.Empty;
 }
 
 public class JwtSettings

@@ -164,23 +164,23 @@ internal class TokenService : ITokenService
             new(PelriliaClaims.Tenant, _currentTenant.Id ?? string.Empty),
         };
 
+        var op = Guid.TryParse(user.OperatorId, out var operatorId)
+            ? await _operators.GetByIdAsync(operatorId, cancellationToken)
+            : user.IsMobileUser
+                ? await _operators.FirstOrDefaultAsync(new FirstOperatorByTenantSpecification(_currentTenant.Id ?? string.Empty), cancellationToken)
+                : null;
         var roleDetails = new List<TokenRoleDto>();
         foreach (string roleName in await _userManager.GetRolesAsync(user))
         {
             claims.Add(new Claim(ClaimTypes.Role, roleName));
             if (await _roleManager.FindByNameAsync(roleName) is { } role)
             {
-                roleDetails.Add(new TokenRoleDto(role.Id, role.Description, false, OperatorRoleNames.GetUserFacingLabel(role.OperatorId, role.Name, role.DisplayName), role.AccountType));
+                roleDetails.Add(new TokenRoleDto(role.Id, role.Description, op?.DefaultRoleId == role.Id, OperatorRoleNames.GetUserFacingLabel(role.OperatorId, role.Name, role.DisplayName), role.AccountType));
             }
         }
 
         claims.Add(new Claim("roles", JsonSerializer.Serialize(roleDetails), JsonClaimValueTypes.JsonArray));
 
-        var op = Guid.TryParse(user.OperatorId, out var operatorId)
-            ? await _operators.GetByIdAsync(operatorId, cancellationToken)
-            : user.IsMobileUser
-                ? await _operators.FirstOrDefaultAsync(new FirstOperatorByTenantSpecification(_currentTenant.Id ?? string.Empty), cancellationToken)
-                : null;
         if (op is not null)
         {
             claims.Add(new Claim(PelriliaClaims.OperatorId, op.Id.ToString()));
