@@ -25,6 +25,7 @@ using Pelrilia.Infrastructure.Auth.Permissions;
 using Pelrilia.Infrastructure.BackgroundJobs;
 using Pelrilia.Infrastructure.Caching;
 using Pelrilia.Infrastructure.Common;
+using Pelrilia.Infrastructure.FileStorage;
 using Pelrilia.Infrastructure.Identity;
 using Pelrilia.Infrastructure.Multitenancy;
 using Pelrilia.Infrastructure.OpenApi;
@@ -170,6 +171,7 @@ public static class Startup
         app.ApplicationServices.GetRequiredService<JobStorage>();
         return app
             .UseMiddleware<ExceptionMiddleware>()
+            .UseFileStorage(config)
             .UseRouting()
             .UseAuthentication()
             .UseMiddleware<CurrentUserMiddleware>()

@@ -25,6 +25,7 @@ public sealed class ApiFixture : WebApplicationFactory<Program>, IAsyncLifetime
         };
         ConnectionString = settings.ConnectionString;
         Environment.SetEnvironmentVariable("DatabaseSettings__ConnectionString", ConnectionString);
+        Environment.SetEnvironmentVariable("FileStorageSettings__Path", Path.Combine(Path.GetTempPath(), "pelrilia-files-" + Guid.NewGuid().ToString("N")));
     }
 
     public string ConnectionString { get; }
