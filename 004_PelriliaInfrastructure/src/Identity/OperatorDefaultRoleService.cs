@@ -34,7 +34,7 @@ internal sealed class OperatorDefaultRoleService : IOperatorDefaultRoleService, 
     public async Task<OperatorDefaultRoleInfo?> EnsureDefaultRoleAsync(Guid operatorId, CancellationToken cancellationToken = default)
     {
         if (operatorId == Guid.Empty) return null;
-        var operatorEntity = await _db.Organizations.FirstOrDefaultAsync(o => o.Id == operatorId, cancellationToken).ConfigureAwait(false);
+        var operatorEntity = await _db.Organizations.AsTracking().FirstOrDefaultAsync(o => o.Id == operatorId, cancellationToken).ConfigureAwait(false);
         if (operatorEntity == null) return null;
         var expectedInternalName = OperatorRoleNames.BuildInternalName(operatorId, DefaultDisplayName);
         ApplicationRole? role = null;

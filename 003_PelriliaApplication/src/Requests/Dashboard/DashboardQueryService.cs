@@ -20,7 +20,7 @@ public class DashboardQueryService : IDashboardQueryService, IScopedService
     private const int RecentSyncsTake = 2000;
     private const int SyncActivityTake = 5000;
     private readonly IUserService _userService;
-    private readonly IReadRepository<LoginHistory> _loginHistoryRepository;
+    private readonly IReadRepository<Domain.Schema.LoginHistory> _loginHistoryRepository;
     private readonly IReadRepository<DocumentIntegration> _integrationRepository;
     private readonly IReadRepository<DocumentSyncLog> _syncLogRepository;
     private readonly IReadRepository<Operator> _operatorRepository;
@@ -29,7 +29,7 @@ public class DashboardQueryService : IDashboardQueryService, IScopedService
 
     public DashboardQueryService(
         IUserService userService,
-        IReadRepository<LoginHistory> loginHistoryRepository,
+        IReadRepository<Domain.Schema.LoginHistory> loginHistoryRepository,
         IReadRepository<DocumentIntegration> integrationRepository,
         IReadRepository<DocumentSyncLog> syncLogRepository,
         IReadRepository<Operator> operatorRepository,

@@ -7,7 +7,7 @@ namespace Pelrilia.Application.Requests.Dashboard;
 /// Especificación para contar usuarios únicos activos en los últimos 30 días
 /// Filtra por tenant
 /// </summary>
-public class GetActiveUsers30dSpecification : Specification<LoginHistory>
+public class GetActiveUsers30dSpecification : Specification<Domain.Schema.LoginHistory>
 {
     /// <summary>
     /// Counts only successful logins at or after sinceDate. Newest first, so when take cuts the

@@ -7,7 +7,7 @@ namespace Pelrilia.Application.Requests.Dashboard;
 /// Especificación para contar usuarios únicos activos en un rango de fechas arbitrario
 /// Filtra por tenant
 /// </summary>
-public class GetActiveUsersInRangeSpecification : Specification<LoginHistory>
+public class GetActiveUsersInRangeSpecification : Specification<Domain.Schema.LoginHistory>
 {
     /// <summary>
     /// Half-open range: startDate is included and endDate is excluded. That lets back-to-back

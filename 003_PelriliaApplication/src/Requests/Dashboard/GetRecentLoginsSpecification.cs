@@ -7,7 +7,7 @@ namespace Pelrilia.Application.Requests.Dashboard;
 /// Especificación para obtener logins recientes (últimas 24h o similar)
 /// Filtra por tenant
 /// </summary>
-public class GetRecentLoginsSpecification : Specification<LoginHistory>
+public class GetRecentLoginsSpecification : Specification<Domain.Schema.LoginHistory>
 {
     /// <summary>
     /// Same filter as the 30-day spec but with a smaller default cap of 5000. Newest first, so

@@ -7,7 +7,7 @@ namespace Pelrilia.Application.Requests.Dashboard;
 /// Especificación para obtener logins de hoy
 /// Filtra por tenant
 /// </summary>
-public class GetTodayLoginsSpecification : Specification<LoginHistory>
+public class GetTodayLoginsSpecification : Specification<Domain.Schema.LoginHistory>
 {
     /// <summary>
     /// todayStart must already be the start of the day in whatever zone the caller wants. This spec

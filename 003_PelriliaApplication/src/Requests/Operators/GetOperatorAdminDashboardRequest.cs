@@ -29,7 +29,7 @@ public class GetOperatorAdminDashboardRequestHandler : IRequestHandler<GetOperat
 {
     private readonly IReadRepository<SyncedDocument> _documentRepository;
     private readonly IReadRepository<JotformForm> _jotformFormRepository;
-    private readonly IReadRepository<Occurrence> _occurrenceRepository;
+    private readonly IReadRepository<Domain.Schema.Occurrence> _occurrenceRepository;
     private readonly IReadRepository<DocumentIntegration> _integrationRepository;
     private readonly ICurrentUser _currentUser;
     private readonly IUserService _userService;
@@ -37,7 +37,7 @@ public class GetOperatorAdminDashboardRequestHandler : IRequestHandler<GetOperat
     public GetOperatorAdminDashboardRequestHandler(
         IReadRepository<SyncedDocument> documentRepository,
         IReadRepository<JotformForm> jotformFormRepository,
-        IReadRepository<Occurrence> occurrenceRepository,
+        IReadRepository<Domain.Schema.Occurrence> occurrenceRepository,
         IReadRepository<DocumentIntegration> integrationRepository,
         ICurrentUser currentUser,
         IUserService userService)
@@ -146,7 +146,7 @@ public class GetOperatorAdminDashboardRequestHandler : IRequestHandler<GetOperat
     /// instead of failing the dashboard.
     /// </summary>
     private async Task<Dictionary<string, string?>> BuildReporterDisplayNamesAsync(
-        IReadOnlyList<Occurrence> occurrences, CancellationToken cancellationToken)
+        IReadOnlyList<Domain.Schema.Occurrence> occurrences, CancellationToken cancellationToken)
     {
         var ids = occurrences
             .Select(o => o.ReportedByUserId)

@@ -4,7 +4,7 @@ using Pelrilia.Domain.Schema;
 
 namespace Pelrilia.Application.Requests.Operators;
 
-public class CountOccurrencesByOperatorSpecification : Specification<Occurrence>
+public class CountOccurrencesByOperatorSpecification : Specification<Domain.Schema.Occurrence>
 {
     public CountOccurrencesByOperatorSpecification(Guid operatorId, string tenantId)
     {
@@ -78,7 +78,7 @@ public class RecentJotformFormsByOperatorSpecification : Specification<JotformFo
     }
 }
 
-public class RecentOccurrencesByOperatorSpecification : Specification<Occurrence>
+public class RecentOccurrencesByOperatorSpecification : Specification<Domain.Schema.Occurrence>
 {
     public RecentOccurrencesByOperatorSpecification(Guid operatorId, string tenantId, int take)
     {

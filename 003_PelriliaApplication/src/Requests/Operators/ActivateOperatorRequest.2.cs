@@ -1,0 +1,3 @@
+namespace Pelrilia.Application.Requests.Operators;
+
+public record ActivateOperatorRequest(Guid Id) : IRequest;
