@@ -211,7 +211,7 @@ public class GetOperatorAdminDashboardRequestHandler : IRequestHandler<GetOperat
             .Where(r => r.Enabled)
             .ToList();
 
-        var hasOperatorRole = roles.Exists(r => r.AccountType == RoleAccountType.Operator);
+        var hasOperatorRole = roles.Exists(r => r.AccountType == RoleAccountType.OperatorAdmin);
         var hasProviderRole = roles.Exists(r => r.AccountType == RoleAccountType.Provider);
         if (!hasOperatorRole || hasProviderRole)
         {
