@@ -54,7 +54,7 @@ public class LocalFileStorageService : IFileStorageService
 
     public Task RemoveAsync(string path, CancellationToken cancellationToken = default)
     {
-        if (!string.IsNullOrEmpty(path))
+        if (!string.IsNullOrEmpty(path) && File.Exists(FullPath(path)))
         {
             File.Delete(FullPath(path));
         }
