@@ -5,6 +5,7 @@ global using NSwag.Annotations;
 global using Pelrilia.Application.Common.Interfaces;
 global using Pelrilia.Application.Identity.Roles;
 global using Pelrilia.Application.Identity.Users;
+global using Pelrilia.Application.Multitenancy;
 global using Pelrilia.Host.Controllers;
 global using Pelrilia.Infrastructure.Auth.Permissions;
 global using Pelrilia.Infrastructure.OpenApi;

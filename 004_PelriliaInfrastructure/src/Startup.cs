@@ -26,12 +26,14 @@ using Pelrilia.Infrastructure.BackgroundJobs;
 using Pelrilia.Infrastructure.Caching;
 using Pelrilia.Infrastructure.Common;
 using Pelrilia.Infrastructure.Identity;
+using Pelrilia.Infrastructure.Mailing;
 using Pelrilia.Infrastructure.Multitenancy;
 using Pelrilia.Infrastructure.OpenApi;
 using Pelrilia.Infrastructure.Persistence;
 using Pelrilia.Infrastructure.Persistence.Context;
 using Pelrilia.Infrastructure.Persistence.Initialization;
 using Pelrilia.Infrastructure.Persistence.Repository;
+using Pelrilia.Infrastructure.PushNotifications;
 
 namespace Pelrilia.Infrastructure;
 
@@ -44,6 +46,7 @@ public static class Startup
         services.Configure<SecuritySettings>(config.GetSection(nameof(SecuritySettings)));
         services.Configure<SyncSettings>(config.GetSection(nameof(SyncSettings)));
         services.Configure<SyncLogCleanupSettings>(config.GetSection(nameof(SyncLogCleanupSettings)));
+        services.Configure<MailSettings>(config.GetSection(nameof(MailSettings)));
         var databaseSettings = config.GetSection(nameof(DatabaseSettings)).Get<DatabaseSettings>()!;
 
         services.AddHttpContextAccessor();
@@ -69,6 +72,7 @@ public static class Startup
         services.AddScoped<ExceptionMiddleware>();
         services.AddSingleton<ICacheService, LocalCacheService>();
         services.AddServices();
+        services.AddTransient<FcmPushNotificationService>();
 
         services.AddIdentity<ApplicationUser, ApplicationRole>(o =>
             {
@@ -80,6 +84,7 @@ public static class Startup
                 o.User.RequireUniqueEmail = false;
             })
             .AddEntityFrameworkStores<ApplicationDbContext>()
+            .AddUserManager<LaneUserManager>()
             .AddDefaultTokenProviders();
 
         var jwtKey = config.GetSection($"{nameof(SecuritySettings)}:{nameof(JwtSettings)}").Get<JwtSettings>()?.Key;

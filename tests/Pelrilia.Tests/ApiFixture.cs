@@ -25,7 +25,11 @@ public sealed class ApiFixture : WebApplicationFactory<Program>, IAsyncLifetime
         };
         ConnectionString = settings.ConnectionString;
         Environment.SetEnvironmentVariable("DatabaseSettings__ConnectionString", ConnectionString);
+        Environment.SetEnvironmentVariable("MailSettings__Port", Mail.Port.ToString());
     }
+
+    /// <summary>The SMTP server the host sends its mail to.</summary>
+    public MailSink Mail { get; } = new();
 
     public string ConnectionString { get; }
 
@@ -58,6 +62,7 @@ public sealed class ApiFixture : WebApplicationFactory<Program>, IAsyncLifetime
 
     async Task IAsyncLifetime.DisposeAsync()
     {
+        Mail.Dispose();
         if (_standIn is not null)
         {
             await _standIn.DisposeAsync();

@@ -8,11 +8,13 @@ namespace Pelrilia.Infrastructure.Multitenancy;
 
 /// <summary>
 /// The scoped ITenantInfo. Its Id is read when used, so it follows a background job's tenant,
-/// then the signed-in user's tenant claim, then the "tenantid" header, then the default tenant.
+/// then the signed-in user's tenant claim, then the "tenantid" header, then the "tenant" query
+/// value, then the default tenant.
 /// </summary>
 internal class CurrentTenant : ITenantInfo
 {
     public const string TenantHeader = "tenantid";
+    public const string TenantQuery = "tenant";
 
     private readonly IHttpContextAccessor _httpContextAccessor;
     private readonly IBackgroundJobTenantSetter _jobTenant;
@@ -41,6 +43,12 @@ internal class CurrentTenant : ITenantInfo
         }
 
         string? headerTenant = context?.Request.Headers[TenantHeader];
+        if (string.IsNullOrWhiteSpace(headerTenant))
+        {
+            // A link in an e-mail names its tenant in the query (confirm-email?tenant=...).
+            headerTenant = context?.Request.Query[TenantQuery];
+        }
+
         return !string.IsNullOrWhiteSpace(headerTenant)
             ? headerTenant.Trim()
             : settings.DefaultTenantId ?? MultitenancyConstants.Root.Id;

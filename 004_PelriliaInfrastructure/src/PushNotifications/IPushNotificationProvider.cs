@@ -25,7 +25,7 @@ internal interface IPushNotificationProvider
     /// Send push notifications to multiple devices
     /// </summary>
     Task<List<PushNotificationResult>> SendToDevicesAsync(
-        IEnumerable<(string Token, string Platform)> devices,
+        IEnumerable<(string pushToken, string platform)> devices,
         string title,
         string? body = null,
         Dictionary<string, string>? data = null,

@@ -44,6 +44,9 @@ public class PushNotificationIntegration : TenantEntity, IAggregateRoot
     [Column("is_enabled")]
     public bool IsEnabled { get; private set; }
 
+    /// <summary>The send path reads IsActive: the same state as IsEnabled.</summary>
+    public bool IsActive => IsEnabled;
+
     // Configuración FCM (compartida entre FCM y Google Cloud)
     /// <summary>
     /// Clave de servidor FCM (Legacy) o API Key de Google Cloud

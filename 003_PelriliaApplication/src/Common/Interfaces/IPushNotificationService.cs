@@ -28,7 +28,7 @@ public interface IPushNotificationService : ITransientService
     /// Sends push notification to multiple devices
     /// </summary>
     Task<List<PushNotificationResult>> SendToDevicesAsync(
-        IEnumerable<(string PushToken, string Platform)> devices,
+        IEnumerable<(string pushToken, string platform)> devices,
         string title,
         string? body = null,
         Dictionary<string, string>? data = null,

@@ -1,4 +1,3 @@
-using Microsoft.AspNetCore.Http;
 using Pelrilia.Shared.Authorization;
 
 namespace Pelrilia.Application.Identity.Users;
@@ -42,14 +41,12 @@ public class CreateUserRequest
     public string Email { get; set; } = default!;
     public string UserName { get; set; } = default!;
     public string Password { get; set; } = default!;
-    public string ConfirmPassword { get; set; } = default!;
     public string? PhoneNumber { get; set; }
 
-    /// <summary>Admin (admin lane), Operator or a custom role (operator lane); empty means Operator.</summary>
+    /// <summary>Admin (admin lane), Operator or a custom role by its stored name, RoleDto.IdentityName (operator lane); empty means Operator.</summary>
     public string? RoleName { get; set; }
     public string? OperatorId { get; set; }
     public bool IsMobileUser { get; set; }
-    public IFormFile? Image { get; set; }
 }
 
 public class UpdateUserRequest
@@ -58,12 +55,9 @@ public class UpdateUserRequest
     public string? FirstName { get; set; }
     public string? LastName { get; set; }
     public string? PhoneNumber { get; set; }
-    public string? Email { get; set; }
     public string? RoleName { get; set; }
     public string? OperatorId { get; set; }
     public bool? IsMobileUser { get; set; }
-    public IFormFile? Image { get; set; }
-    public bool DeleteCurrentImage { get; set; }
 }
 
 public class ToggleUserStatusRequest
@@ -95,7 +89,6 @@ public class ChangePasswordRequest
 {
     public string Password { get; set; } = default!;
     public string NewPassword { get; set; } = default!;
-    public string ConfirmNewPassword { get; set; } = default!;
 }
 
 public class ConfirmEmailResponseDto
