@@ -74,7 +74,7 @@ public class OperatorsTests(ApiFixture app)
     private async Task<string> DefaultRoleAsync(HttpClient client, Guid id) =>
         (await (await client.GetAsync($"{Operators}/{id}")).Data()).GetProperty("defaultRoleId").GetString()!;
 
-    [Fact(Skip = "needs IUserService (issue 3)")]
+    [Fact]
     public async Task Mobile_dashboard_counts_the_operators_contacts_and_links_for_one_of_its_roles()
     {
         var client = await app.LoginAsync();
@@ -98,7 +98,7 @@ public class OperatorsTests(ApiFixture app)
         Assert.Equal(HttpStatusCode.NotFound, unknownRole.StatusCode);
     }
 
-    [Fact(Skip = "needs IUserService (issue 3)")]
+    [Fact]
     public async Task Admin_dashboard_shows_its_operators_occurrences_to_that_operators_administrator_only()
     {
         var admin = await app.LoginAsync();
