@@ -57,6 +57,8 @@ public static class PelriliaResource
     public const string Occurrences = nameof(Occurrences);
     public const string OccurrenceReportTypes = nameof(OccurrenceReportTypes);
     public const string Links = nameof(Links);
+    public const string Contacts = nameof(Contacts);
+    public const string EmergencyContent = nameof(EmergencyContent);
     public const string Forms = nameof(Forms);
     public const string DocumentIntegrations = nameof(DocumentIntegrations);
     public const string OperatorIntegrations = nameof(OperatorIntegrations);
@@ -110,6 +112,14 @@ public static class WingsManPermissions
         new("Create Links", PelriliaAction.Create, PelriliaResource.Links),
         new("Update Links", PelriliaAction.Update, PelriliaResource.Links),
         new("Delete Links", PelriliaAction.Delete, PelriliaResource.Links),
+        new("View Contacts", PelriliaAction.View, PelriliaResource.Contacts, IsBasic: true),
+        new("Create Contacts", PelriliaAction.Create, PelriliaResource.Contacts),
+        new("Update Contacts", PelriliaAction.Update, PelriliaResource.Contacts),
+        new("Delete Contacts", PelriliaAction.Delete, PelriliaResource.Contacts),
+        new("View EmergencyContent", PelriliaAction.View, PelriliaResource.EmergencyContent, IsBasic: true),
+        new("Create EmergencyContent", PelriliaAction.Create, PelriliaResource.EmergencyContent),
+        new("Update EmergencyContent", PelriliaAction.Update, PelriliaResource.EmergencyContent),
+        new("Delete EmergencyContent", PelriliaAction.Delete, PelriliaResource.EmergencyContent),
         new("View Forms", PelriliaAction.View, PelriliaResource.Forms, IsBasic: true),
         new("Update Forms", PelriliaAction.Update, PelriliaResource.Forms),
         new("View DocumentIntegrations", PelriliaAction.View, PelriliaResource.DocumentIntegrations),

@@ -32,7 +32,7 @@ public sealed class CreateContactRequest : IRequest<Guid>
     /// <summary>
     /// Contact type: "Operator", "Quick", or "Emergency".
     /// </summary>
-    public string Type { get; set; } = default!;
+    public string Type { get; set; } = "Operator";
 
     /// <summary>
     /// Phone number (required for Quick and Emergency types).

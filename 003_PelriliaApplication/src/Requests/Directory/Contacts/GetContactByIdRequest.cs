@@ -7,7 +7,7 @@ namespace Pelrilia.Application.Requests.Directory.Contacts;
 /// <summary>
 /// Request to get a contact by Id.
 /// </summary>
-public sealed class GetContactByIdRequest(Guid id) : IRequest<ContactDto?>
+public sealed class GetContactByIdRequest(Guid id) : IRequest<OperatorContactDto>
 {
     public Guid Id { get; set; } = id;
 }

@@ -12,9 +12,9 @@ namespace Pelrilia.Application.Requests.Directory.Links;
 /// <summary>
 /// Activates an existing operator link within the caller's tenant.
 /// </summary>
-public class ActivateLinkRequest : IRequest
+public class ActivateLinkRequest(Guid id) : IRequest
 {
-    public Guid Id { get; set; }
+    public Guid Id { get; set; } = id;
 }
 
 public class ActivateLinkRequestValidator : CustomValidator<ActivateLinkRequest>
