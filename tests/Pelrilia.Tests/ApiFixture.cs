@@ -56,6 +56,7 @@ public sealed class ApiFixture : WebApplicationFactory<Program>, IAsyncLifetime
         _standIn = StandIn.StandInServer.Build(["--urls", "http://127.0.0.1:0", "--data", StandInData]);
         await _standIn.StartAsync();
         StandInUrl = _standIn.Urls.First();
+        Environment.SetEnvironmentVariable("FcmSettings__BaseUrl", $"{StandInUrl}/fcm/");
 
         _ = Services; // starts the host: schema, seed, jobs
     }

@@ -2,6 +2,7 @@ using Finbuckle.MultiTenant.Abstractions;
 using FirebaseAdmin;
 using FirebaseAdmin.Messaging;
 using Google.Apis.Auth.OAuth2;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using System.Collections.Concurrent;
 using System.Text.Json;
@@ -21,7 +22,8 @@ public class FcmPushNotificationService(
     IReadRepository<UserMobileDeviceInfo> deviceRepository,
     ICredentialEncryptionService encryptionService,
     ILogger<FcmPushNotificationService> logger,
-    ITenantInfo currentTenant) : IPushNotificationProvider, ITransientService
+    ITenantInfo currentTenant,
+    IConfiguration configuration) : IPushNotificationProvider, ITransientService
 {
     private const string DEFAULT_CHANNEL_ID = "default";
     private const string PLATFORM_ANDROID = "ANDROID";
@@ -617,7 +619,8 @@ public class FcmPushNotificationService(
                 var firebaseApp = FirebaseApp.Create(new AppOptions
                 {
                     Credential = credential,
-                    ProjectId = integration.FcmProjectId
+                    ProjectId = integration.FcmProjectId,
+                    HttpClientFactory = FcmHttpClientFactory.For(configuration["FcmSettings:BaseUrl"])
                 }, appName);
 
                 // Cache the new app

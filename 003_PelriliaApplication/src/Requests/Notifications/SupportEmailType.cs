@@ -1,0 +1,9 @@
+namespace Pelrilia.Application.Requests.Notifications;
+
+public enum SupportEmailType
+{
+    GeneralInquiry,
+    TechnicalIssue,
+    AccountSupport,
+    FeatureRequest
+}
