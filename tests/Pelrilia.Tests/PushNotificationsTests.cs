@@ -14,7 +14,7 @@ public class PushNotificationsTests(ApiFixture app)
     public async Task Integrations_are_created_encrypted_listed_updated_tested_through_FCM_and_toggled()
     {
         var admin = await app.LoginAsync();
-        var operatorId = await OperatorAsync();
+        var operatorId = (await OperatorsTests.CreateAsync(admin)).Id;
         string project = Unique("proj");
         string json = ServiceAccount(project);
         var id = (await (await admin.PostAsJsonAsync($"{Push}/create", new { provider = "FCM", operatorId, fcmProjectId = project, fcmServiceAccountJson = json })).Data()).GetGuid();
@@ -39,7 +39,6 @@ public class PushNotificationsTests(ApiFixture app)
         Assert.Equal("Test Notification", sent.GetProperty("message").GetProperty("notification").GetProperty("title").GetString());
 
         string gone = Unique("gone");
-        Directory.CreateDirectory(Path.Combine(app.StandInData, "fcm"));
         await File.AppendAllTextAsync(Path.Combine(app.StandInData, "fcm", "unregistered.txt"), gone + "\n");
         tested = await (await admin.PostAsJsonAsync($"{Push}/{id}/test", new { testPushToken = gone })).Data();
         Assert.Equal("Device token is no longer valid", tested.GetProperty("error").GetString());
@@ -52,7 +51,7 @@ public class PushNotificationsTests(ApiFixture app)
     public async Task A_message_to_an_operator_is_stored_listed_and_reaches_each_device_of_its_users_once()
     {
         var admin = await app.LoginAsync();
-        var operatorId = await OperatorAsync();
+        var operatorId = (await OperatorsTests.CreateAsync(admin)).Id;
         var id = (await (await admin.PostAsJsonAsync($"{Push}/create", new { provider = "FCM", operatorId, fcmProjectId = Unique("proj"), fcmServiceAccountJson = ServiceAccount("p") })).Data()).GetGuid();
         await admin.PostAsJsonAsync($"{Push}/{id}/toggle-status", new { id, isEnabled = true });
         string[] tokens = [Unique("tok"), Unique("tok")];
@@ -84,7 +83,7 @@ public class PushNotificationsTests(ApiFixture app)
     public async Task A_push_token_is_registered_for_a_device_of_the_user_and_an_unknown_device_is_refused()
     {
         var admin = await app.LoginAsync();
-        string name = await UserAsync(admin, await OperatorAsync());
+        string name = await UserAsync(admin, (await OperatorsTests.CreateAsync(admin)).Id);
         var user = await DeviceLoginAsync(name, "Android", null);
         string token = Unique("tok");
         var registered = await user.PostAsJsonAsync("/api/v1/notifications/PushToken/register", new { deviceId = name, pushToken = token, platform = "iOS" });
@@ -132,19 +131,6 @@ public class PushNotificationsTests(ApiFixture app)
             ["private_key"] = rsa.ExportPkcs8PrivateKeyPem(), ["client_email"] = $"fcm@{project}.iam.example",
             ["client_id"] = "1", ["token_uri"] = $"{app.StandInUrl}/google/token"
         });
-    }
-
-    /// <summary>An operator row (issue 4 adds operators over HTTP).</summary>
-    private async Task<Guid> OperatorAsync()
-    {
-        var id = Guid.NewGuid();
-        await app.ScalarAsync(
-            """
-            INSERT INTO "Pelrilia"."Operator" ("Id", name, code, is_active, document_download_enabled, "CreatedBy", "CreatedOn", "LastModifiedBy", "TenantId")
-            VALUES (@op, @code, @code, true, true, @op, now(), @op, @tenant)
-            """,
-            ("op", id), ("code", id.ToString("N")[..20]), ("tenant", app.RootTenant));
-        return id;
     }
 
     private static async Task<string> UserAsync(HttpClient admin, Guid operatorId)
