@@ -26,6 +26,7 @@ using Pelrilia.Infrastructure.BackgroundJobs;
 using Pelrilia.Infrastructure.Caching;
 using Pelrilia.Infrastructure.Common;
 using Pelrilia.Infrastructure.Identity;
+using Pelrilia.Infrastructure.Integrations.Jotform;
 using Pelrilia.Infrastructure.Mailing;
 using Pelrilia.Infrastructure.Multitenancy;
 using Pelrilia.Infrastructure.OpenApi;
@@ -73,6 +74,7 @@ public static class Startup
         services.AddSingleton<ICacheService, LocalCacheService>();
         services.AddServices();
         services.AddTransient<FcmPushNotificationService>();
+        services.AddJotformIntegration(config);
 
         services.AddIdentity<ApplicationUser, ApplicationRole>(o =>
             {

@@ -53,7 +53,7 @@ public sealed class ApiFixture : WebApplicationFactory<Program>, IAsyncLifetime
         }
 
         Directory.CreateDirectory(StandInData);
-        _standIn = StandIn.StandInServer.Build(["--urls", "http://127.0.0.1:0", "--data", StandInData]);
+        _standIn = StandIn.StandInServer.Build(["--urls", "http://127.0.0.1:0", "--data", StandInData, "--jotform-key", JotformKey]);
         await _standIn.StartAsync();
         StandInUrl = _standIn.Urls.First();
 
@@ -73,6 +73,9 @@ public sealed class ApiFixture : WebApplicationFactory<Program>, IAsyncLifetime
 
     /// <summary>The stand-in server for the outside services (stubs/StandIn), on a loopback port.</summary>
     public string StandInUrl { get; private set; } = string.Empty;
+
+    /// <summary>The API key the Jotform stand-in accepts (long enough for the integration validators).</summary>
+    public const string JotformKey = "jf-key-for-tests";
 
     /// <summary>The stand-in's data folder: files put here are what the outside services serve.</summary>
     public string StandInData { get; } = Path.Combine(Path.GetTempPath(), "pelrilia-standin-" + Guid.NewGuid().ToString("N"));

@@ -25,7 +25,7 @@ public interface IJotformService : IScopedService
     /// <summary>
     /// Sync forms from Jotform API to database
     /// </summary>
-    Task<(int forms, int questions)> SyncFormsFromApiAsync(
+    Task<(int formsCount, int limitLeft)> SyncFormsFromApiAsync(
         Guid operatorId,
         string apiKey,
         string baseUrl,

@@ -1,6 +1,7 @@
 using MediatR;
 using Pelrilia.Application.Common.Persistence;
 using Pelrilia.Application.Dto;
+using Pelrilia.Application.Requests.JotformIntegrations;
 using Pelrilia.Core.Domain.Schema;
 using Pelrilia.Domain.Schema;
 
@@ -10,13 +11,16 @@ public class GetJotformFormsRequestHandler : IRequestHandler<GetJotformFormsRequ
 {
     private readonly IReadRepository<JotformForm> _formRepository;
     private readonly IReadRepository<Operator> _operatorRepository;
+    private readonly ISender _mediator;
 
     public GetJotformFormsRequestHandler(
         IReadRepository<JotformForm> formRepository,
-        IReadRepository<Operator> operatorRepository)
+        IReadRepository<Operator> operatorRepository,
+        ISender mediator)
     {
         _formRepository = formRepository;
         _operatorRepository = operatorRepository;
+        _mediator = mediator;
     }
 
     public async Task<JotformFormsListResponseDto> Handle(GetJotformFormsRequest request, CancellationToken cancellationToken)
@@ -26,6 +30,12 @@ public class GetJotformFormsRequestHandler : IRequestHandler<GetJotformFormsRequ
 
         // Guid.Empty means no operator filter; forms for every operator are returned.
         var operatorIdFilter = request.OperatorId == Guid.Empty ? null : (Guid?)request.OperatorId;
+
+        // ForceRefresh syncs the operator's forms from the Jotform API before they are read.
+        if (request.ForceRefresh && operatorIdFilter.HasValue)
+        {
+            await _mediator.Send(new SyncJotformFormsRequest { OperatorId = operatorIdFilter.Value }, cancellationToken);
+        }
 
         // Get fresh forms from database
         var forms = await _formRepository.ListAsync(

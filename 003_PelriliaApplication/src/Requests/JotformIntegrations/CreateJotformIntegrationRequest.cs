@@ -10,57 +10,6 @@ using Pelrilia.Core.Domain.Schema;
 namespace Pelrilia.Application.Requests.JotformIntegrations;
 
 /// <summary>
-/// Command to create a new Jotform integration.
-/// </summary>
-public record CreateJotformIntegrationRequest : IRequest<Guid>
-{
-    /// <summary>
-    /// The ID of the operator that owns this integration.
-    /// </summary>
-    public Guid OperatorId { get; init; }
-
-    /// <summary>
-    /// The name of the Jotform integration.
-    /// </summary>
-    public string Name { get; init; } = null!;
-
-    /// <summary>
-    /// Optional Jotform team slug (e.g. acme-corp). Forwarded as a request header for sub-account API keys.
-    /// </summary>
-    public string? TeamId { get; init; }
-
-    /// <summary>
-    /// The Jotform API key (plain text, will be encrypted before storage).
-    /// </summary>
-    public string ApiKey { get; init; } = null!;
-
-    /// <summary>
-    /// Optional base URL for Jotform API (defaults to standard Jotform API URL).
-    /// </summary>
-    public string? BaseUrl { get; init; }
-
-    /// <summary>
-    /// Optional timeout in seconds for API requests.
-    /// </summary>
-    public int? TimeoutSeconds { get; init; }
-
-    /// <summary>
-    /// Optional maximum number of retry attempts for failed requests.
-    /// </summary>
-    public int? MaxRetries { get; init; }
-
-    /// <summary>
-    /// Optional maximum number of concurrent requests.
-    /// </summary>
-    public int? MaxConcurrentRequests { get; init; }
-
-    /// <summary>
-    /// Optional flag indicating whether request logging is enabled.
-    /// </summary>
-    public bool? EnableRequestLogging { get; init; }
-}
-
-/// <summary>
 /// Handler for creating a new Jotform integration.
 /// </summary>
 public class CreateJotformIntegrationRequestHandler : IRequestHandler<CreateJotformIntegrationRequest, Guid>

@@ -10,17 +10,6 @@ using Pelrilia.Core.Domain.Schema;
 namespace Pelrilia.Application.Requests.JotformIntegrations;
 
 /// <summary>
-/// Command to delete a Jotform integration.
-/// </summary>
-public record DeleteJotformIntegrationRequest : IRequest<Guid>
-{
-    /// <summary>
-    /// The unique identifier of the Jotform integration to delete.
-    /// </summary>
-    public Guid Id { get; init; }
-}
-
-/// <summary>
 /// Handler for deleting a Jotform integration.
 /// </summary>
 public class DeleteJotformIntegrationRequestHandler : IRequestHandler<DeleteJotformIntegrationRequest, Guid>

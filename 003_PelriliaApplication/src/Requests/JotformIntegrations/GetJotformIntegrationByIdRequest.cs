@@ -12,17 +12,6 @@ using Pelrilia.Core.Domain.Schema;
 namespace Pelrilia.Application.Requests.JotformIntegrations;
 
 /// <summary>
-/// Query to get a Jotform integration by its unique identifier.
-/// </summary>
-public record GetJotformIntegrationByIdRequest : IRequest<JotformIntegrationDto?>
-{
-    /// <summary>
-    /// The unique identifier of the Jotform integration.
-    /// </summary>
-    public Guid Id { get; init; }
-}
-
-/// <summary>
 /// Handler for getting a Jotform integration by its identifier.
 /// </summary>
 public class GetJotformIntegrationByIdRequestHandler : IRequestHandler<GetJotformIntegrationByIdRequest, JotformIntegrationDto?>

@@ -13,22 +13,6 @@ using Pelrilia.Core.Domain.Schema;
 namespace Pelrilia.Application.Requests.JotformIntegrations;
 
 /// <summary>
-/// Query to get a paginated list of Jotform integrations.
-/// </summary>
-public record GetJotformIntegrationsRequest : PaginationFilter, IRequest<PaginationResponse<JotformIntegrationDto>>
-{
-    /// <summary>
-    /// Optional filter by operator ID.
-    /// </summary>
-    public Guid? OperatorId { get; init; }
-
-    /// <summary>
-    /// Optional filter by active status.
-    /// </summary>
-    public bool? IsActive { get; init; }
-}
-
-/// <summary>
 /// Handler for getting a paginated list of Jotform integrations.
 /// </summary>
 public class GetJotformIntegrationsRequestHandler : IRequestHandler<GetJotformIntegrationsRequest, PaginationResponse<JotformIntegrationDto>>

@@ -10,22 +10,6 @@ using Pelrilia.Core.Domain.Schema;
 namespace Pelrilia.Application.Requests.JotformIntegrations;
 
 /// <summary>
-/// Command to set the active status of a Jotform integration.
-/// </summary>
-public record SetJotformIntegrationActiveStatusRequest : IRequest<Guid>
-{
-    /// <summary>
-    /// The unique identifier of the Jotform integration.
-    /// </summary>
-    public Guid IntegrationId { get; init; }
-
-    /// <summary>
-    /// The new active status for the integration.
-    /// </summary>
-    public bool IsActive { get; init; }
-}
-
-/// <summary>
 /// Handler for setting the active status of a Jotform integration.
 /// </summary>
 public class SetJotformIntegrationActiveStatusRequestHandler : IRequestHandler<SetJotformIntegrationActiveStatusRequest, Guid>

@@ -12,17 +12,6 @@ using Pelrilia.Domain.Schema;
 namespace Pelrilia.Application.Requests.JotformIntegrations;
 
 /// <summary>
-/// Command to synchronize forms from a specific operator's Jotform account using its integration credentials.
-/// </summary>
-public record SyncJotformFormsRequest : IRequest<JotformSyncResponseDto>
-{
-    /// <summary>
-    /// The unique identifier of the operator whose Jotform forms should be synchronized.
-    /// </summary>
-    public Guid OperatorId { get; init; }
-}
-
-/// <summary>
 /// Handler for synchronizing forms from a specific operator's Jotform account.
 /// </summary>
 public class SyncJotformFormsRequestHandler : IRequestHandler<SyncJotformFormsRequest, JotformSyncResponseDto>

@@ -10,22 +10,6 @@ using Pelrilia.Core.Domain.Schema;
 namespace Pelrilia.Application.Requests.JotformIntegrations;
 
 /// <summary>
-/// Command to update the API key of a Jotform integration.
-/// </summary>
-public record UpdateJotformIntegrationApiKeyRequest : IRequest<Guid>
-{
-    /// <summary>
-    /// The unique identifier of the Jotform integration.
-    /// </summary>
-    public Guid Id { get; init; }
-
-    /// <summary>
-    /// The new Jotform API key (plain text, will be encrypted before storage).
-    /// </summary>
-    public string ApiKey { get; init; } = null!;
-}
-
-/// <summary>
 /// Handler for updating the API key of a Jotform integration.
 /// </summary>
 public class UpdateJotformIntegrationApiKeyRequestHandler : IRequestHandler<UpdateJotformIntegrationApiKeyRequest, Guid>

@@ -10,62 +10,6 @@ using Pelrilia.Core.Domain.Schema;
 namespace Pelrilia.Application.Requests.JotformIntegrations;
 
 /// <summary>
-/// Command to update an existing Jotform integration.
-/// </summary>
-public record UpdateJotformIntegrationRequest : IRequest<Guid>
-{
-    /// <summary>
-    /// The unique identifier of the Jotform integration.
-    /// </summary>
-    public Guid Id { get; init; }
-
-    /// <summary>
-    /// Optional new name for the integration.
-    /// </summary>
-    public string? Name { get; init; }
-
-    /// <summary>
-    /// Optional new API key (will be encrypted before storage).
-    /// </summary>
-    public string? ApiKey { get; init; }
-
-    /// <summary>
-    /// Optional new Jotform team slug (null clears a previously set value).
-    /// </summary>
-    public string? TeamId { get; init; }
-
-    /// <summary>
-    /// Optional new base URL for Jotform API.
-    /// </summary>
-    public string? BaseUrl { get; init; }
-
-    /// <summary>
-    /// Optional new timeout in seconds for API requests.
-    /// </summary>
-    public int? TimeoutSeconds { get; init; }
-
-    /// <summary>
-    /// Optional new maximum number of retry attempts.
-    /// </summary>
-    public int? MaxRetries { get; init; }
-
-    /// <summary>
-    /// Optional new maximum number of concurrent requests.
-    /// </summary>
-    public int? MaxConcurrentRequests { get; init; }
-
-    /// <summary>
-    /// Flag indicating whether the integration is active.
-    /// </summary>
-    public bool IsActive { get; init; }
-
-    /// <summary>
-    /// Optional flag indicating whether request logging is enabled.
-    /// </summary>
-    public bool? EnableRequestLogging { get; init; }
-}
-
-/// <summary>
 /// Handler for updating an existing Jotform integration.
 /// </summary>
 public class UpdateJotformIntegrationRequestHandler : IRequestHandler<UpdateJotformIntegrationRequest, Guid>
