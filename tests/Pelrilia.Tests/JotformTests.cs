@@ -16,7 +16,7 @@ public class JotformTests(ApiFixture app)
     public async Task Integration_keeps_its_key_encrypted_and_is_listed_updated_deactivated_and_deleted()
     {
         var admin = await app.LoginAsync();
-        var operatorId = await OperatorAsync();
+        var operatorId = (await OperatorsTests.CreateAsync(admin)).Id;
         var id = await IntegrationAsync(admin, operatorId);
 
         var stored = (string)(await app.ScalarAsync("SELECT encrypted_api_key FROM \"Pelrilia\".\"JotformIntegration\" WHERE \"Id\" = @id", ("id", id)))!;
@@ -42,7 +42,7 @@ public class JotformTests(ApiFixture app)
     public async Task Sync_now_fails_with_a_wrong_api_key_and_brings_the_forms_once_the_key_is_replaced()
     {
         var admin = await app.LoginAsync();
-        var operatorId = await OperatorAsync();
+        var operatorId = (await OperatorsTests.CreateAsync(admin)).Id;
         string formId = NewId();
         PublishForms(new { id = formId, title = "Audit", url = Url(formId), questions = new[] { new { qid = "1" }, new { qid = "2" } }, submissions = new[] { new { id = NewId() } } });
         var id = await IntegrationAsync(admin, operatorId);
@@ -65,7 +65,7 @@ public class JotformTests(ApiFixture app)
     public async Task Forms_are_refreshed_read_live_and_flagged_with_a_notification_for_the_operator_users()
     {
         var admin = await app.LoginAsync();
-        var operatorId = await OperatorAsync();
+        var operatorId = (await OperatorsTests.CreateAsync(admin)).Id;
         await UserAsync(admin, operatorId);
         (string formId, string submissionId) = (NewId(), NewId());
         PublishForms(new
@@ -102,7 +102,7 @@ public class JotformTests(ApiFixture app)
     public async Task Recurring_sync_job_brings_a_form_added_to_the_account()
     {
         var admin = await app.LoginAsync();
-        await IntegrationAsync(admin, await OperatorAsync());
+        await IntegrationAsync(admin, (await OperatorsTests.CreateAsync(admin)).Id);
         string formId = NewId();
         PublishForms(new { id = formId, title = "Drill", url = Url(formId) });
 
@@ -135,19 +135,6 @@ public class JotformTests(ApiFixture app)
 
     private static async Task<JsonElement[]> FormsAsync(HttpClient client, string query) =>
         (await (await client.GetAsync($"{Forms}/list?{query}")).Data()).GetProperty("forms").EnumerateArray().ToArray();
-
-    /// <summary>An operator row (operators come over HTTP with their own issue).</summary>
-    private async Task<Guid> OperatorAsync()
-    {
-        var id = Guid.NewGuid();
-        await app.ScalarAsync(
-            """
-            INSERT INTO "Pelrilia"."Operator" ("Id", name, code, is_active, document_download_enabled, "CreatedBy", "CreatedOn", "LastModifiedBy", "TenantId")
-            VALUES (@op, @code, @code, true, true, @op, now(), @op, @tenant)
-            """,
-            ("op", id), ("code", NewId()[..10]), ("tenant", app.RootTenant));
-        return id;
-    }
 
     private async Task UserAsync(HttpClient admin, Guid operatorId)
     {
