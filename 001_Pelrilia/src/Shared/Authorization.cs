@@ -57,6 +57,8 @@ public static class PelriliaResource
     public const string Occurrences = nameof(Occurrences);
     public const string OccurrenceReportTypes = nameof(OccurrenceReportTypes);
     public const string Links = nameof(Links);
+    public const string Bulletins = nameof(Bulletins);
+    public const string PublicationCategories = nameof(PublicationCategories);
     public const string Forms = nameof(Forms);
     public const string DocumentIntegrations = nameof(DocumentIntegrations);
     public const string OperatorIntegrations = nameof(OperatorIntegrations);
@@ -110,6 +112,14 @@ public static class WingsManPermissions
         new("Create Links", PelriliaAction.Create, PelriliaResource.Links),
         new("Update Links", PelriliaAction.Update, PelriliaResource.Links),
         new("Delete Links", PelriliaAction.Delete, PelriliaResource.Links),
+        new("View Bulletins", PelriliaAction.View, PelriliaResource.Bulletins, IsBasic: true),
+        new("Create Bulletins", PelriliaAction.Create, PelriliaResource.Bulletins),
+        new("Update Bulletins", PelriliaAction.Update, PelriliaResource.Bulletins),
+        new("Delete Bulletins", PelriliaAction.Delete, PelriliaResource.Bulletins),
+        new("View PublicationCategories", PelriliaAction.View, PelriliaResource.PublicationCategories, IsBasic: true),
+        new("Create PublicationCategories", PelriliaAction.Create, PelriliaResource.PublicationCategories),
+        new("Update PublicationCategories", PelriliaAction.Update, PelriliaResource.PublicationCategories),
+        new("Delete PublicationCategories", PelriliaAction.Delete, PelriliaResource.PublicationCategories),
         new("View Forms", PelriliaAction.View, PelriliaResource.Forms, IsBasic: true),
         new("Update Forms", PelriliaAction.Update, PelriliaResource.Forms),
         new("View DocumentIntegrations", PelriliaAction.View, PelriliaResource.DocumentIntegrations),

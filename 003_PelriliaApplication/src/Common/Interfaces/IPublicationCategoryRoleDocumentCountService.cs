@@ -13,7 +13,7 @@ public interface IPublicationCategoryRoleDocumentCountService : IScopedService
     /// </summary>
     Task<IReadOnlyDictionary<Guid, int>> GetDocumentCountsByCategoryAsync(
         Guid operatorId,
-        string roleId,
+        string? roleId,
         IReadOnlyCollection<Guid> publicationCategoryIds,
         string tenantId,
         CancellationToken cancellationToken = default);

@@ -47,7 +47,7 @@ public class CreateBulletinRequestHandler : IRequestHandler<CreateBulletinReques
             request.File.Length,
             request.File.ContentType ?? "application/pdf",
             request.Title,
-            enabled: true);
+            isEnabled: true);
 
         await _repository.AddAsync(bulletin, cancellationToken);
         try

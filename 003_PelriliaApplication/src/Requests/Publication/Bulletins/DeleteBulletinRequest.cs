@@ -1,8 +1,8 @@
 namespace Pelrilia.Application.Requests.Publication.Bulletins;
 
-public class DeleteBulletinRequest : IRequest<Guid>
+public class DeleteBulletinRequest(Guid id) : IRequest<Guid>
 {
-    public Guid Id { get; set; }
+    public Guid Id { get; } = id;
 }
 
 public class DeleteBulletinRequestValidator : CustomValidator<DeleteBulletinRequest>

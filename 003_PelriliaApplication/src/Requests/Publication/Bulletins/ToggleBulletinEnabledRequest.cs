@@ -1,8 +1,8 @@
 namespace Pelrilia.Application.Requests.Publication.Bulletins;
 
-public class ToggleBulletinEnabledRequest : IRequest<Guid>
+public class ToggleBulletinEnabledRequest(Guid id) : IRequest<Guid>
 {
-    public Guid Id { get; set; }
+    public Guid Id { get; } = id;
 }
 
 public class ToggleBulletinEnabledRequestValidator : CustomValidator<ToggleBulletinEnabledRequest>
