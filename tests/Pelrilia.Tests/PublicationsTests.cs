@@ -57,6 +57,8 @@ public class PublicationsTests(ApiFixture app)
         Assert.Equal("first.pdf", await admin.GetStringAsync(firstUrl));
         Assert.True(bulletin.GetProperty("isEnabled").GetBoolean());
         Assert.StartsWith("Op ", bulletin.GetProperty("operatorName").GetString());
+        Assert.Equal(1L, await app.ScalarAsync("SELECT count(*) FROM \"Pelrilia\".\"Notification\" WHERE operator_id = @o AND module = 'Publication' AND payload->>'entity_id' = @id",
+            ("o", op), ("id", id.ToString())));
 
         var list = await (await admin.GetAsync($"{Bulletins}/list?pageNumber=1&pageSize=10&operatorId={op}")).Data();
         Assert.Equal(id, Assert.Single(list.GetProperty("data").EnumerateArray()).GetProperty("id").GetGuid());
