@@ -59,6 +59,8 @@ public static class PelriliaResource
     public const string Links = nameof(Links);
     public const string Contacts = nameof(Contacts);
     public const string EmergencyContent = nameof(EmergencyContent);
+    public const string Bulletins = nameof(Bulletins);
+    public const string PublicationCategories = nameof(PublicationCategories);
     public const string Forms = nameof(Forms);
     public const string DocumentIntegrations = nameof(DocumentIntegrations);
     public const string OperatorIntegrations = nameof(OperatorIntegrations);
@@ -120,6 +122,14 @@ public static class WingsManPermissions
         new("Create EmergencyContent", PelriliaAction.Create, PelriliaResource.EmergencyContent),
         new("Update EmergencyContent", PelriliaAction.Update, PelriliaResource.EmergencyContent),
         new("Delete EmergencyContent", PelriliaAction.Delete, PelriliaResource.EmergencyContent),
+        new("View Bulletins", PelriliaAction.View, PelriliaResource.Bulletins, IsBasic: true),
+        new("Create Bulletins", PelriliaAction.Create, PelriliaResource.Bulletins),
+        new("Update Bulletins", PelriliaAction.Update, PelriliaResource.Bulletins),
+        new("Delete Bulletins", PelriliaAction.Delete, PelriliaResource.Bulletins),
+        new("View PublicationCategories", PelriliaAction.View, PelriliaResource.PublicationCategories, IsBasic: true),
+        new("Create PublicationCategories", PelriliaAction.Create, PelriliaResource.PublicationCategories),
+        new("Update PublicationCategories", PelriliaAction.Update, PelriliaResource.PublicationCategories),
+        new("Delete PublicationCategories", PelriliaAction.Delete, PelriliaResource.PublicationCategories),
         new("View Forms", PelriliaAction.View, PelriliaResource.Forms, IsBasic: true),
         new("Update Forms", PelriliaAction.Update, PelriliaResource.Forms),
         new("View DocumentIntegrations", PelriliaAction.View, PelriliaResource.DocumentIntegrations),
