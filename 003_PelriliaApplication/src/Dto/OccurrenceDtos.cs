@@ -6,7 +6,7 @@ using Mapster;
 namespace Pelrilia.Application.Dto;
 
 /// <summary>
-/// An occurrence report. No handler builds it yet, so it carries the entity's own fields.
+/// An occurrence report: the entity's own fields and its files.
 /// </summary>
 public class OccurrenceDto
 {
@@ -34,6 +34,17 @@ public class OccurrenceDto
     public string? Location { get; set; }
     public bool IsArchived { get; set; }
     public DateTime CreatedOn { get; set; }
+    public List<OccurrenceFileDto> Files { get; set; } = new();
+}
+
+public class OccurrenceFileDto
+{
+    public Guid Id { get; set; }
+    public string FileName { get; set; } = string.Empty;
+    public string FileUrl { get; set; } = string.Empty;
+    public string FileType { get; set; } = string.Empty;
+    public long FileSize { get; set; }
+    public bool IsImage { get; set; }
 }
 
 public class OccurrenceCategoryDto

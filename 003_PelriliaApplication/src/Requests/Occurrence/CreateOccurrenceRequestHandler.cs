@@ -21,6 +21,7 @@ public class CreateOccurrenceRequestHandler : IRequestHandler<CreateOccurrenceRe
     private readonly IReadRepository<Domain.Schema.OccurrenceReportType> _reportTypeRepository;
     private readonly IEmailTemplateService _emailTemplateService;
     private readonly IJobService _jobService;
+    private readonly IOccurrenceReportNumberService _reportNumberService;
 
     public CreateOccurrenceRequestHandler(
         IRepository<Domain.Schema.Occurrence> repository,
@@ -33,7 +34,8 @@ public class CreateOccurrenceRequestHandler : IRequestHandler<CreateOccurrenceRe
         IReadRepository<Domain.Schema.OccurrenceCategory> categoryRepository,
         IReadRepository<Domain.Schema.OccurrenceReportType> reportTypeRepository,
         IEmailTemplateService emailTemplateService,
-        IJobService jobService)
+        IJobService jobService,
+        IOccurrenceReportNumberService reportNumberService)
     {
         _repository = repository;
         _currentUser = currentUser;
@@ -46,6 +48,7 @@ public class CreateOccurrenceRequestHandler : IRequestHandler<CreateOccurrenceRe
         _reportTypeRepository = reportTypeRepository;
         _emailTemplateService = emailTemplateService;
         _jobService = jobService;
+        _reportNumberService = reportNumberService;
     }
 
     public async Task<Guid> Handle(CreateOccurrenceRequest request, CancellationToken cancellationToken)
@@ -54,11 +57,10 @@ public class CreateOccurrenceRequestHandler : IRequestHandler<CreateOccurrenceRe
             request.OperatorId,
             request.ReportedByUserId?.ToString());
 
-        // Set optional report number if provided
-        if (!string.IsNullOrWhiteSpace(request.ReportNumber))
-        {
-            occurrence.SetReportNumber(request.ReportNumber);
-        }
+        // The given report number, else the operator's next one
+        occurrence.SetReportNumber(string.IsNullOrWhiteSpace(request.ReportNumber)
+            ? await _reportNumberService.GenerateNextReportNumberAsync(request.OperatorId, cancellationToken)
+            : request.ReportNumber);
 
         // Update details using the Update method
         occurrence.Update(
