@@ -27,6 +27,7 @@ using Pelrilia.Infrastructure.Caching;
 using Pelrilia.Infrastructure.Common;
 using Pelrilia.Infrastructure.FileStorage;
 using Pelrilia.Infrastructure.Identity;
+using Pelrilia.Infrastructure.Integrations.Jotform;
 using Pelrilia.Infrastructure.Mailing;
 using Pelrilia.Infrastructure.Multitenancy;
 using Pelrilia.Infrastructure.OpenApi;
@@ -74,6 +75,7 @@ public static class Startup
         services.AddSingleton<ICacheService, LocalCacheService>();
         services.AddServices();
         services.AddTransient<FcmPushNotificationService>();
+        services.AddJotformIntegration(config);
 
         services.AddIdentity<ApplicationUser, ApplicationRole>(o =>
             {
