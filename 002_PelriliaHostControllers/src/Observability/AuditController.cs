@@ -53,4 +53,13 @@ public class AuditController : ObservabilityBaseController
         // Returns distinct audit type values, likewise meant as filter options for the list.
         return ExecuteTypedRequestAsync<GetAuditTypesRequest, List<string>>(new GetAuditTypesRequest(), "Audit types retrieved successfully.");
     }
+
+    [HttpGet("my-logs")]
+    [NSwag.Annotations.OpenApiOperation("Get the audit logs of the current user.", "")]
+    [ProducesResponseType(typeof(Application.Common.Response.ApiResponse<List<Application.Auditing.AuditDto>>), 200)]
+    [ProducesResponseType(typeof(Application.Common.Response.ApiResponse), 401)]
+    public Task<IActionResult> GetMyAuditLogs()
+    {
+        return ExecuteTypedRequestAsync<Application.Auditing.GetMyAuditLogsRequest, List<Application.Auditing.AuditDto>>(new Application.Auditing.GetMyAuditLogsRequest(), "Audit logs retrieved successfully.");
+    }
 }

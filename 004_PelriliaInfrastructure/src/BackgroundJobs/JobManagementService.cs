@@ -311,9 +311,9 @@ public class JobManagementService : IJobManagementService, ITransientService
 
     private static JobInfoDto MapToJobInfoDto(string jobId, JobDetailsDto jobDetails)
     {
-        // The last history entry is taken as the current state, and a job with no history is
-        // reported as "Unknown".
-        var lastState = jobDetails.History?.LastOrDefault();
+        // Hangfire lists the history newest first, so its first entry is the current state; a job
+        // with no history is reported as "Unknown".
+        var lastState = jobDetails.History?.FirstOrDefault();
         var stateName = lastState?.StateName ?? "Unknown";
         var stateData = lastState?.Data;
 
