@@ -17,6 +17,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.IdentityModel.Tokens;
 using NSwag;
 using NSwag.Generation.Processors.Security;
+using Pelrilia.Application.BackgroundJobs;
 using Pelrilia.Application.Common.Caching;
 using Pelrilia.Application.Common.Interfaces;
 using Pelrilia.Application.Common.Persistence;
@@ -26,6 +27,7 @@ using Pelrilia.Infrastructure.BackgroundJobs;
 using Pelrilia.Infrastructure.Caching;
 using Pelrilia.Infrastructure.Common;
 using Pelrilia.Infrastructure.Identity;
+using Pelrilia.Infrastructure.Integrations.DocumentSources;
 using Pelrilia.Infrastructure.Multitenancy;
 using Pelrilia.Infrastructure.OpenApi;
 using Pelrilia.Infrastructure.Persistence;
@@ -69,6 +71,8 @@ public static class Startup
         services.AddScoped<ExceptionMiddleware>();
         services.AddSingleton<ICacheService, LocalCacheService>();
         services.AddServices();
+        services.AddDocumentSourceAdapters(config);
+        services.AddTransient<SyncLogCleanupJob>();
 
         services.AddIdentity<ApplicationUser, ApplicationRole>(o =>
             {

@@ -52,6 +52,11 @@ public sealed class ApiFixture : WebApplicationFactory<Program>, IAsyncLifetime
         _standIn = StandIn.StandInServer.Build(["--urls", "http://127.0.0.1:0", "--data", StandInData]);
         await _standIn.StartAsync();
         StandInUrl = _standIn.Urls.First();
+        foreach (var (name, path) in new[] { ("GoogleDrive__ApiBaseUrl", "google/drive/v3/"), ("GoogleDrive__TokenUri", "google/token"),
+                     ("SharePoint__GraphBaseUrl", "graph/v1.0/"), ("SharePoint__AuthorityHost", "microsoft/") })
+        {
+            Environment.SetEnvironmentVariable("DocumentSources__" + name, $"{StandInUrl}/{path}");
+        }
 
         _ = Services; // starts the host: schema, seed, jobs
     }

@@ -29,6 +29,7 @@ public class DocumentSyncService : IDocumentSyncService, ITransientService
     private readonly ISyncLockService _syncLockService;
     private readonly ITransactionManager _transactionManager;
     private readonly IOperatorDefaultRoleService _operatorDefaultRoleService;
+    private readonly IBackgroundJobTenantSetter _tenantSetter;
     private readonly SyncSettings _settings;
     private readonly PerformContext? _performContext;
     private readonly IDocumentSyncNotificationService? _documentSyncNotificationService;
@@ -48,6 +49,7 @@ public class DocumentSyncService : IDocumentSyncService, ITransientService
         ISyncLockService syncLockService,
         ITransactionManager transactionManager,
         IOperatorDefaultRoleService operatorDefaultRoleService,
+        IBackgroundJobTenantSetter tenantSetter,
         IOptions<SyncSettings> settings,
         PerformContext? performContext = null,
         IDocumentSyncNotificationService? documentSyncNotificationService = null,
@@ -66,10 +68,116 @@ public class DocumentSyncService : IDocumentSyncService, ITransientService
         _syncLockService = syncLockService;
         _transactionManager = transactionManager;
         _operatorDefaultRoleService = operatorDefaultRoleService;
+        _tenantSetter = tenantSetter;
         _settings = settings.Value;
         _performContext = performContext;
         _documentSyncNotificationService = documentSyncNotificationService;
         _logger = logger!;
+    }
+
+    /// <summary>
+    /// One sync of the integration through its adapter: new and changed files are stored, files
+    /// gone from the source are marked deleted. It runs in Hangfire jobs, so the integration's own
+    /// tenant is set for what it stores. A failure or cancel ends in the sync log and the result;
+    /// only a missing integration throws.
+    /// </summary>
+    public async Task<SyncExecutionResult> ExecuteSyncAsync(Guid integrationId, string syncType, CancellationToken cancellationToken = default)
+    {
+        var found = await _integrationRepository.FirstOrDefaultAsync(new GetDocumentIntegrationForSyncSpecification(integrationId), cancellationToken);
+        _tenantSetter.SetTenantId(found?.TenantId);
+        // The tracked instance, which DownloadAndStoreFileAsync gets too; a deleted one is not found.
+        var integration = await _integrationRepository.GetByIdAsync(integrationId, cancellationToken)
+            ?? throw new InvalidOperationException($"Integration {integrationId} not found");
+
+        await using var syncLock = await _syncLockService.TryAcquireAsync(integrationId, cancellationToken);
+        if (syncLock == null)
+        {
+            _logger.LogWarning("A sync of integration {IntegrationId} is already running", integrationId);
+            return new SyncExecutionResult { Status = "Skipped" };
+        }
+
+        var syncLog = new DocumentSyncLog(integrationId, syncType, "Started", DateTime.UtcNow);
+        if (_performContext != null)
+        {
+            syncLog.SetJobId(_performContext.BackgroundJob.Id);
+        }
+
+        await _syncLogRepository.AddAsync(syncLog, cancellationToken);
+        var checkpoint = new SyncCheckpoint(syncLog.Id, "Listing", 0);
+        await _checkpointRepository.AddAsync(checkpoint, cancellationToken);
+        var result = new SyncExecutionResult { SyncLogId = syncLog.Id };
+
+        try
+        {
+            var remoteDocuments = await _adapterFactory.CreateAdapter(integration)
+                .GetAvailableDocumentsAsync(integration.OperatorId.ToString(), cancellationToken);
+            var changes = await ProcessFileChangesAsync(integration, remoteDocuments, cancellationToken);
+            var folder = await GetOrCreateDefaultFolderAsync(integrationId, cancellationToken);
+
+            await StartPhaseAsync(syncLog, checkpoint, "New", cancellationToken);
+            var added = await ProcessFilesInBatchesAsync(changes.NewFiles, integration, folder.Id, integrationId, checkpoint, true, cancellationToken);
+            await AssignNewDocumentsToDefaultRoleAsync(integration, added.DocumentIds, cancellationToken);
+
+            await StartPhaseAsync(syncLog, checkpoint, "Updated", cancellationToken);
+            var updated = await ProcessFilesInBatchesAsync(changes.UpdatedFiles, integration, folder.Id, integrationId, checkpoint, false, cancellationToken);
+
+            await StartPhaseAsync(syncLog, checkpoint, "Deleted", cancellationToken);
+            var deletedIds = new List<Guid>();
+            foreach (var id in changes.DeletedFileIds)
+            {
+                var document = await _documentRepository.GetByIdAsync(id, cancellationToken);
+                if (document is { IsDeleted: false })
+                {
+                    await _documentRepository.UpdateAsync(document.MarkAsDeleted(), cancellationToken);
+                    deletedIds.Add(id);
+                }
+            }
+
+            result.DocumentsAdded = added.ProcessedCount;
+            result.DocumentsUpdated = updated.ProcessedCount;
+            result.DocumentsDeleted = deletedIds.Count;
+            result.DocumentsFailed = added.SkippedCount + updated.SkippedCount;
+            var processed = result.DocumentsAdded + result.DocumentsUpdated + result.DocumentsDeleted;
+            syncLog.Complete(DateTime.UtcNow, processed, result.DocumentsAdded, result.DocumentsUpdated, result.DocumentsDeleted, result.DocumentsFailed);
+            checkpoint.AdvancePhase("Completed", processed);
+            await _checkpointRepository.UpdateAsync(checkpoint, cancellationToken);
+            integration.UpdateSyncStatus(DateTime.UtcNow, DateTime.UtcNow.AddMinutes(integration.SyncIntervalMinutes), 0);
+
+            if (_documentSyncNotificationService != null)
+            {
+                await _documentSyncNotificationService.NotifySyncCompletedAsync(
+                    integration, added.DocumentIds, updated.DocumentIds, deletedIds, syncLog.Id, cancellationToken);
+            }
+        }
+        catch (OperationCanceledException ex)
+        {
+            syncLog.Cancel(DateTime.UtcNow, Shorten(ex.Message));
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Sync of integration {IntegrationId} failed", integrationId);
+            var (category, code) = ex is HttpRequestException httpEx ? CategorizeHttpError(httpEx) : ("SYNC_ERROR", "SYNC_FAILED");
+            syncLog.Complete(DateTime.UtcNow, 0, 0, 0, 0, 0, Shorten(ex.Message), $"{category}: {code}");
+            integration.UpdateSyncStatus(failedAttempts: integration.FailedSyncAttempts + 1);
+        }
+
+        await _syncLogRepository.UpdateAsync(syncLog, CancellationToken.None);
+        await _integrationRepository.UpdateAsync(integration, CancellationToken.None);
+        result.Status = syncLog.Status;
+        result.ErrorMessage = syncLog.ErrorMessage;
+        return result;
+    }
+
+    /// <summary>
+    /// The sync log keeps at most 1000 characters of an error.
+    /// </summary>
+    private static string Shorten(string message) => message.Length <= 1000 ? message : message[..1000];
+
+    private async Task StartPhaseAsync(DocumentSyncLog syncLog, SyncCheckpoint checkpoint, string phase, CancellationToken cancellationToken)
+    {
+        await CheckForCancellationAsync(syncLog, cancellationToken);
+        checkpoint.AdvancePhase(phase);
+        await _checkpointRepository.UpdateAsync(checkpoint, cancellationToken);
     }
 
     public async Task<FileChanges> ProcessFileChangesAsync(
@@ -492,7 +600,7 @@ public class DocumentSyncService : IDocumentSyncService, ITransientService
             new GetPublicationCategoriesByOperatorSpecification(
                 integration.TenantId,
                 integration.OperatorId,
-                isActive: true),
+                activeOnly: true),
             cancellationToken);
 
         if (operatorCategories.Count > 0)
@@ -682,7 +790,7 @@ public class DocumentSyncService : IDocumentSyncService, ITransientService
     /// </summary>
     private async Task CheckForCancellationAsync(DocumentSyncLog syncLog, CancellationToken cancellationToken)
     {
-        var latestSyncLog = await _syncLogRepository.GetByIdAsync(syncLog.Id, cancellationToken);
+        var latestSyncLog = await _syncLogRepository.FirstOrDefaultAsync(new GetSyncLogByIdSpecification(syncLog.Id), cancellationToken);
         if (latestSyncLog != null && latestSyncLog.Status == "Cancelled")
         {
             _logger.LogInformation(

@@ -23,11 +23,10 @@ public interface ISerializerService : ITransientService
 }
 
 /// <summary>
-/// Runs one unit of work in a database transaction.
+/// Injected into DocumentSyncService, which calls none of its members.
 /// </summary>
 public interface ITransactionManager : IScopedService
 {
-    Task<T> ExecuteInTransactionAsync<T>(Func<Task<T>> operation, CancellationToken cancellationToken = default);
 }
 
 /// <summary>

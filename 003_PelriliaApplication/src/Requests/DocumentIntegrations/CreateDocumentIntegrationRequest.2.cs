@@ -98,6 +98,8 @@ public class CreateDocumentIntegrationRequest : IRequest<Guid>
     /// The allowed file types.
     /// </value>
     public string? AllowedFileTypes { get; set; }
+
+    public bool IsAutoSync { get; set; } = true;
 }
 
 /// <summary>

@@ -130,7 +130,7 @@ public class CreateDocumentIntegrationRequestHandler(
             integration.Id,
             "General",
             isActive: true,
-            isEnabledByDefault: true);
+            isDefault: true);
 
         await publicationCategoryRepository.AddAsync(defaultCategory, cancellationToken);
 

@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 using System.Net.Http;
 using Pelrilia.Application.Common.Interfaces;
 using Pelrilia.Core.Domain.Schema;
@@ -16,15 +17,25 @@ public class DocumentSourceAdapterFactory : IDocumentSourceAdapterFactory, ITran
     private readonly IHttpClientFactory _httpClientFactory;
     private readonly ILoggerFactory _loggerFactory;
     private readonly ICredentialEncryptionService _encryptionService;
+    private readonly GoogleDriveSettings _googleDrive;
+    private readonly SharePointSettings _sharePoint;
     
+    /// <summary>
+    /// The Google Drive and SharePoint settings give only the service addresses
+    /// (DocumentSources:GoogleDrive and DocumentSources:SharePoint).
+    /// </summary>
     public DocumentSourceAdapterFactory(
         IHttpClientFactory httpClientFactory,
         ILoggerFactory loggerFactory,
-        ICredentialEncryptionService encryptionService)
+        ICredentialEncryptionService encryptionService,
+        IOptions<GoogleDriveSettings> googleDrive,
+        IOptions<SharePointSettings> sharePoint)
     {
         _httpClientFactory = httpClientFactory;
         _loggerFactory = loggerFactory;
         _encryptionService = encryptionService;
+        _googleDrive = googleDrive.Value;
+        _sharePoint = sharePoint.Value;
     }
     
     /// <summary>
@@ -47,13 +58,15 @@ public class DocumentSourceAdapterFactory : IDocumentSourceAdapterFactory, ITran
                 _encryptionService,
                 _loggerFactory.CreateLogger<SharePointAdapter>(),
                 _httpClientFactory,
-                _loggerFactory),
+                _loggerFactory,
+                _sharePoint),
             "googledrive" or "google-drive" or "google_drive" => new GoogleDriveAdapter(
                 integration,
                 _encryptionService,
                 _loggerFactory.CreateLogger<GoogleDriveAdapter>(),
                 _httpClientFactory,
-                _loggerFactory),
+                _loggerFactory,
+                _googleDrive),
             _ => throw new ArgumentException($"Unknown provider: {integration.Provider}", nameof(integration))
         };
     }
@@ -67,13 +80,19 @@ public class DocumentSourceValidationFactory : IDocumentSourceValidationFactory
 {
     private readonly IHttpClientFactory _httpClientFactory;
     private readonly ILoggerFactory _loggerFactory;
+    private readonly GoogleDriveSettings _googleDrive;
+    private readonly SharePointSettings _sharePoint;
 
     public DocumentSourceValidationFactory(
         IHttpClientFactory httpClientFactory,
-        ILoggerFactory loggerFactory)
+        ILoggerFactory loggerFactory,
+        IOptions<GoogleDriveSettings> googleDrive,
+        IOptions<SharePointSettings> sharePoint)
     {
         _httpClientFactory = httpClientFactory;
         _loggerFactory = loggerFactory;
+        _googleDrive = googleDrive.Value;
+        _sharePoint = sharePoint.Value;
     }
 
     public IDocumentSourceAdapter CreateValidationAdapter(string provider, string baseUrl, string username, string password, string? apiKey = null)
@@ -136,7 +155,9 @@ public class DocumentSourceValidationFactory : IDocumentSourceValidationFactory
             ClientId = apiKey ?? throw new ArgumentException("Client ID (API Key) is required for SharePoint"),
             ClientSecret = password,
             TimeoutSeconds = 30,
-            MaxRetries = 3
+            MaxRetries = 3,
+            GraphBaseUrl = _sharePoint.GraphBaseUrl,
+            AuthorityHost = _sharePoint.AuthorityHost
         };
         
         // The name must match the "SharePoint" registration in Startup.
@@ -158,7 +179,9 @@ public class DocumentSourceValidationFactory : IDocumentSourceValidationFactory
             PrivateKey = password,
             FolderId = apiKey,
             TimeoutSeconds = 30,
-            MaxRetries = 3
+            MaxRetries = 3,
+            ApiBaseUrl = _googleDrive.ApiBaseUrl,
+            TokenUri = _googleDrive.TokenUri
         };
         
         // The name must match the "GoogleDrive" registration in Startup.

@@ -1,5 +1,8 @@
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Pelrilia.Application.Common.Interfaces;
+using Pelrilia.Infrastructure.Integrations.DocumentSources.GoogleDrive;
+using Pelrilia.Infrastructure.Integrations.DocumentSources.SharePoint;
 
 namespace Pelrilia.Infrastructure.Integrations.DocumentSources;
 
@@ -9,8 +12,11 @@ internal static class Startup
     /// Named clients registered here are looked up by exact name in the adapter factories. Renaming
     /// one side without the other leaves that client without its 30-second timeout.
     /// </summary>
-    internal static IServiceCollection AddDocumentSourceAdapters(this IServiceCollection services)
+    internal static IServiceCollection AddDocumentSourceAdapters(this IServiceCollection services, IConfiguration config)
     {
+        services.Configure<GoogleDriveSettings>(config.GetSection("DocumentSources:GoogleDrive"));
+        services.Configure<SharePointSettings>(config.GetSection("DocumentSources:SharePoint"));
+
         // Register HttpClientFactory for document source adapters
         services.AddHttpClient("ClickHelp", client =>
         {

@@ -43,19 +43,25 @@ public class DocumentIntegrationConfiguration : IEntityTypeConfiguration<Documen
             .IsRequired()
             .HasMaxLength(3000);
 
+        // Optional columns: the entity declares them without nullable annotations.
         builder.Property(di => di.ApiKey)
+            .IsRequired(false)
             .HasMaxLength(500);
 
         builder.Property(di => di.ProjectId)
+            .IsRequired(false)
             .HasMaxLength(200);
 
         builder.Property(di => di.BaseFolder)
+            .IsRequired(false)
             .HasMaxLength(500);
 
         builder.Property(di => di.AllowedFileTypes)
+            .IsRequired(false)
             .HasMaxLength(500);
 
         builder.Property(di => di.RefreshToken)
+            .IsRequired(false)
             .HasMaxLength(1000);
 
         // Indexes

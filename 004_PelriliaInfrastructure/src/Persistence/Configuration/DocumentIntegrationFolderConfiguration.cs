@@ -32,6 +32,7 @@ public class DocumentIntegrationFolderConfiguration : IEntityTypeConfiguration<D
         // ParentFolderId holds an external identifier of the same length as ExternalFolderId, not
         // a foreign key, so no constraint checks that the parent exists.
         builder.Property(df => df.ParentFolderId)
+            .IsRequired(false)
             .HasMaxLength(200);
 
         // Indexes

@@ -29,7 +29,11 @@ public class DocumentSyncLogConfiguration : IEntityTypeConfiguration<DocumentSyn
         // Error text longer than 1000 characters is rejected by the database, so callers must
         // shorten it before saving.
         builder.Property(sl => sl.ErrorMessage)
+            .IsRequired(false)
             .HasMaxLength(1000);
+
+        builder.Property(sl => sl.Details).IsRequired(false);
+        builder.Property(sl => sl.JobId).IsRequired(false);
 
         // Indexes
         builder.HasIndex(sl => sl.IntegrationId);

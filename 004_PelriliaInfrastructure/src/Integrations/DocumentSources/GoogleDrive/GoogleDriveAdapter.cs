@@ -21,7 +21,8 @@ public class GoogleDriveAdapter : IDocumentSourceAdapter
         ICredentialEncryptionService encryptionService,
         ILogger<GoogleDriveAdapter> logger,
         IHttpClientFactory httpClientFactory,
-        ILoggerFactory loggerFactory)
+        ILoggerFactory loggerFactory,
+        GoogleDriveSettings endpoints)
     {
         _logger = logger;
 
@@ -35,7 +36,9 @@ public class GoogleDriveAdapter : IDocumentSourceAdapter
             PrivateKey = privateKey,
             FolderId = integration.ProjectId,
             TimeoutSeconds = 30,
-            MaxRetries = 3
+            MaxRetries = 3,
+            ApiBaseUrl = endpoints.ApiBaseUrl,
+            TokenUri = endpoints.TokenUri
         };
 
         // The client sets BaseAddress, Timeout and default headers on this instance, so it relies

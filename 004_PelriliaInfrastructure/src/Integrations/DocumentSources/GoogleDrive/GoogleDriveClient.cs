@@ -30,7 +30,7 @@ public class GoogleDriveClient
         _settings = settings;
         _logger = logger;
 
-        _httpClient.BaseAddress = new Uri("https://www.googleapis.com/drive/v3/");
+        _httpClient.BaseAddress = new Uri(settings.ApiBaseUrl);
         _httpClient.Timeout = TimeSpan.FromSeconds(settings.TimeoutSeconds);
         _httpClient.DefaultRequestHeaders.Accept.Add(
             new MediaTypeWithQualityHeaderValue("application/json"));
@@ -63,7 +63,7 @@ public class GoogleDriveClient
         {
             var jwt = CreateJwt();
 
-            const string tokenUri = "https://oauth2.googleapis.com/token";
+            var tokenUri = _settings.TokenUri;
             var formContent = new FormUrlEncodedContent(new[]
             {
                 new KeyValuePair<string, string>("grant_type", "urn:ietf:params:oauth:grant-type:jwt-bearer"),

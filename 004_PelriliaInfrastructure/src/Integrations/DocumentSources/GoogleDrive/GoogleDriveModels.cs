@@ -12,6 +12,8 @@ public class GoogleDriveSettings
     public string? FolderId { get; set; }
     public int TimeoutSeconds { get; set; } = 30;
     public int MaxRetries { get; set; } = 3;
+    public string ApiBaseUrl { get; set; } = "https://www.googleapis.com/drive/v3/";
+    public string TokenUri { get; set; } = "https://oauth2.googleapis.com/token";
 }
 
 public class GoogleDriveTokenResponse

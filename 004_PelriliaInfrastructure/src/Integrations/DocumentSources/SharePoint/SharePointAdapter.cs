@@ -31,7 +31,8 @@ public class SharePointAdapter : IDocumentSourceAdapter
         ICredentialEncryptionService encryptionService,
         ILogger<SharePointAdapter> logger,
         IHttpClientFactory httpClientFactory,
-        ILoggerFactory loggerFactory)
+        ILoggerFactory loggerFactory,
+        SharePointSettings endpoints)
     {
         _logger = logger;
 
@@ -47,7 +48,9 @@ public class SharePointAdapter : IDocumentSourceAdapter
             ClientSecret = clientSecret,
             FolderPath = integration.BaseFolder,
             TimeoutSeconds = 30,
-            MaxRetries = 3
+            MaxRetries = 3,
+            GraphBaseUrl = endpoints.GraphBaseUrl,
+            AuthorityHost = endpoints.AuthorityHost
         };
 
         var httpClient = httpClientFactory.CreateClient("SharePoint");

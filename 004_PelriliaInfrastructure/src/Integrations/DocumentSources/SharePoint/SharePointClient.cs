@@ -30,7 +30,7 @@ public class SharePointClient
         // its first request. This constructor must therefore run before any other use of the
         // injected client. Timeout applies to each attempt separately, not to all retries
         // together.
-        _httpClient.BaseAddress = new Uri("https://graph.microsoft.com/v1.0/");
+        _httpClient.BaseAddress = new Uri(settings.GraphBaseUrl);
         _httpClient.Timeout = TimeSpan.FromSeconds(settings.TimeoutSeconds);
         _httpClient.DefaultRequestHeaders.Accept.Add(
             new MediaTypeWithQualityHeaderValue("application/json"));
@@ -64,7 +64,7 @@ public class SharePointClient
 
         try
         {
-            var tokenEndpoint = $"https://login.microsoftonline.com/{_settings.TenantId}/oauth2/v2.0/token";
+            var tokenEndpoint = $"{_settings.AuthorityHost}{_settings.TenantId}/oauth2/v2.0/token";
             
             var formData = new FormUrlEncodedContent(new[]
             {
@@ -437,7 +437,7 @@ public class SharePointClient
             if (!string.IsNullOrEmpty(deltaLink))
             {
                 // Use delta link for incremental sync
-                endpoint = deltaLink.Replace("https://graph.microsoft.com/v1.0/", "");
+                endpoint = deltaLink.Replace(_settings.GraphBaseUrl, "");
             }
             else if (string.IsNullOrEmpty(folderId))
             {
@@ -647,6 +647,8 @@ public class SharePointSettings
     public string? FolderPath { get; set; }
     public int TimeoutSeconds { get; set; } = 30;
     public int MaxRetries { get; set; } = 3;
+    public string GraphBaseUrl { get; set; } = "https://graph.microsoft.com/v1.0/";
+    public string AuthorityHost { get; set; } = "https://login.microsoftonline.com/";
 }
 
 /// <summary>

@@ -1,0 +1,3 @@
+namespace Pelrilia.Application.Requests.DocumentIntegrations;
+
+public record DeleteDocumentIntegrationCommand(Guid Id) : IRequest<Guid>;
