@@ -22,17 +22,20 @@ public class GoogleDriveAutoSyncJob
     private readonly IRepository<DocumentIntegration> _integrationRepository;
     private readonly IDocumentSyncService _syncService;
     private readonly IJobService _jobService;
+    private readonly IBackgroundJobTenantSetter _tenantSetter;
     private readonly ILogger<GoogleDriveAutoSyncJob> _logger;
 
     public GoogleDriveAutoSyncJob(
         IRepository<DocumentIntegration> integrationRepository,
         IDocumentSyncService syncService,
         IJobService jobService,
+        IBackgroundJobTenantSetter tenantSetter,
         ILogger<GoogleDriveAutoSyncJob> logger)
     {
         _integrationRepository = integrationRepository;
         _syncService = syncService;
         _jobService = jobService;
+        _tenantSetter = tenantSetter;
         _logger = logger;
     }
 
@@ -152,7 +155,9 @@ public class GoogleDriveAutoSyncJob
                     integration.UpdateSyncStatus(null, nextSyncAt);
                     
                     // If this save fails, the job is already queued while NextSyncAt stays in the
-                    // past, so a later poll can queue it again.
+                    // past, so a later poll can queue it again. The integration is saved under its
+                    // own tenant.
+                    _tenantSetter.SetTenantId(integration.TenantId);
                     await _integrationRepository.UpdateAsync(integration, cancellationToken);
 
                     enqueuedCount++;
