@@ -28,12 +28,14 @@ using Pelrilia.Infrastructure.Caching;
 using Pelrilia.Infrastructure.Common;
 using Pelrilia.Infrastructure.Identity;
 using Pelrilia.Infrastructure.Integrations.DocumentSources;
+using Pelrilia.Infrastructure.Mailing;
 using Pelrilia.Infrastructure.Multitenancy;
 using Pelrilia.Infrastructure.OpenApi;
 using Pelrilia.Infrastructure.Persistence;
 using Pelrilia.Infrastructure.Persistence.Context;
 using Pelrilia.Infrastructure.Persistence.Initialization;
 using Pelrilia.Infrastructure.Persistence.Repository;
+using Pelrilia.Infrastructure.PushNotifications;
 
 namespace Pelrilia.Infrastructure;
 
@@ -46,6 +48,7 @@ public static class Startup
         services.Configure<SecuritySettings>(config.GetSection(nameof(SecuritySettings)));
         services.Configure<SyncSettings>(config.GetSection(nameof(SyncSettings)));
         services.Configure<SyncLogCleanupSettings>(config.GetSection(nameof(SyncLogCleanupSettings)));
+        services.Configure<MailSettings>(config.GetSection(nameof(MailSettings)));
         var databaseSettings = config.GetSection(nameof(DatabaseSettings)).Get<DatabaseSettings>()!;
 
         services.AddHttpContextAccessor();
@@ -73,6 +76,7 @@ public static class Startup
         services.AddServices();
         services.AddDocumentSourceAdapters(config);
         services.AddTransient<SyncLogCleanupJob>();
+        services.AddTransient<FcmPushNotificationService>();
 
         services.AddIdentity<ApplicationUser, ApplicationRole>(o =>
             {
@@ -84,6 +88,7 @@ public static class Startup
                 o.User.RequireUniqueEmail = false;
             })
             .AddEntityFrameworkStores<ApplicationDbContext>()
+            .AddUserManager<LaneUserManager>()
             .AddDefaultTokenProviders();
 
         var jwtKey = config.GetSection($"{nameof(SecuritySettings)}:{nameof(JwtSettings)}").Get<JwtSettings>()?.Key;
