@@ -62,7 +62,7 @@ public class DocumentIntegrationsTests(ApiFixture app)
     public async Task Sync_stores_new_changed_and_removed_files_and_their_bytes_from_drive_and_sharepoint()
     {
         var client = await app.LoginAsync();
-        var (id, folder) = await CreateDriveIntegrationAsync(client, false, "a.pdf", "b.pdf");
+        var (id, folder, operatorId) = await CreateDriveIntegrationAsync(client, false, "a.pdf", "b.pdf");
         await (await client.PostAsJsonAsync($"{Dms}/{id}/sync", new { })).Data();
         var first = await WaitForLogAsync(client, id, 1);
         Assert.Equal((2, "Success"), (first.GetProperty("documentsAdded").GetInt32(), first.GetProperty("status").GetString()));
@@ -72,7 +72,8 @@ public class DocumentIntegrationsTests(ApiFixture app)
         File.SetLastWriteTimeUtc(Path.Combine(folder, "a.pdf"), DateTime.UtcNow.AddMinutes(5));
         File.Delete(Path.Combine(folder, "b.pdf"));
         File.WriteAllText(Path.Combine(folder, "c.pdf"), "c.pdf");
-        await (await client.PostAsJsonAsync($"{Dms}/sync", new { integrationId = id })).Data();
+        // An operator's user syncs his operator's active integration.
+        await (await (await OperatorUserAsync(client, operatorId)).PostAsJsonAsync($"{Dms}/sync", new { })).Data();
         var second = await WaitForLogAsync(client, id, 2);
         Assert.Equal((1, 1, 1), (second.GetProperty("documentsAdded").GetInt32(), second.GetProperty("documentsUpdated").GetInt32(), second.GetProperty("documentsDeleted").GetInt32()));
         Assert.Equal("a.pdf v2", await ReadStoredAsync(id, "a.pdf"));
@@ -99,7 +100,7 @@ public class DocumentIntegrationsTests(ApiFixture app)
     public async Task A_failed_sync_is_logged_and_resumed_and_a_cancel_stops_a_running_sync()
     {
         var client = await app.LoginAsync();
-        var (id, _) = await CreateDriveIntegrationAsync(client, false, Enumerable.Range(0, 30).Select(i => $"{i}.pdf").ToArray());
+        var (id, _, _) = await CreateDriveIntegrationAsync(client, false, Enumerable.Range(0, 30).Select(i => $"{i}.pdf").ToArray());
         Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync($"{Dms}/{id}/sync/cancel", null)).StatusCode);
         await (await client.PostAsJsonAsync($"{Dms}/{id}/sync", new { })).Data();
         var running = await WaitForLogAsync(client, id, 1, "Started");
@@ -125,7 +126,7 @@ public class DocumentIntegrationsTests(ApiFixture app)
     public async Task Drive_poller_recurring_sync_and_log_cleanup_run_through_hangfire()
     {
         var client = await app.LoginAsync();
-        var (id, folder) = await CreateDriveIntegrationAsync(client, true, "auto1.pdf");
+        var (id, folder, _) = await CreateDriveIntegrationAsync(client, true, "auto1.pdf");
         Assert.True(await IsScheduledAsync(id));
         RecurringJob.TriggerJob("google-drive-auto-sync");
         await WaitAsync(async () => await DocumentCountAsync(id) == 1);
@@ -159,7 +160,7 @@ public class DocumentIntegrationsTests(ApiFixture app)
     }
 
     /// <summary>A Google Drive integration of a new operator on a new stand-in folder holding the given files.</summary>
-    private async Task<(Guid, string)> CreateDriveIntegrationAsync(HttpClient client, bool autoSync, params string[] files)
+    private async Task<(Guid, string, Guid)> CreateDriveIntegrationAsync(HttpClient client, bool autoSync, params string[] files)
     {
         var name = Guid.NewGuid().ToString("N");
         var folder = Directory.CreateDirectory(Path.Combine(app.StandInData, "drive", name)).FullName;
@@ -168,12 +169,26 @@ public class DocumentIntegrationsTests(ApiFixture app)
             File.WriteAllText(Path.Combine(folder, file), file);
         }
 
+        var operatorId = await CreateOperatorAsync(client);
         var id = await (await client.PostAsJsonAsync($"{Dms}/create", new
         {
-            operatorId = await CreateOperatorAsync(client), name = "Drive", provider = "GoogleDrive", baseUrl = app.StandInUrl,
+            operatorId, name = "Drive", provider = "GoogleDrive", baseUrl = app.StandInUrl,
             username = "sync@sa.example", password = Pem, projectId = name, isAutoSync = autoSync, syncIntervalMinutes = 1440
         })).Data();
-        return (id.GetGuid(), folder);
+        return (id.GetGuid(), folder, operatorId);
+    }
+
+    private async Task<HttpClient> OperatorUserAsync(HttpClient admin, Guid operatorId)
+    {
+        var name = "u" + Guid.NewGuid().ToString("N")[..12];
+        using var form = new MultipartFormDataContent
+        {
+            { new StringContent("First"), "firstName" }, { new StringContent("Last"), "lastName" }, { new StringContent($"{name}@tenant.example"), "email" },
+            { new StringContent(name), "userName" }, { new StringContent("Secret123"), "password" }, { new StringContent("Operator"), "roleName" },
+            { new StringContent(operatorId.ToString()), "operatorId" }
+        };
+        Assert.True((await admin.PostAsync("/api/v1/users/create", form)).IsSuccessStatusCode);
+        return await app.LoginAsync($"{name}@tenant.example", "Secret123");
     }
 
     private async Task<string> ReadStoredAsync(Guid integrationId, string fileName)
