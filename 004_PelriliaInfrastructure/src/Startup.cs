@@ -26,6 +26,7 @@ using Pelrilia.Infrastructure.Auth.Permissions;
 using Pelrilia.Infrastructure.BackgroundJobs;
 using Pelrilia.Infrastructure.Caching;
 using Pelrilia.Infrastructure.Common;
+using Pelrilia.Infrastructure.FileStorage;
 using Pelrilia.Infrastructure.Identity;
 using Pelrilia.Infrastructure.Integrations.DocumentSources;
 using Pelrilia.Infrastructure.Mailing;
@@ -179,6 +180,7 @@ public static class Startup
         app.ApplicationServices.GetRequiredService<JobStorage>();
         return app
             .UseMiddleware<ExceptionMiddleware>()
+            .UseFileStorage(config)
             .UseRouting()
             .UseAuthentication()
             .UseMiddleware<CurrentUserMiddleware>()
