@@ -129,11 +129,11 @@ public class DocumentIntegrationsTests(ApiFixture app)
         var (id, folder, _) = await CreateDriveIntegrationAsync(client, true, "auto1.pdf");
         Assert.True(await IsScheduledAsync(id));
         RecurringJob.TriggerJob("google-drive-auto-sync");
-        await WaitAsync(async () => await DocumentCountAsync(id) == 1);
+        await WaitAsync(() => SyncedAsync(client, id, 1));
         // Only the recurring job can fetch this one: the poller's next turn is a day away.
         File.WriteAllText(Path.Combine(folder, "auto2.pdf"), "auto2");
         RecurringJob.TriggerJob($"document-sync-{id}");
-        await WaitAsync(async () => await DocumentCountAsync(id) == 2);
+        await WaitAsync(() => SyncedAsync(client, id, 2));
         Assert.All(await LogsAsync(client, id), l => Assert.Equal("AutoSync", l.GetProperty("syncType").GetString()));
 
         var logs = await LogsAsync(client, id);
@@ -146,8 +146,10 @@ public class DocumentIntegrationsTests(ApiFixture app)
         await WaitAsync(async () => (await LogsAsync(client, id)).All(l => l.GetProperty("id").GetGuid() != old));
     }
 
-    private async Task<long> DocumentCountAsync(Guid id) =>
-        (long)(await app.ScalarAsync("SELECT count(*) FROM \"Pelrilia\".\"SyncedDocument\" WHERE integration_id = @i", ("i", id)))!;
+    /// <summary>True once the integration has this many documents and its newest sync has ended.</summary>
+    private async Task<bool> SyncedAsync(HttpClient client, Guid id, long documents) =>
+        (long)(await app.ScalarAsync("SELECT count(*) FROM \"Pelrilia\".\"SyncedDocument\" WHERE integration_id = @i", ("i", id)))! == documents
+        && (await LogsAsync(client, id))[0].GetProperty("status").GetString() != "Started";
 
     private static async Task<JsonElement> Validate(HttpClient client, object body) =>
         await (await client.PostAsJsonAsync($"{Dms}/validate", body)).Data();

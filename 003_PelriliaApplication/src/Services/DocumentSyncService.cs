@@ -89,7 +89,7 @@ public class DocumentSyncService : IDocumentSyncService, ITransientService
         var integration = await _integrationRepository.GetByIdAsync(integrationId, cancellationToken)
             ?? throw new InvalidOperationException($"Integration {integrationId} not found");
 
-        await using var syncLock = await _syncLockService.TryAcquireAsync(integrationId, cancellationToken);
+        var syncLock = await _syncLockService.TryAcquireAsync(integrationId, cancellationToken);
         if (syncLock == null)
         {
             _logger.LogWarning("A sync of integration {IntegrationId} is already running", integrationId);
@@ -102,67 +102,71 @@ public class DocumentSyncService : IDocumentSyncService, ITransientService
             syncLog.SetJobId(_performContext.BackgroundJob.Id);
         }
 
-        await _syncLogRepository.AddAsync(syncLog, cancellationToken);
-        var checkpoint = new SyncCheckpoint(syncLog.Id, "Listing", 0);
-        await _checkpointRepository.AddAsync(checkpoint, cancellationToken);
         var result = new SyncExecutionResult { SyncLogId = syncLog.Id };
-
-        try
+        // Released before the end is written to the log, so whoever sees that end can start the next sync.
+        await using (syncLock)
         {
-            var remoteDocuments = await _adapterFactory.CreateAdapter(integration)
-                .GetAvailableDocumentsAsync(integration.OperatorId.ToString(), cancellationToken);
-            var changes = await ProcessFileChangesAsync(integration, remoteDocuments, cancellationToken);
-            var folder = await GetOrCreateDefaultFolderAsync(integrationId, cancellationToken);
+            await _syncLogRepository.AddAsync(syncLog, cancellationToken);
+            var checkpoint = new SyncCheckpoint(syncLog.Id, "Listing", 0);
+            await _checkpointRepository.AddAsync(checkpoint, cancellationToken);
 
-            await StartPhaseAsync(syncLog, checkpoint, "New", cancellationToken);
-            var added = await ProcessFilesInBatchesAsync(changes.NewFiles, integration, folder.Id, integrationId, checkpoint, true, cancellationToken);
-            await AssignNewDocumentsToDefaultRoleAsync(integration, added.DocumentIds, cancellationToken);
-
-            await StartPhaseAsync(syncLog, checkpoint, "Updated", cancellationToken);
-            var updated = await ProcessFilesInBatchesAsync(changes.UpdatedFiles, integration, folder.Id, integrationId, checkpoint, false, cancellationToken);
-
-            await StartPhaseAsync(syncLog, checkpoint, "Deleted", cancellationToken);
-            var deletedIds = new List<Guid>();
-            foreach (var id in changes.DeletedFileIds)
+            try
             {
-                var document = await _documentRepository.GetByIdAsync(id, cancellationToken);
-                if (document is { IsDeleted: false })
+                var remoteDocuments = await _adapterFactory.CreateAdapter(integration)
+                    .GetAvailableDocumentsAsync(integration.OperatorId.ToString(), cancellationToken);
+                var changes = await ProcessFileChangesAsync(integration, remoteDocuments, cancellationToken);
+                var folder = await GetOrCreateDefaultFolderAsync(integrationId, cancellationToken);
+
+                await StartPhaseAsync(syncLog, checkpoint, "New", cancellationToken);
+                var added = await ProcessFilesInBatchesAsync(changes.NewFiles, integration, folder.Id, integrationId, checkpoint, true, cancellationToken);
+                await AssignNewDocumentsToDefaultRoleAsync(integration, added.DocumentIds, cancellationToken);
+
+                await StartPhaseAsync(syncLog, checkpoint, "Updated", cancellationToken);
+                var updated = await ProcessFilesInBatchesAsync(changes.UpdatedFiles, integration, folder.Id, integrationId, checkpoint, false, cancellationToken);
+
+                await StartPhaseAsync(syncLog, checkpoint, "Deleted", cancellationToken);
+                var deletedIds = new List<Guid>();
+                foreach (var id in changes.DeletedFileIds)
                 {
-                    await _documentRepository.UpdateAsync(document.MarkAsDeleted(), cancellationToken);
-                    deletedIds.Add(id);
+                    var document = await _documentRepository.GetByIdAsync(id, cancellationToken);
+                    if (document is { IsDeleted: false })
+                    {
+                        await _documentRepository.UpdateAsync(document.MarkAsDeleted(), cancellationToken);
+                        deletedIds.Add(id);
+                    }
+                }
+
+                result.DocumentsAdded = added.ProcessedCount;
+                result.DocumentsUpdated = updated.ProcessedCount;
+                result.DocumentsDeleted = deletedIds.Count;
+                result.DocumentsFailed = added.SkippedCount + updated.SkippedCount;
+                var processed = result.DocumentsAdded + result.DocumentsUpdated + result.DocumentsDeleted;
+                syncLog.Complete(DateTime.UtcNow, processed, result.DocumentsAdded, result.DocumentsUpdated, result.DocumentsDeleted, result.DocumentsFailed);
+                checkpoint.AdvancePhase("Completed", processed);
+                await _checkpointRepository.UpdateAsync(checkpoint, cancellationToken);
+                integration.UpdateSyncStatus(DateTime.UtcNow, DateTime.UtcNow.AddMinutes(integration.SyncIntervalMinutes), 0);
+
+                if (_documentSyncNotificationService != null)
+                {
+                    await _documentSyncNotificationService.NotifySyncCompletedAsync(
+                        integration, added.DocumentIds, updated.DocumentIds, deletedIds, syncLog.Id, cancellationToken);
                 }
             }
-
-            result.DocumentsAdded = added.ProcessedCount;
-            result.DocumentsUpdated = updated.ProcessedCount;
-            result.DocumentsDeleted = deletedIds.Count;
-            result.DocumentsFailed = added.SkippedCount + updated.SkippedCount;
-            var processed = result.DocumentsAdded + result.DocumentsUpdated + result.DocumentsDeleted;
-            syncLog.Complete(DateTime.UtcNow, processed, result.DocumentsAdded, result.DocumentsUpdated, result.DocumentsDeleted, result.DocumentsFailed);
-            checkpoint.AdvancePhase("Completed", processed);
-            await _checkpointRepository.UpdateAsync(checkpoint, cancellationToken);
-            integration.UpdateSyncStatus(DateTime.UtcNow, DateTime.UtcNow.AddMinutes(integration.SyncIntervalMinutes), 0);
-
-            if (_documentSyncNotificationService != null)
+            catch (OperationCanceledException ex)
             {
-                await _documentSyncNotificationService.NotifySyncCompletedAsync(
-                    integration, added.DocumentIds, updated.DocumentIds, deletedIds, syncLog.Id, cancellationToken);
+                syncLog.Cancel(DateTime.UtcNow, Shorten(ex.Message));
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Sync of integration {IntegrationId} failed", integrationId);
+                var (category, code) = ex is HttpRequestException httpEx ? CategorizeHttpError(httpEx) : ("SYNC_ERROR", "SYNC_FAILED");
+                syncLog.Complete(DateTime.UtcNow, 0, 0, 0, 0, 0, Shorten(ex.Message), $"{category}: {code}");
+                integration.UpdateSyncStatus(failedAttempts: integration.FailedSyncAttempts + 1);
             }
         }
-        catch (OperationCanceledException ex)
-        {
-            syncLog.Cancel(DateTime.UtcNow, Shorten(ex.Message));
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError(ex, "Sync of integration {IntegrationId} failed", integrationId);
-            var (category, code) = ex is HttpRequestException httpEx ? CategorizeHttpError(httpEx) : ("SYNC_ERROR", "SYNC_FAILED");
-            syncLog.Complete(DateTime.UtcNow, 0, 0, 0, 0, 0, Shorten(ex.Message), $"{category}: {code}");
-            integration.UpdateSyncStatus(failedAttempts: integration.FailedSyncAttempts + 1);
-        }
 
-        await _syncLogRepository.UpdateAsync(syncLog, CancellationToken.None);
         await _integrationRepository.UpdateAsync(integration, CancellationToken.None);
+        await _syncLogRepository.UpdateAsync(syncLog, CancellationToken.None);
         result.Status = syncLog.Status;
         result.ErrorMessage = syncLog.ErrorMessage;
         return result;
