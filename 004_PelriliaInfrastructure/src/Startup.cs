@@ -29,6 +29,7 @@ using Pelrilia.Infrastructure.Common;
 using Pelrilia.Infrastructure.FileStorage;
 using Pelrilia.Infrastructure.Identity;
 using Pelrilia.Infrastructure.Integrations.DocumentSources;
+using Pelrilia.Infrastructure.Integrations.Jotform;
 using Pelrilia.Infrastructure.Mailing;
 using Pelrilia.Infrastructure.Multitenancy;
 using Pelrilia.Infrastructure.OpenApi;
@@ -78,6 +79,7 @@ public static class Startup
         services.AddDocumentSourceAdapters(config);
         services.AddTransient<SyncLogCleanupJob>();
         services.AddTransient<FcmPushNotificationService>();
+        services.AddJotformIntegration(config);
 
         services.AddIdentity<ApplicationUser, ApplicationRole>(o =>
             {
