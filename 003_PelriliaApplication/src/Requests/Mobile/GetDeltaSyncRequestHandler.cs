@@ -65,8 +65,6 @@ public class GetDeltaSyncRequestHandler : IRequestHandler<GetDeltaSyncRequest, M
             {
                 // First sync from this device - create initial state
                 deviceState = new DeviceSyncState(userIdStr, request.DeviceId);
-                // The new state is added and later updated in memory; it is only written if the
-                // repository persists changes.
                 await _deviceSyncRepository.AddAsync(deviceState, cancellationToken);
                 lastSync = request.LastSyncTimestamp ?? DateTime.MinValue;
                 _logger.LogInformation(
@@ -179,6 +177,7 @@ public class GetDeltaSyncRequestHandler : IRequestHandler<GetDeltaSyncRequest, M
             // The stored timestamp is the page end, not the current time, so later pages continue
             // from here.
             deviceState.UpdateSyncState(syncTimestamp, newFiles.Count + deletedFileIds.Count);
+            await _deviceSyncRepository.UpdateAsync(deviceState, cancellationToken);
             _logger.LogInformation(
                 "Updated device sync state for device {DeviceId} with timestamp {SyncTimestamp}",
                 request.DeviceId, syncTimestamp);

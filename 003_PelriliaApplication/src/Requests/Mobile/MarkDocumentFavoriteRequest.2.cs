@@ -13,10 +13,10 @@ namespace Pelrilia.Application.Requests.Mobile;
 /// <summary>
 /// Request to mark a document as favorite for a user (mobile)
 /// </summary>
-public class MarkDocumentFavoriteRequest : IRequest<Guid>
+public class MarkDocumentFavoriteRequest(Guid documentId, bool isFavorite) : IRequest<Guid>
 {
-    public Guid DocumentId { get; set; }
-    public bool IsFavorite { get; set; }
+    public Guid DocumentId { get; set; } = documentId;
+    public bool IsFavorite { get; set; } = isFavorite;
 }
 
 /// <summary>

@@ -13,10 +13,10 @@ namespace Pelrilia.Application.Requests.Mobile;
 /// <summary>
 /// Request to enable/disable a document for mobile access (admin/manager only)
 /// </summary>
-public class SetDocumentMobileEnabledRequest : IRequest<Guid>
+public class SetDocumentMobileEnabledRequest(Guid documentId, bool isEnabledForMobile) : IRequest<Guid>
 {
-    public Guid DocumentId { get; set; }
-    public bool IsEnabledForMobile { get; set; }
+    public Guid DocumentId { get; set; } = documentId;
+    public bool IsEnabledForMobile { get; set; } = isEnabledForMobile;
 }
 
 /// <summary>

@@ -25,9 +25,11 @@ public class DeviceSyncStateConfiguration : IEntityTypeConfiguration<DeviceSyncS
             .HasMaxLength(256);
 
         builder.Property(d => d.DeviceName)
+            .IsRequired(false)
             .HasMaxLength(256);
 
         builder.Property(d => d.DeviceModel)
+            .IsRequired(false)
             .HasMaxLength(256);
 
         // Sync tracking
