@@ -17,6 +17,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.IdentityModel.Tokens;
 using NSwag;
 using NSwag.Generation.Processors.Security;
+using Pelrilia.Application.BackgroundJobs;
 using Pelrilia.Application.Common.Caching;
 using Pelrilia.Application.Common.Interfaces;
 using Pelrilia.Application.Common.Persistence;
@@ -27,6 +28,7 @@ using Pelrilia.Infrastructure.Caching;
 using Pelrilia.Infrastructure.Common;
 using Pelrilia.Infrastructure.FileStorage;
 using Pelrilia.Infrastructure.Identity;
+using Pelrilia.Infrastructure.Integrations.DocumentSources;
 using Pelrilia.Infrastructure.Integrations.Jotform;
 using Pelrilia.Infrastructure.Mailing;
 using Pelrilia.Infrastructure.Multitenancy;
@@ -74,6 +76,8 @@ public static class Startup
         services.AddScoped<ExceptionMiddleware>();
         services.AddSingleton<ICacheService, LocalCacheService>();
         services.AddServices();
+        services.AddDocumentSourceAdapters(config);
+        services.AddTransient<SyncLogCleanupJob>();
         services.AddTransient<FcmPushNotificationService>();
         services.AddJotformIntegration(config);
 
