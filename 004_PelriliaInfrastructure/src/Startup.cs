@@ -148,7 +148,9 @@ public static class Startup
         services.AddHangfire(c => c
             .UseSimpleAssemblyNameTypeSerializer()
             .UseRecommendedSerializerSettings()
-            .UsePostgreSqlStorage(o => o.UseNpgsqlConnection(config["HangfireSettings:Storage:ConnectionString"] ?? databaseSettings.ConnectionString)));
+            .UsePostgreSqlStorage(o => o.UseNpgsqlConnection(config["HangfireSettings:Storage:ConnectionString"] ?? databaseSettings.ConnectionString))
+            .UseFilter(new PerformContextFilter()));
+        services.AddScoped(_ => PerformContextFilter.Current.Value!);
         services.AddHangfireServer(o =>
         {
             o.WorkerCount = config.GetValue("HangfireSettings:Server:WorkerCount", 5);
