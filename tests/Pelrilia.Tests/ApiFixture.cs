@@ -1,7 +1,6 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -86,9 +85,6 @@ public sealed class ApiFixture : WebApplicationFactory<Program>, IAsyncLifetime
 
     /// <summary>The stand-in's data folder: files put here are what the outside services serve.</summary>
     public string StandInData { get; } = Path.Combine(Path.GetTempPath(), "pelrilia-standin-" + Guid.NewGuid().ToString("N"));
-
-    protected override void ConfigureWebHost(IWebHostBuilder builder) =>
-        builder.UseEnvironment("Testing");
 
     /// <summary>A client signed in as the given user (the root admin by default).</summary>
     public async Task<HttpClient> LoginAsync(string? email = null, string? password = null, string? tenant = null)
