@@ -48,7 +48,7 @@ public class PushNotificationsTests(ApiFixture app)
     }
 
     [Fact]
-    public async Task A_message_to_an_operator_is_stored_listed_and_reaches_each_device_of_its_users_once()
+    public async Task A_message_to_an_operator_is_stored_listed_and_reaches_each_device_of_its_users_once_as_does_a_new_link()
     {
         var admin = await app.LoginAsync();
         var operatorId = (await OperatorsTests.CreateAsync(admin)).Id;
@@ -77,6 +77,16 @@ public class PushNotificationsTests(ApiFixture app)
         Assert.Equal(title, notification.GetProperty("title").GetString());
         Assert.NotNull(notification.GetProperty("sentAt").GetString());
         Assert.Equal(["Android", "iOS"], notification.GetProperty("recipients").EnumerateArray().Select(r => r.GetProperty("platform").GetString()).Order());
+
+        var link = await admin.PostAsync("/api/v1/directory/Links/create", new MultipartFormDataContent
+        {
+            { new StringContent(operatorId.ToString()), "operatorId" }, { new StringContent(title), "title" }, { new StringContent("https://wx.example/"), "url" }
+        });
+        Assert.Equal(HttpStatusCode.Created, link.StatusCode);
+        foreach (var token in tokens)
+        {
+            Assert.Single(await SentAsync(token), m => m.GetProperty("message").GetProperty("data").GetProperty("module").GetString() == "Link");
+        }
     }
 
     [Fact]
