@@ -1,7 +1,5 @@
 using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Text.Json;
 
 namespace Pelrilia.Tests;
 
@@ -12,45 +10,6 @@ public class DirectoryTests(ApiFixture app)
     private const string Contacts = "/api/v1/directory/Contacts";
     private const string Content = "/api/v1/directory/EmergencyContent";
 
-    private static MultipartFormDataContent Form(params (string Name, object Value)[] fields)
-    {
-        var form = new MultipartFormDataContent();
-        foreach (var (name, value) in fields)
-        {
-            if (name == "icon")
-            {
-                var file = new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes((string)value));
-                file.Headers.ContentType = new MediaTypeHeaderValue("image/png");
-                form.Add(file, name, "icon.png");
-            }
-            else
-            {
-                form.Add(new StringContent(value.ToString()!), name);
-            }
-        }
-
-        return form;
-    }
-
-    private static async Task<Guid> CreatedAsync(HttpResponseMessage response)
-    {
-        Assert.Equal(HttpStatusCode.Created, response.StatusCode);
-        return (await response.Data()).GetGuid();
-    }
-
-    private static async Task<JsonElement[]> ListAsync(HttpClient client, string route) =>
-        (await (await client.GetAsync(route)).Data()).EnumerateArray().ToArray();
-
-    /// <summary>Signs in a new user of the operator's administrators (role "Operator").</summary>
-    private async Task<HttpClient> OperatorUserAsync(HttpClient admin, Guid operatorId)
-    {
-        var name = $"dir{Guid.NewGuid():N}"[..16];
-        var created = await admin.PostAsync("/api/v1/users/create", Form(("firstName", "Dir"), ("lastName", "User"), ("email", $"{name}@tenant.example"),
-            ("userName", name), ("password", "Secret123!"), ("confirmPassword", "Secret123!"), ("roleName", "Operator"), ("operatorId", operatorId)));
-        Assert.True(created.IsSuccessStatusCode, await created.Content.ReadAsStringAsync());
-        return await app.LoginAsync($"{name}@tenant.example", "Secret123!");
-    }
-
     private async Task<long> NotificationsAsync(Guid operatorId, string module) =>
         (long)(await app.ScalarAsync("SELECT count(*) FROM \"Pelrilia\".\"Notification\" WHERE operator_id = @o AND module = @m", ("o", operatorId), ("m", module)))!;
 
@@ -60,10 +19,10 @@ public class DirectoryTests(ApiFixture app)
         var admin = await app.LoginAsync();
         var (op, _) = await OperatorsTests.CreateAsync(admin);
         var (other, _) = await OperatorsTests.CreateAsync(admin);
-        var user = await OperatorUserAsync(admin, op);
+        var user = await app.OperatorUserAsync(admin, op);
 
-        var id = await CreatedAsync(await user.PostAsync($"{Links}/create",
-            Form(("operatorId", op), ("title", "Weather"), ("url", "https://wx.example/"), ("category", "Ops"), ("icon", "link-icon"))));
+        var id = await user.PostAsync($"{Links}/create",
+            Form(("operatorId", op), ("title", "Weather"), ("url", "https://wx.example/"), ("category", "Ops"), ("icon", new Upload("icon.png", "link-icon", "image/png")))).CreatedAsync();
         Assert.Equal(1, await NotificationsAsync(op, "Link"));
         var link = await (await user.GetAsync($"{Links}/{id}")).Data();
         Assert.Equal("link-icon", await user.GetStringAsync(link.GetProperty("iconUrl").GetString()));
@@ -74,8 +33,8 @@ public class DirectoryTests(ApiFixture app)
 
         var list = await (await user.GetAsync($"{Links}/list?operatorId={op}")).Data();
         Assert.Equal(id, Assert.Single(list.GetProperty("data").EnumerateArray()).GetProperty("id").GetGuid());
-        Assert.Single(await ListAsync(user, $"{Links}/category/Ops?operatorId={op}"));
-        Assert.Empty(await ListAsync(user, $"{Links}/category/Other?operatorId={op}"));
+        Assert.Single(await user.ListAsync($"{Links}/category/Ops?operatorId={op}"));
+        Assert.Empty(await user.ListAsync($"{Links}/category/Other?operatorId={op}"));
 
         Assert.Equal(HttpStatusCode.OK, (await user.PutAsync($"{Links}/{id}", Form(("id", id), ("title", "Forecast")))).StatusCode);
         link = await (await user.GetAsync($"{Links}/{id}")).Data();
@@ -95,14 +54,14 @@ public class DirectoryTests(ApiFixture app)
     {
         var admin = await app.LoginAsync();
         var (op, _) = await OperatorsTests.CreateAsync(admin);
-        await OperatorUserAsync(admin, op);
+        await app.OperatorUserAsync(admin, op);
 
-        var desk = await CreatedAsync(await admin.PostAsync($"{Contacts}/create", Form(("operatorId", op), ("name", "Desk"), ("icon", "desk-icon"))));
+        var desk = await admin.PostAsync($"{Contacts}/create", Form(("operatorId", op), ("name", "Desk"), ("icon", new Upload("icon.png", "desk-icon", "image/png")))).CreatedAsync();
         Assert.Equal(1, await NotificationsAsync(op, "Contact"));
-        var quick = await CreatedAsync(await admin.PostAsync($"{Contacts}/create",
-            Form(("operatorId", op), ("name", "Boss"), ("type", "Quick"), ("phone", "+100"), ("gridPosition", 3))));
-        var sos = await CreatedAsync(await admin.PostAsync($"{Contacts}/create",
-            Form(("operatorId", op), ("name", "SOS"), ("type", "Emergency"), ("phone", "112"), ("gridPosition", 3))));
+        var quick = await admin.PostAsync($"{Contacts}/create",
+            Form(("operatorId", op), ("name", "Boss"), ("type", "Quick"), ("phone", "+100"), ("gridPosition", 3))).CreatedAsync();
+        var sos = await admin.PostAsync($"{Contacts}/create",
+            Form(("operatorId", op), ("name", "SOS"), ("type", "Emergency"), ("phone", "112"), ("gridPosition", 3))).CreatedAsync();
 
         foreach (var type in new[] { "Quick", "Emergency" })
         {
@@ -116,18 +75,18 @@ public class DirectoryTests(ApiFixture app)
         Assert.Equal(("Operator", "desk-icon"), (contact.GetProperty("type").GetString(), await admin.GetStringAsync(contact.GetProperty("iconUrl").GetString())));
         var list = await (await admin.GetAsync($"{Contacts}/list?operatorId={op}")).Data();
         Assert.Equal(3, list.GetProperty("totalCount").GetInt32());
-        Assert.Equal(quick, Assert.Single(await ListAsync(admin, $"{Contacts}/type/Quick?operatorId={op}")).GetProperty("id").GetGuid());
-        Assert.Equal(sos, Assert.Single(await ListAsync(admin, $"{Contacts}/emergency?operatorId={op}")).GetProperty("id").GetGuid());
-        Assert.Equal(quick, Assert.Single(await ListAsync(admin, $"{Contacts}/quick-call?operatorId={op}")).GetProperty("id").GetGuid());
-        Assert.Equal(desk, Assert.Single(await ListAsync(admin, $"{Contacts}/operator/{op}")).GetProperty("id").GetGuid());
+        Assert.Equal(quick, Assert.Single(await admin.ListAsync($"{Contacts}/type/Quick?operatorId={op}")).GetProperty("id").GetGuid());
+        Assert.Equal(sos, Assert.Single(await admin.ListAsync($"{Contacts}/emergency?operatorId={op}")).GetProperty("id").GetGuid());
+        Assert.Equal(quick, Assert.Single(await admin.ListAsync($"{Contacts}/quick-call?operatorId={op}")).GetProperty("id").GetGuid());
+        Assert.Equal(desk, Assert.Single(await admin.ListAsync($"{Contacts}/operator/{op}")).GetProperty("id").GetGuid());
 
         Assert.Equal(HttpStatusCode.OK, (await admin.PutAsync($"{Contacts}/{quick}", Form(("id", quick), ("name", "Chief"), ("gridPosition", 3)))).StatusCode);
         Assert.Equal("Chief", (await (await admin.GetAsync($"{Contacts}/{quick}")).Data()).GetProperty("name").GetString());
 
         Assert.Equal(HttpStatusCode.OK, (await admin.PostAsync($"{Contacts}/{quick}/deactivate", null)).StatusCode);
-        Assert.Empty(await ListAsync(admin, $"{Contacts}/quick-call?operatorId={op}"));
+        Assert.Empty(await admin.ListAsync($"{Contacts}/quick-call?operatorId={op}"));
         Assert.Equal(HttpStatusCode.OK, (await admin.PostAsync($"{Contacts}/{quick}/activate", null)).StatusCode);
-        Assert.Single(await ListAsync(admin, $"{Contacts}/quick-call?operatorId={op}"));
+        Assert.Single(await admin.ListAsync($"{Contacts}/quick-call?operatorId={op}"));
 
         Assert.Equal(HttpStatusCode.OK, (await admin.DeleteAsync($"{Contacts}/{desk}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync($"{Contacts}/{desk}")).StatusCode);
@@ -139,7 +98,7 @@ public class DirectoryTests(ApiFixture app)
         var admin = await app.LoginAsync();
         var (op, _) = await OperatorsTests.CreateAsync(admin);
 
-        var id = await CreatedAsync(await admin.PostAsJsonAsync($"{Content}/create", new { operatorId = op, lang = "en", title = "Fire", content = "Leave now." }));
+        var id = await admin.PostAsJsonAsync($"{Content}/create", new { operatorId = op, lang = "en", title = "Fire", content = "Leave now." }).CreatedAsync();
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync($"{Content}/create", new { operatorId = op, lang = "", title = "Fire" })).StatusCode);
         var list = await (await admin.GetAsync($"{Content}/list?operatorId={op}&lang=en")).Data();
         Assert.Equal(id, Assert.Single(list.GetProperty("data").EnumerateArray()).GetProperty("id").GetGuid());

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Security.Cryptography;
 using System.Text.Json;
 using Hangfire;
 using Microsoft.Extensions.DependencyInjection;
@@ -11,9 +10,6 @@ namespace Pelrilia.Tests;
 [Collection("api")]
 public class DocumentIntegrationsTests(ApiFixture app)
 {
-    private const string Dms = "/api/v1/integrations/DMS";
-    private static readonly string Pem = RSA.Create(2048).ExportRSAPrivateKeyPem();
-
     [Fact]
     public async Task ClickHelp_integration_is_validated_created_synced_changed_scheduled_and_deleted()
     {
@@ -24,7 +20,7 @@ public class DocumentIntegrationsTests(ApiFixture app)
         var email = $"{Guid.NewGuid():N}@sa.example";
         Directory.CreateDirectory(Path.Combine(app.StandInData, "google"));
         File.AppendAllLines(Path.Combine(app.StandInData, "google", "refused.txt"), [email]);
-        var refused = await Validate(client, new { provider = "GoogleDrive", baseUrl = app.StandInUrl, username = email, password = Pem });
+        var refused = await Validate(client, new { provider = "GoogleDrive", baseUrl = app.StandInUrl, username = email, password = ApiFixture.Pem });
         Assert.Equal("CONNECTION_FAILED", refused.GetProperty("errorCode").GetString());
         Assert.True((await Validate(client, new { provider = "ClickHelp", baseUrl = clickHelp, username = "api-user", apiKey = "ch-key" })).GetProperty("isValid").GetBoolean());
 
@@ -33,15 +29,14 @@ public class DocumentIntegrationsTests(ApiFixture app)
         File.WriteAllText(Path.Combine(app.StandInData, "clickhelp", project + ".json"), "{}");
         File.WriteAllText(Path.Combine(app.StandInData, "clickhelp", project + "-pub.json"), $"{{\"parentId\":\"{project}\",\"isPublication\":true}}");
         File.WriteAllText(Path.Combine(app.StandInData, "clickhelp", project + "-pub.pdf"), "exported");
-        var operatorId = await CreateOperatorAsync(client);
+        var (operatorId, _) = await OperatorsTests.CreateAsync(client);
         var body = new { operatorId, name = "Help", provider = "ClickHelp", baseUrl = clickHelp, username = "api-user", apiKey = "ch-key", projectId = project, isAutoSync = false };
         var id = await (await client.PostAsJsonAsync($"{Dms}/create", body)).Data();
         Assert.Equal(HttpStatusCode.Conflict, (await client.PostAsJsonAsync($"{Dms}/create", body with { name = "Help 2" })).StatusCode);
         Assert.Contains((await (await client.GetAsync($"{Dms}/list?pageSize=100")).Data()).GetProperty("data").EnumerateArray(), i => i.GetProperty("id").GetGuid() == id.GetGuid());
         Assert.Single((await (await client.GetAsync($"{Dms}/operator/{operatorId}")).Data()).GetProperty("data").EnumerateArray());
         Assert.True((await (await client.PostAsync($"{Dms}/{id}/validate", null)).Data()).GetProperty("isValid").GetBoolean());
-        await (await client.PostAsJsonAsync($"{Dms}/{id}/sync", new { })).Data();
-        Assert.Equal(1, (await WaitForLogAsync(client, id.GetGuid(), 1)).GetProperty("documentsAdded").GetInt32());
+        Assert.Equal(1, (await client.SyncAsync(id.GetGuid(), 1)).GetProperty("documentsAdded").GetInt32());
         Assert.Equal("exported", await ReadStoredAsync(id.GetGuid(), project + "-pub.pdf"));
 
         await (await client.PutAsJsonAsync($"{Dms}/{id}", new { id, name = "Help docs", baseUrl = clickHelp, syncIntervalMinutes = 30, isActive = false })).Data();
@@ -62,9 +57,8 @@ public class DocumentIntegrationsTests(ApiFixture app)
     public async Task Sync_stores_new_changed_and_removed_files_and_their_bytes_from_drive_and_sharepoint()
     {
         var client = await app.LoginAsync();
-        var (id, folder, operatorId) = await CreateDriveIntegrationAsync(client, false, "a.pdf", "b.pdf");
-        await (await client.PostAsJsonAsync($"{Dms}/{id}/sync", new { })).Data();
-        var first = await WaitForLogAsync(client, id, 1);
+        var (id, folder, operatorId) = await app.DriveIntegrationAsync(client, false, "a.pdf", "b.pdf");
+        var first = await client.SyncAsync(id, 1);
         Assert.Equal((2, "Success"), (first.GetProperty("documentsAdded").GetInt32(), first.GetProperty("status").GetString()));
         Assert.Equal("a.pdf", await ReadStoredAsync(id, "a.pdf"));
 
@@ -73,8 +67,8 @@ public class DocumentIntegrationsTests(ApiFixture app)
         File.Delete(Path.Combine(folder, "b.pdf"));
         File.WriteAllText(Path.Combine(folder, "c.pdf"), "c.pdf");
         // An operator's user syncs his operator's active integration.
-        await (await (await OperatorUserAsync(client, operatorId)).PostAsJsonAsync($"{Dms}/sync", new { })).Data();
-        var second = await WaitForLogAsync(client, id, 2);
+        await (await (await app.OperatorUserAsync(client, operatorId)).PostAsJsonAsync($"{Dms}/sync", new { })).Data();
+        var second = await client.WaitForLogAsync(id, 2);
         Assert.Equal((1, 1, 1), (second.GetProperty("documentsAdded").GetInt32(), second.GetProperty("documentsUpdated").GetInt32(), second.GetProperty("documentsDeleted").GetInt32()));
         Assert.Equal("a.pdf v2", await ReadStoredAsync(id, "a.pdf"));
         var documents = (await (await client.GetAsync($"{Dms}/{id}/documents?pageSize=10")).Data()).GetProperty("data").EnumerateArray()
@@ -88,11 +82,10 @@ public class DocumentIntegrationsTests(ApiFixture app)
         File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(app.StandInData, "sharepoint", library)).FullName, "s.pdf"), "s.pdf");
         var sharePoint = (await (await client.PostAsJsonAsync($"{Dms}/create", new
         {
-            operatorId = await CreateOperatorAsync(client), name = "Site", provider = "SharePoint", baseUrl = "https://standin.sharepoint.com/sites/standin",
+            operatorId = (await OperatorsTests.CreateAsync(client)).Id, name = "Site", provider = "SharePoint", baseUrl = "https://standin.sharepoint.com/sites/standin",
             username = "tenant", password = "sp-secret", apiKey = "client", baseFolder = library, isAutoSync = false
         })).Data()).GetGuid();
-        await (await client.PostAsJsonAsync($"{Dms}/{sharePoint}/sync", new { })).Data();
-        Assert.Equal(1, (await WaitForLogAsync(client, sharePoint, 1)).GetProperty("documentsAdded").GetInt32());
+        Assert.Equal(1, (await client.SyncAsync(sharePoint, 1)).GetProperty("documentsAdded").GetInt32());
         Assert.Equal("s.pdf", await ReadStoredAsync(sharePoint, "s.pdf"));
     }
 
@@ -100,23 +93,22 @@ public class DocumentIntegrationsTests(ApiFixture app)
     public async Task A_failed_sync_is_logged_and_resumed_and_a_cancel_stops_a_running_sync()
     {
         var client = await app.LoginAsync();
-        var (id, _, _) = await CreateDriveIntegrationAsync(client, false, Enumerable.Range(0, 30).Select(i => $"{i}.pdf").ToArray());
+        var (id, _, _) = await app.DriveIntegrationAsync(client, false, Enumerable.Range(0, 30).Select(i => $"{i}.pdf").ToArray());
         Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync($"{Dms}/{id}/sync/cancel", null)).StatusCode);
         await (await client.PostAsJsonAsync($"{Dms}/{id}/sync", new { })).Data();
-        var running = await WaitForLogAsync(client, id, 1, "Started");
+        var running = await client.WaitForLogAsync(id, 1, "Started");
         await (await client.PostAsync($"{Dms}/{id}/sync/cancel", null)).Data();
         // The job itself marks its end with its own message.
-        await WaitAsync(async () => (await LogsAsync(client, id))[0] is var l
+        await WaitAsync(async () => (await client.SyncLogsAsync(id))[0] is var l
             && (l.GetProperty("status").GetString() != "Cancelled" || l.GetProperty("errorMessage").GetString()?.StartsWith("Sync cancelled by user") != true));
-        var cancelled = (await LogsAsync(client, id))[0];
+        var cancelled = (await client.SyncLogsAsync(id))[0];
         Assert.Equal((running.GetProperty("id").GetGuid(), "Cancelled"), (cancelled.GetProperty("id").GetGuid(), cancelled.GetProperty("status").GetString()));
 
         await (await client.PutAsJsonAsync($"{Dms}/{id}/credentials", new { id, password = "not a key" })).Data();
-        await (await client.PostAsJsonAsync($"{Dms}/{id}/sync", new { })).Data();
-        var failed = await WaitForLogAsync(client, id, 2);
+        var failed = await client.SyncAsync(id, 2);
         Assert.Equal("Failed", failed.GetProperty("status").GetString());
         await (await client.PostAsync($"{Dms}/sync/{failed.GetProperty("id").GetGuid()}/resume", null)).Data();
-        Assert.Equal("Resume", (await WaitForLogAsync(client, id, 3)).GetProperty("syncType").GetString());
+        Assert.Equal("Resume", (await client.WaitForLogAsync(id, 3)).GetProperty("syncType").GetString());
 
         await (await client.PostAsJsonAsync($"{Dms}/{id}/active", new { isActive = false })).Data();
         Assert.Equal(HttpStatusCode.Conflict, (await client.PostAsJsonAsync($"{Dms}/{id}/sync", new { })).StatusCode);
@@ -126,7 +118,7 @@ public class DocumentIntegrationsTests(ApiFixture app)
     public async Task Drive_poller_recurring_sync_and_log_cleanup_run_through_hangfire()
     {
         var client = await app.LoginAsync();
-        var (id, folder, _) = await CreateDriveIntegrationAsync(client, true, "auto1.pdf");
+        var (id, folder, _) = await app.DriveIntegrationAsync(client, true, "auto1.pdf");
         Assert.True(await IsScheduledAsync(id));
         RecurringJob.TriggerJob("google-drive-auto-sync");
         await WaitAsync(() => SyncedAsync(client, id, 1));
@@ -134,64 +126,25 @@ public class DocumentIntegrationsTests(ApiFixture app)
         File.WriteAllText(Path.Combine(folder, "auto2.pdf"), "auto2");
         RecurringJob.TriggerJob($"document-sync-{id}");
         await WaitAsync(() => SyncedAsync(client, id, 2));
-        Assert.All(await LogsAsync(client, id), l => Assert.Equal("AutoSync", l.GetProperty("syncType").GetString()));
+        Assert.All(await client.SyncLogsAsync(id), l => Assert.Equal("AutoSync", l.GetProperty("syncType").GetString()));
 
-        var logs = await LogsAsync(client, id);
+        var logs = await client.SyncLogsAsync(id);
         var (abandoned, old) = (logs[0].GetProperty("id").GetGuid(), logs[^1].GetProperty("id").GetGuid());
         await app.ScalarAsync("UPDATE \"Pelrilia\".\"DocumentSyncLog\" SET \"Status\" = 'Started', started_at = now() - interval '3 hours' WHERE \"Id\" = @id", ("id", abandoned));
         await (await client.PostAsync($"{Dms}/cleanup-abandoned-syncs", null)).Data();
-        Assert.Equal("Failed", (await LogsAsync(client, id)).Single(l => l.GetProperty("id").GetGuid() == abandoned).GetProperty("status").GetString());
+        Assert.Equal("Failed", (await client.SyncLogsAsync(id)).Single(l => l.GetProperty("id").GetGuid() == abandoned).GetProperty("status").GetString());
         await app.ScalarAsync("UPDATE \"Pelrilia\".\"DocumentSyncLog\" SET started_at = now() - interval '100 days' WHERE \"Id\" = @id", ("id", old));
         RecurringJob.TriggerJob("sync-log-cleanup");
-        await WaitAsync(async () => (await LogsAsync(client, id)).All(l => l.GetProperty("id").GetGuid() != old));
+        await WaitAsync(async () => (await client.SyncLogsAsync(id)).All(l => l.GetProperty("id").GetGuid() != old));
     }
 
     /// <summary>True once the integration has this many documents and its newest sync has ended.</summary>
     private async Task<bool> SyncedAsync(HttpClient client, Guid id, long documents) =>
         (long)(await app.ScalarAsync("SELECT count(*) FROM \"Pelrilia\".\"SyncedDocument\" WHERE integration_id = @i", ("i", id)))! == documents
-        && (await LogsAsync(client, id))[0].GetProperty("status").GetString() != "Started";
+        && (await client.SyncLogsAsync(id))[0].GetProperty("status").GetString() != "Started";
 
     private static async Task<JsonElement> Validate(HttpClient client, object body) =>
         await (await client.PostAsJsonAsync($"{Dms}/validate", body)).Data();
-
-    private static async Task<Guid> CreateOperatorAsync(HttpClient client)
-    {
-        var code = Guid.NewGuid().ToString("N")[..12];
-        using var form = new MultipartFormDataContent { { new StringContent("Op " + code), "Name" }, { new StringContent(code), "Code" } };
-        return (await (await client.PostAsync("/api/v1/operators/create", form)).Data()).GetGuid();
-    }
-
-    /// <summary>A Google Drive integration of a new operator on a new stand-in folder holding the given files.</summary>
-    private async Task<(Guid, string, Guid)> CreateDriveIntegrationAsync(HttpClient client, bool autoSync, params string[] files)
-    {
-        var name = Guid.NewGuid().ToString("N");
-        var folder = Directory.CreateDirectory(Path.Combine(app.StandInData, "drive", name)).FullName;
-        foreach (var file in files)
-        {
-            File.WriteAllText(Path.Combine(folder, file), file);
-        }
-
-        var operatorId = await CreateOperatorAsync(client);
-        var id = await (await client.PostAsJsonAsync($"{Dms}/create", new
-        {
-            operatorId, name = "Drive", provider = "GoogleDrive", baseUrl = app.StandInUrl,
-            username = "sync@sa.example", password = Pem, projectId = name, isAutoSync = autoSync, syncIntervalMinutes = 1440
-        })).Data();
-        return (id.GetGuid(), folder, operatorId);
-    }
-
-    private async Task<HttpClient> OperatorUserAsync(HttpClient admin, Guid operatorId)
-    {
-        var name = "u" + Guid.NewGuid().ToString("N")[..12];
-        using var form = new MultipartFormDataContent
-        {
-            { new StringContent("First"), "firstName" }, { new StringContent("Last"), "lastName" }, { new StringContent($"{name}@tenant.example"), "email" },
-            { new StringContent(name), "userName" }, { new StringContent("Secret123"), "password" }, { new StringContent("Operator"), "roleName" },
-            { new StringContent(operatorId.ToString()), "operatorId" }
-        };
-        Assert.True((await admin.PostAsync("/api/v1/users/create", form)).IsSuccessStatusCode);
-        return await app.LoginAsync($"{name}@tenant.example", "Secret123");
-    }
 
     private async Task<string> ReadStoredAsync(Guid integrationId, string fileName)
     {
@@ -204,26 +157,4 @@ public class DocumentIntegrationsTests(ApiFixture app)
 
     private async Task<bool> IsScheduledAsync(Guid id) =>
         (long)(await app.ScalarAsync("SELECT count(*) FROM hangfire.set WHERE key = 'recurring-jobs' AND value = @v", ("v", $"document-sync-{id}")))! == 1;
-
-    private static async Task<List<JsonElement>> LogsAsync(HttpClient client, Guid id) =>
-        (await (await client.GetAsync($"{Dms}/{id}/sync-logs?pageSize=50")).Data()).GetProperty("data").EnumerateArray().OrderByDescending(l => l.GetProperty("startedAt").GetDateTime()).ToList();
-
-    /// <summary>The newest sync log once there are <paramref name="count"/> and the newest has the given status (or has ended).</summary>
-    private static async Task<JsonElement> WaitForLogAsync(HttpClient client, Guid id, int count, string? status = null)
-    {
-        List<JsonElement> logs = [];
-        await WaitAsync(async () => (logs = await LogsAsync(client, id)).Count == count
-            && (status == null ? logs[0].GetProperty("status").GetString() != "Started" : logs[0].GetProperty("status").GetString() == status));
-        return logs[0];
-    }
-
-    private static async Task WaitAsync(Func<Task<bool>> condition)
-    {
-        for (var i = 0; i < 120 && !await condition(); i++)
-        {
-            await Task.Delay(500);
-        }
-
-        Assert.True(await condition(), "timed out");
-    }
 }

@@ -66,7 +66,7 @@ public class JotformTests(ApiFixture app)
     {
         var admin = await app.LoginAsync();
         var operatorId = (await OperatorsTests.CreateAsync(admin)).Id;
-        await UserAsync(admin, operatorId);
+        await app.CreateUserAsync(admin, Unique("jf"), operatorId);
         (string formId, string submissionId) = (NewId(), NewId());
         PublishForms(new
         {
@@ -108,12 +108,7 @@ public class JotformTests(ApiFixture app)
 
         app.Services.GetRequiredService<IRecurringJobManager>().Trigger("sync-jotform-forms");
 
-        var deadline = DateTime.UtcNow.AddSeconds(60);
-        while (!(await FormsAsync(admin, "limit=1000")).Any(f => f.GetProperty("id").GetString() == formId))
-        {
-            Assert.True(DateTime.UtcNow < deadline, "the job did not bring the form");
-            await Task.Delay(500);
-        }
+        await WaitAsync(async () => (await FormsAsync(admin, "limit=1000")).Any(f => f.GetProperty("id").GetString() == formId));
     }
 
     private static string NewId() => Guid.NewGuid().ToString("N");
@@ -135,21 +130,4 @@ public class JotformTests(ApiFixture app)
 
     private static async Task<JsonElement[]> FormsAsync(HttpClient client, string query) =>
         (await (await client.GetAsync($"{Forms}/list?{query}")).Data()).GetProperty("forms").EnumerateArray().ToArray();
-
-    private async Task UserAsync(HttpClient admin, Guid operatorId)
-    {
-        string name = "jf" + NewId()[..10];
-        var form = new MultipartFormDataContent
-        {
-            { new StringContent("First"), "firstName" },
-            { new StringContent("Last"), "lastName" },
-            { new StringContent($"{name}@tenant.example"), "email" },
-            { new StringContent(name), "userName" },
-            { new StringContent("Secret123"), "password" },
-            { new StringContent("Operator"), "roleName" },
-            { new StringContent(operatorId.ToString()), "operatorId" }
-        };
-        var created = await admin.PostAsync("/api/v1/users/create", form);
-        Assert.True(created.IsSuccessStatusCode, await created.Content.ReadAsStringAsync());
-    }
 }

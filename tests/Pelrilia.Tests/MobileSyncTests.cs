@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Security.Cryptography;
 using System.Text.Json;
 
 namespace Pelrilia.Tests;
@@ -9,7 +8,6 @@ namespace Pelrilia.Tests;
 public class MobileSyncTests(ApiFixture app)
 {
     private const string Sync = "/api/v1/integrations/Sync";
-    private const string Dms = "/api/v1/integrations/DMS";
 
     [Fact]
     public async Task Delta_sync_returns_all_first_then_only_changes_per_device()
@@ -23,7 +21,7 @@ public class MobileSyncTests(ApiFixture app)
         File.SetLastWriteTimeUtc(Path.Combine(folder, "a.pdf"), DateTime.UtcNow.AddMinutes(5));
         File.Delete(Path.Combine(folder, "b.pdf"));
         File.WriteAllText(Path.Combine(folder, "c.pdf"), "c.pdf");
-        await SyncAsync(admin, integration, 2);
+        await admin.SyncAsync(integration, 2);
 
         var byDevice = await DeltaAsync(user, "?deviceId=d1");
         var byTimestamp = await DeltaAsync(user, $"?lastSyncTimestamp={first.GetProperty("syncTimestamp").GetDateTime():O}".Replace("+", "%2B"));
@@ -46,7 +44,7 @@ public class MobileSyncTests(ApiFixture app)
         Assert.Equal(HttpStatusCode.OK, download.StatusCode);
         Assert.Equal(("application/pdf", "a.pdf"), (download.Content.Headers.ContentType!.MediaType, await download.Content.ReadAsStringAsync()));
 
-        var role = (await (await admin.GetAsync($"/api/v1/operators/{operatorId}")).Data()).GetProperty("defaultRoleId").GetString();
+        var role = await OperatorsTests.DefaultRoleAsync(admin, operatorId);
         var removed = await admin.SendAsync(new HttpRequestMessage(HttpMethod.Delete, $"/api/v1/users/Roles/{role}/documents") { Content = JsonContent.Create(new { documentIds = new[] { ids["b.pdf"] } }) });
         Assert.Equal(HttpStatusCode.OK, removed.StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await user.GetAsync($"{Sync}/documents/{ids["b.pdf"]}/download")).StatusCode);
@@ -103,50 +101,10 @@ public class MobileSyncTests(ApiFixture app)
     private async Task<(HttpClient Admin, HttpClient User, Guid Integration, string Folder, Guid OperatorId)> SyncedOperatorAsync(params string[] files)
     {
         var admin = await app.LoginAsync();
-        var name = Guid.NewGuid().ToString("N");
-        var folder = Directory.CreateDirectory(Path.Combine(app.StandInData, "drive", name)).FullName;
-        foreach (var file in files)
-        {
-            File.WriteAllText(Path.Combine(folder, file), file);
-        }
-
-        using var form = new MultipartFormDataContent { { new StringContent("Op " + name[..12]), "Name" }, { new StringContent(name[..12]), "Code" } };
-        var operatorId = (await (await admin.PostAsync("/api/v1/operators/create", form)).Data()).GetGuid();
-        var integration = (await (await admin.PostAsJsonAsync($"{Dms}/create", new
-        {
-            operatorId, name = "Drive", provider = "GoogleDrive", baseUrl = app.StandInUrl, username = "sync@sa.example",
-            password = RSA.Create(2048).ExportRSAPrivateKeyPem(), projectId = name, isAutoSync = false
-        })).Data()).GetGuid();
-        await SyncAsync(admin, integration, 1);
-
-        var role = (await (await admin.GetAsync($"/api/v1/operators/{operatorId}")).Data()).GetProperty("defaultRoleId").GetString();
-        var roleName = (await admin.GetFromJsonAsync<JsonElement>($"/api/v1/users/Roles/{role}")).GetProperty("identityName").GetString()!;
-        using var user = new MultipartFormDataContent
-        {
-            { new StringContent("First"), "firstName" }, { new StringContent("Last"), "lastName" }, { new StringContent($"{name}@tenant.example"), "email" },
-            { new StringContent(name), "userName" }, { new StringContent("Secret123"), "password" }, { new StringContent(roleName), "roleName" },
-            { new StringContent(operatorId.ToString()), "operatorId" }
-        };
-        Assert.True((await admin.PostAsync("/api/v1/users/create", user)).IsSuccessStatusCode);
-        return (admin, await app.LoginAsync($"{name}@tenant.example", "Secret123"), integration, folder, operatorId);
-    }
-
-    /// <summary>Syncs the integration and waits for its <paramref name="count"/>th sync to end.</summary>
-    private static async Task SyncAsync(HttpClient admin, Guid integration, int count)
-    {
-        await (await admin.PostAsJsonAsync($"{Dms}/{integration}/sync", new { })).Data();
-        for (var i = 0; i < 120; i++)
-        {
-            var logs = (await (await admin.GetAsync($"{Dms}/{integration}/sync-logs?pageSize=50")).Data()).GetProperty("data").EnumerateArray().ToList();
-            if (logs.Count == count && logs.All(l => l.GetProperty("status").GetString() != "Started"))
-            {
-                return;
-            }
-
-            await Task.Delay(500);
-        }
-
-        Assert.Fail("sync timed out");
+        var (integration, folder, operatorId) = await app.DriveIntegrationAsync(admin, false, files);
+        await admin.SyncAsync(integration, 1);
+        var role = await admin.GetFromJsonAsync<JsonElement>($"/api/v1/users/Roles/{await OperatorsTests.DefaultRoleAsync(admin, operatorId)}");
+        return (admin, await app.OperatorUserAsync(admin, operatorId, role.GetProperty("identityName").GetString()!), integration, folder, operatorId);
     }
 
     private static async Task<Dictionary<string, Guid>> IdsAsync(HttpClient admin, Guid integration) =>

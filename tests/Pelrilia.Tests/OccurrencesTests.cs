@@ -1,7 +1,5 @@
 using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Text.Json;
 
 namespace Pelrilia.Tests;
 
@@ -12,45 +10,6 @@ public class OccurrencesTests(ApiFixture app)
     private const string ReportTypes = "/api/v1/operators/OccurrenceReportTypes";
     private const string Categories = "/api/v1/operators/OccurrenceCategories";
 
-    private static MultipartFormDataContent Form(params (string Name, string Value)[] fields)
-    {
-        var form = new MultipartFormDataContent();
-        foreach (var (name, value) in fields)
-        {
-            form.Add(new StringContent(value), name);
-        }
-
-        return form;
-    }
-
-    private static void AddFile(MultipartFormDataContent form, string name, string type, string content)
-    {
-        var file = new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes(content));
-        file.Headers.ContentType = new MediaTypeHeaderValue(type);
-        form.Add(file, "files", name);
-    }
-
-    private static async Task<Guid> OperatorAsync(HttpClient client, string? email = null)
-    {
-        var code = Guid.NewGuid().ToString("N")[..12];
-        var form = Form(("name", "Op " + code), ("code", code));
-        if (email is not null)
-        {
-            form.Add(new StringContent(email), "email");
-        }
-
-        return (await (await client.PostAsync("/api/v1/operators/create", form)).Data()).GetGuid();
-    }
-
-    private static async Task<Guid> CreatedAsync(Task<HttpResponseMessage> call)
-    {
-        var response = await call;
-        Assert.Equal(HttpStatusCode.Created, response.StatusCode);
-        return (await response.Data()).GetGuid();
-    }
-
-    private static async Task<JsonElement> GetAsync(HttpClient client, string route) => await (await client.GetAsync(route)).Data();
-
     [Fact]
     public async Task Occurrences_are_reported_with_files_and_mail_then_updated_submitted_archived_and_deleted()
     {
@@ -58,17 +17,15 @@ public class OccurrencesTests(ApiFixture app)
         var tag = Guid.NewGuid().ToString("N")[..8];
         var operatorEmail = $"safety{tag}@operator.example";
         var reporterEmail = $"pilot{tag}@operator.example";
-        var operatorId = await OperatorAsync(client, operatorEmail);
-        var typeId = await CreatedAsync(client.PostAsJsonAsync($"{ReportTypes}/create", new { operatorId, name = "Hazard" }));
-        var categoryId = await CreatedAsync(client.PostAsJsonAsync($"{Categories}/create", new { operatorId, name = "Birds" }));
+        var (operatorId, _) = await OperatorsTests.CreateAsync(client, email: operatorEmail);
+        var typeId = await client.PostAsJsonAsync($"{ReportTypes}/create", new { operatorId, name = "Hazard" }).CreatedAsync();
+        var categoryId = await client.PostAsJsonAsync($"{Categories}/create", new { operatorId, name = "Birds" }).CreatedAsync();
 
-        var form = Form(("operatorId", operatorId.ToString()), ("reportTitle", "Bird strike " + tag), ("email", reporterEmail),
-            ("firstName", "Ann"), ("categoryIds", categoryId.ToString()), ("reportTypeIds", typeId.ToString()));
-        AddFile(form, "photo.png", "image/png", "png-bytes");
-        AddFile(form, "clip.mp4", "video/mp4", "mp4-bytes");
-        var id = await CreatedAsync(client.PostAsync($"{Occurrences}/create", form));
+        var form = Form(("operatorId", operatorId), ("reportTitle", "Bird strike " + tag), ("email", reporterEmail), ("firstName", "Ann"), ("categoryIds", categoryId),
+            ("reportTypeIds", typeId), ("files", new Upload("photo.png", "png-bytes", "image/png")), ("files", new Upload("clip.mp4", "mp4-bytes", "video/mp4")));
+        var id = await client.PostAsync($"{Occurrences}/create", form).CreatedAsync();
 
-        var occurrence = await GetAsync(client, $"{Occurrences}/{id}");
+        var occurrence = await client.GetDataAsync($"{Occurrences}/{id}");
         var number = occurrence.GetProperty("reportNumber").GetString()!;
         Assert.Equal($"OR-{DateTime.UtcNow.Year}-00001", number);
         Assert.Equal("Draft", occurrence.GetProperty("status").GetString());
@@ -84,23 +41,21 @@ public class OccurrencesTests(ApiFixture app)
             Assert.Contains("Birds", mail.HtmlBody);
         }
 
-        var given = Form(("operatorId", operatorId.ToString()), ("reportNumber", "PO-7"));
-        var second = await CreatedAsync(client.PostAsync($"{Occurrences}/create", given));
-        Assert.Equal("PO-7", (await GetAsync(client, $"{Occurrences}/{second}")).GetProperty("reportNumber").GetString());
+        var second = await client.PostAsync($"{Occurrences}/create", Form(("operatorId", operatorId), ("reportNumber", "PO-7"))).CreatedAsync();
+        Assert.Equal("PO-7", (await client.GetDataAsync($"{Occurrences}/{second}")).GetProperty("reportNumber").GetString());
         var refused = await client.PostAsync($"{Occurrences}/create", Form(("reportTitle", "No operator")));
         Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
 
-        var update = Form(("id", id.ToString()), ("operatorId", operatorId.ToString()), ("location", "Runway 27"));
-        AddFile(update, "more.png", "image/png", "more");
+        var update = Form(("id", id), ("operatorId", operatorId), ("location", "Runway 27"), ("files", new Upload("more.png", "more", "image/png")));
         Assert.Equal(HttpStatusCode.OK, (await client.PutAsync($"{Occurrences}/{id}", update)).StatusCode);
-        Assert.Equal(3, (await GetAsync(client, $"{Occurrences}/{id}")).GetProperty("files").GetArrayLength());
+        Assert.Equal(3, (await client.GetDataAsync($"{Occurrences}/{id}")).GetProperty("files").GetArrayLength());
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsync($"{Occurrences}/{id}/submit", null)).StatusCode);
-        occurrence = await GetAsync(client, $"{Occurrences}/{id}");
+        occurrence = await client.GetDataAsync($"{Occurrences}/{id}");
         Assert.Equal("Runway 27", occurrence.GetProperty("location").GetString());
         Assert.Equal("Submitted", occurrence.GetProperty("status").GetString());
 
         async Task<List<Guid>> ListAsync(bool archived) =>
-            (await GetAsync(client, $"{Occurrences}/list?operatorId={operatorId}&isArchived={archived}")).GetProperty("data")
+            (await client.GetDataAsync($"{Occurrences}/list?operatorId={operatorId}&isArchived={archived}")).GetProperty("data")
                 .EnumerateArray().Select(o => o.GetProperty("id").GetGuid()).ToList();
         Assert.Equal([second, id], await ListAsync(false));
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsync($"{Occurrences}/{id}/archive", null)).StatusCode);
@@ -117,26 +72,26 @@ public class OccurrencesTests(ApiFixture app)
     public async Task Report_types_are_created_once_per_name_listed_updated_toggled_and_deleted()
     {
         var client = await app.LoginAsync();
-        var operatorId = await OperatorAsync(client);
-        var id = await CreatedAsync(client.PostAsJsonAsync($"{ReportTypes}/create", new { operatorId, name = "Incident", description = "Any incident" }));
-        var second = await CreatedAsync(client.PostAsJsonAsync($"{ReportTypes}/create", new { operatorId, name = "Accident" }));
+        var (operatorId, _) = await OperatorsTests.CreateAsync(client);
+        var id = await client.PostAsJsonAsync($"{ReportTypes}/create", new { operatorId, name = "Incident", description = "Any incident" }).CreatedAsync();
+        var second = await client.PostAsJsonAsync($"{ReportTypes}/create", new { operatorId, name = "Accident" }).CreatedAsync();
         var duplicate = await client.PostAsJsonAsync($"{ReportTypes}/create", new { operatorId, name = "INCIDENT" });
         Assert.Equal(HttpStatusCode.BadRequest, duplicate.StatusCode);
-        await CreatedAsync(client.PostAsJsonAsync($"{ReportTypes}/create", new { operatorId = await OperatorAsync(client), name = "Incident" }));
+        await client.PostAsJsonAsync($"{ReportTypes}/create", new { operatorId = (await OperatorsTests.CreateAsync(client)).Id, name = "Incident" }).CreatedAsync();
 
-        var list = await GetAsync(client, $"{ReportTypes}/list?operatorId={operatorId}&pageNumber=1&pageSize=10");
+        var list = await client.GetDataAsync($"{ReportTypes}/list?operatorId={operatorId}&pageNumber=1&pageSize=10");
         Assert.Equal([id, second], list.GetProperty("data").EnumerateArray().Select(t => t.GetProperty("id").GetGuid()));
-        Assert.Equal(2, (await GetAsync(client, $"{ReportTypes}/{second}")).GetProperty("sortOrder").GetInt32());
+        Assert.Equal(2, (await client.GetDataAsync($"{ReportTypes}/{second}")).GetProperty("sortOrder").GetInt32());
 
         var update = await client.PutAsJsonAsync($"{ReportTypes}/{id}", new { id, operatorId, name = "Incidents", isActive = true });
         Assert.Equal(HttpStatusCode.OK, update.StatusCode);
-        Assert.Equal("Incidents", (await GetAsync(client, $"{ReportTypes}/{id}")).GetProperty("name").GetString());
+        Assert.Equal("Incidents", (await client.GetDataAsync($"{ReportTypes}/{id}")).GetProperty("name").GetString());
 
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsync($"{ReportTypes}/{second}/toggle-status", null)).StatusCode);
-        var active = await GetAsync(client, $"{ReportTypes}/active");
+        var active = await client.GetDataAsync($"{ReportTypes}/active");
         Assert.Contains(active.EnumerateArray(), t => t.GetProperty("id").GetGuid() == id);
         Assert.DoesNotContain(active.EnumerateArray(), t => t.GetProperty("id").GetGuid() == second);
-        var dropdown = await GetAsync(client, $"{ReportTypes}/dropdown?operatorId={operatorId}");
+        var dropdown = await client.GetDataAsync($"{ReportTypes}/dropdown?operatorId={operatorId}");
         Assert.Equal("Incidents", Assert.Single(dropdown.EnumerateArray()).GetProperty("name").GetString());
 
         Assert.Equal(HttpStatusCode.OK, (await client.DeleteAsync($"{ReportTypes}/{id}")).StatusCode);
@@ -147,25 +102,25 @@ public class OccurrencesTests(ApiFixture app)
     public async Task Categories_form_a_tree_and_a_parent_is_kept_while_it_has_children()
     {
         var client = await app.LoginAsync();
-        var operatorId = await OperatorAsync(client);
-        var root = await CreatedAsync(client.PostAsJsonAsync($"{Categories}/create", new { operatorId, name = "Weather" }));
-        var child = await CreatedAsync(client.PostAsJsonAsync($"{Categories}/create", new { operatorId, name = "Ice", parentId = root }));
+        var (operatorId, _) = await OperatorsTests.CreateAsync(client);
+        var root = await client.PostAsJsonAsync($"{Categories}/create", new { operatorId, name = "Weather" }).CreatedAsync();
+        var child = await client.PostAsJsonAsync($"{Categories}/create", new { operatorId, name = "Ice", parentId = root }).CreatedAsync();
         var bad = await client.PostAsJsonAsync($"{Categories}/create", new { operatorId, name = "<b>", parentId = Guid.NewGuid() });
         Assert.Equal(HttpStatusCode.BadRequest, bad.StatusCode);
 
-        var got = await GetAsync(client, $"{Categories}/{child}");
+        var got = await client.GetDataAsync($"{Categories}/{child}");
         Assert.Equal("Weather", got.GetProperty("parentName").GetString());
         Assert.Equal(2, got.GetProperty("sortOrder").GetInt32());
-        var list = await GetAsync(client, $"{Categories}/list?operatorId={operatorId}&parentId={root}");
+        var list = await client.GetDataAsync($"{Categories}/list?operatorId={operatorId}&parentId={root}");
         Assert.Equal(child, Assert.Single(list.GetProperty("data").EnumerateArray()).GetProperty("id").GetGuid());
-        var tree = Assert.Single((await GetAsync(client, $"{Categories}/tree?operatorId={operatorId}")).EnumerateArray());
+        var tree = Assert.Single((await client.GetDataAsync($"{Categories}/tree?operatorId={operatorId}")).EnumerateArray());
         Assert.Equal(child, Assert.Single(tree.GetProperty("children").EnumerateArray()).GetProperty("id").GetGuid());
-        Assert.Equal(root, Assert.Single((await GetAsync(client, $"{Categories}/root?operatorId={operatorId}")).EnumerateArray()).GetProperty("id").GetGuid());
-        Assert.Equal(2, (await GetAsync(client, $"{Categories}/dropdown?operatorId={operatorId}")).GetArrayLength());
+        Assert.Equal(root, Assert.Single((await client.GetDataAsync($"{Categories}/root?operatorId={operatorId}")).EnumerateArray()).GetProperty("id").GetGuid());
+        Assert.Equal(2, (await client.GetDataAsync($"{Categories}/dropdown?operatorId={operatorId}")).GetArrayLength());
 
         var update = await client.PutAsJsonAsync($"{Categories}/{child}", new { id = child, name = "Icing", isActive = false });
         Assert.Equal(HttpStatusCode.OK, update.StatusCode);
-        var dropdown = await GetAsync(client, $"{Categories}/dropdown?operatorId={operatorId}");
+        var dropdown = await client.GetDataAsync($"{Categories}/dropdown?operatorId={operatorId}");
         Assert.Equal("Weather", Assert.Single(dropdown.EnumerateArray()).GetProperty("name").GetString());
 
         Assert.Equal(HttpStatusCode.Conflict, (await client.DeleteAsync($"{Categories}/{root}")).StatusCode);

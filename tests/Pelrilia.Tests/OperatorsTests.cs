@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Headers;
 
 namespace Pelrilia.Tests;
 
@@ -8,26 +7,12 @@ public class OperatorsTests(ApiFixture app)
 {
     private const string Operators = "/api/v1/operators";
 
-    private static MultipartFormDataContent Form(string name, string code, string? logo = null)
-    {
-        var form = new MultipartFormDataContent { { new StringContent(name), "name" }, { new StringContent(code), "code" } };
-        if (logo is not null)
-        {
-            var file = new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes(logo));
-            file.Headers.ContentType = new MediaTypeHeaderValue("image/png");
-            form.Add(file, "logo", "logo.png");
-        }
-
-        return form;
-    }
-
-    /// <summary>Creates an operator (with a logo when given); returns its id and code.</summary>
-    internal static async Task<(Guid Id, string Code)> CreateAsync(HttpClient client, string? logo = null)
+    /// <summary>Creates an operator (with a logo and an e-mail when given); returns its id and code.</summary>
+    internal static async Task<(Guid Id, string Code)> CreateAsync(HttpClient client, string? logo = null, string? email = null)
     {
         var code = Guid.NewGuid().ToString("N")[..12];
-        var created = await client.PostAsync($"{Operators}/create", Form("Op " + code, code, logo));
-        Assert.Equal(HttpStatusCode.Created, created.StatusCode);
-        return ((await created.Data()).GetGuid(), code);
+        var form = Form(("name", "Op " + code), ("code", code), ("logo", logo is null ? null : new Upload("logo.png", logo, "image/png")), ("email", email));
+        return (await client.PostAsync($"{Operators}/create", form).CreatedAsync(), code);
     }
 
     [Fact]
@@ -43,15 +28,13 @@ public class OperatorsTests(ApiFixture app)
         Assert.Equal(1L, await app.ScalarAsync("SELECT count(*) FROM \"Identity\".\"Roles\" WHERE \"Id\" = @r AND operator_id = @o",
             ("r", op.GetProperty("defaultRoleId").GetString()!), ("o", id)));
 
-        var duplicate = await client.PostAsync($"{Operators}/create", Form("Other", code.ToUpperInvariant()));
+        var duplicate = await client.PostAsync($"{Operators}/create", Form(("name", "Other"), ("code", code.ToUpperInvariant())));
         Assert.Equal(HttpStatusCode.BadRequest, duplicate.StatusCode);
 
         var list = await (await client.GetAsync($"{Operators}/list?pageNumber=1&pageSize=10&searchTerm={code}")).Data();
         Assert.Equal(id, Assert.Single(list.GetProperty("data").EnumerateArray()).GetProperty("id").GetGuid());
 
-        var form = Form("Renamed " + code, code, "second-logo");
-        form.Add(new StringContent(id.ToString()), "id");
-        var updated = await client.PutAsync($"{Operators}/{id}", form);
+        var updated = await client.PutAsync($"{Operators}/{id}", Form(("id", id), ("name", "Renamed " + code), ("code", code), ("logo", new Upload("logo.png", "second-logo", "image/png"))));
         Assert.Equal(HttpStatusCode.OK, updated.StatusCode);
         op = await (await client.GetAsync($"{Operators}/{id}")).Data();
         Assert.Equal("Renamed " + code, op.GetProperty("name").GetString());
@@ -71,7 +54,7 @@ public class OperatorsTests(ApiFixture app)
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"{Operators}/{id}")).StatusCode);
     }
 
-    private async Task<string> DefaultRoleAsync(HttpClient client, Guid id) =>
+    internal static async Task<string> DefaultRoleAsync(HttpClient client, Guid id) =>
         (await (await client.GetAsync($"{Operators}/{id}")).Data()).GetProperty("defaultRoleId").GetString()!;
 
     [Fact]
@@ -102,23 +85,13 @@ public class OperatorsTests(ApiFixture app)
     public async Task Admin_dashboard_shows_its_operators_occurrences_to_that_operators_administrator_only()
     {
         var admin = await app.LoginAsync();
-        var (id, code) = await CreateAsync(admin);
+        var (id, _) = await CreateAsync(admin);
         var (other, _) = await CreateAsync(admin);
         await app.ScalarAsync("INSERT INTO \"Pelrilia\".\"Occurrence\" (\"Id\", operator_id, report_title, is_archived, \"CreatedBy\", \"CreatedOn\", \"LastModifiedBy\", \"TenantId\") " +
             "VALUES (gen_random_uuid(), @o, 'Bird strike', false, @u, now(), @u, @t)", ("o", id), ("u", Guid.Empty), ("t", app.RootTenant));
         Assert.Equal(HttpStatusCode.Forbidden, (await admin.GetAsync($"{Operators}/{id}/dashboard")).StatusCode);
 
-        var email = $"opadmin{code}@tenant.example";
-        var user = new MultipartFormDataContent();
-        foreach (var (k, v) in new[] { ("firstName", "Op"), ("lastName", "Admin"), ("email", email), ("userName", "opadmin" + code),
-            ("password", "Secret123!"), ("confirmPassword", "Secret123!"), ("roleName", "Operator"), ("operatorId", id.ToString()) })
-        {
-            user.Add(new StringContent(v), k);
-        }
-
-        var created = await admin.PostAsync("/api/v1/users/create", user);
-        Assert.True(created.IsSuccessStatusCode, await created.Content.ReadAsStringAsync());
-        var client = await app.LoginAsync(email, "Secret123!");
+        var client = await app.OperatorUserAsync(admin, id);
 
         var dashboard = await (await client.GetAsync($"{Operators}/{id}/dashboard")).Data();
         Assert.Equal(1, dashboard.GetProperty("kpis").GetProperty("totalOccurrences").GetInt32());

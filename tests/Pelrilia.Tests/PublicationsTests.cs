@@ -10,48 +10,18 @@ public class PublicationsTests(ApiFixture app)
     private const string Bulletins = "/api/v1/publications/Bulletins";
     private const string Categories = "/api/v1/publications/PublicationCategories";
 
-    private static MultipartFormDataContent Form(params (string Name, string Value)[] fields)
-    {
-        var form = new MultipartFormDataContent();
-        foreach (var (name, value) in fields)
-        {
-            if (name == "file")
-            {
-                form.Add(new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes(value)), "file", value);
-            }
-            else
-            {
-                form.Add(new StringContent(value), name);
-            }
-        }
-
-        return form;
-    }
-
-    /// <summary>A user with the Operator role (an operator administrator) of the given operator, signed in.</summary>
-    private async Task<HttpClient> OperatorAdminAsync(HttpClient admin, Guid operatorId)
-    {
-        var name = "pub" + Guid.NewGuid().ToString("N")[..12];
-        var created = await admin.PostAsync("/api/v1/users/create", Form(("firstName", "Pub"), ("lastName", "Admin"), ("email", $"{name}@tenant.example"),
-            ("userName", name), ("password", "Secret123!"), ("confirmPassword", "Secret123!"), ("roleName", "Operator"), ("operatorId", operatorId.ToString())));
-        Assert.True(created.IsSuccessStatusCode, await created.Content.ReadAsStringAsync());
-        return await app.LoginAsync($"{name}@tenant.example", "Secret123!");
-    }
-
     [Fact]
     public async Task Bulletins_are_created_with_a_pdf_listed_replaced_toggled_and_deleted()
     {
         var admin = await app.LoginAsync();
         var (op, _) = await OperatorsTests.CreateAsync(admin);
-        var opAdmin = await OperatorAdminAsync(admin, op);
+        var opAdmin = await app.OperatorUserAsync(admin, op);
 
-        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync($"{Bulletins}/create", Form(("operatorId", op.ToString()), ("file", "notes.txt")))).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync($"{Bulletins}/create", Form(("operatorId", op), ("file", new Upload("notes.txt", "notes.txt"))))).StatusCode);
         var (other, _) = await OperatorsTests.CreateAsync(admin);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await opAdmin.PostAsync($"{Bulletins}/create", Form(("operatorId", other.ToString()), ("file", "x.pdf")))).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await opAdmin.PostAsync($"{Bulletins}/create", Form(("operatorId", other), ("file", new Upload("x.pdf", "x.pdf"))))).StatusCode);
 
-        var created = await opAdmin.PostAsync($"{Bulletins}/create", Form(("operatorId", op.ToString()), ("title", "Winter ops"), ("file", "first.pdf")));
-        Assert.Equal(HttpStatusCode.Created, created.StatusCode);
-        var id = (await created.Data()).GetGuid();
+        var id = await opAdmin.PostAsync($"{Bulletins}/create", Form(("operatorId", op), ("title", "Winter ops"), ("file", new Upload("first.pdf", "first.pdf")))).CreatedAsync();
         var bulletin = await (await admin.GetAsync($"{Bulletins}/{id}")).Data();
         var firstUrl = bulletin.GetProperty("fileUrl").GetString()!;
         Assert.Equal("first.pdf", await admin.GetStringAsync(firstUrl));
@@ -63,7 +33,7 @@ public class PublicationsTests(ApiFixture app)
         var list = await (await admin.GetAsync($"{Bulletins}/list?pageNumber=1&pageSize=10&operatorId={op}")).Data();
         Assert.Equal(id, Assert.Single(list.GetProperty("data").EnumerateArray()).GetProperty("id").GetGuid());
 
-        var updated = await opAdmin.PutAsync($"{Bulletins}/{id}", Form(("id", id.ToString()), ("operatorId", op.ToString()), ("title", "Spring ops"), ("file", "second.pdf")));
+        var updated = await opAdmin.PutAsync($"{Bulletins}/{id}", Form(("id", id), ("operatorId", op), ("title", "Spring ops"), ("file", new Upload("second.pdf", "second.pdf"))));
         Assert.Equal(HttpStatusCode.OK, updated.StatusCode);
         bulletin = await (await admin.GetAsync($"{Bulletins}/{id}")).Data();
         Assert.Equal("Spring ops", bulletin.GetProperty("title").GetString());
@@ -86,8 +56,8 @@ public class PublicationsTests(ApiFixture app)
         var admin = await app.LoginAsync();
         var (op, _) = await OperatorsTests.CreateAsync(admin);
         var (other, _) = await OperatorsTests.CreateAsync(admin);
-        var role = (await (await admin.GetAsync($"/api/v1/operators/{op}")).Data()).GetProperty("defaultRoleId").GetString()!;
-        var otherRole = (await (await admin.GetAsync($"/api/v1/operators/{other}")).Data()).GetProperty("defaultRoleId").GetString()!;
+        var role = await OperatorsTests.DefaultRoleAsync(admin, op);
+        var otherRole = await OperatorsTests.DefaultRoleAsync(admin, other);
         var integration = (Guid)(await app.ScalarAsync(
             """
             INSERT INTO "Pelrilia"."DocumentIntegration" ("Id", operator_id, "Name", "Provider", "BaseUrl", "Username", "EncryptedPassword", "ApiKey", "ProjectId", "BaseFolder", "RefreshToken", "IsActive", "IsAutoSync", "SyncIntervalMinutes", "FailedSyncAttempts", allowed_file_types, "CreatedBy", "CreatedOn", "LastModifiedBy", "TenantId")
@@ -126,17 +96,13 @@ public class PublicationsTests(ApiFixture app)
             .ToDictionary(c => c.GetProperty("name").GetString()!, c => c.GetProperty("isDefault").GetBoolean());
         Assert.Equal(new Dictionary<string, bool> { ["Checklists"] = false, ["News"] = true }, dropdown);
 
-        var otherAdmin = await OperatorAdminAsync(admin, other);
+        var otherAdmin = await app.OperatorUserAsync(admin, other);
         Assert.Equal(HttpStatusCode.Unauthorized, (await otherAdmin.DeleteAsync($"{Categories}/{first}")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync($"{Categories}/{first}")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await admin.DeleteAsync($"{Categories}/{second}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync($"{Categories}/{second}")).StatusCode);
     }
 
-    private static async Task<Guid> CreateCategoryAsync(HttpClient client, Guid op, Guid integration, string name, bool isDefault)
-    {
-        var created = await client.PostAsJsonAsync($"{Categories}/create", new { operatorId = op, integrationId = integration, name, isDefault });
-        Assert.Equal(HttpStatusCode.Created, created.StatusCode);
-        return (await created.Data()).GetGuid();
-    }
+    private static Task<Guid> CreateCategoryAsync(HttpClient client, Guid op, Guid integration, string name, bool isDefault) =>
+        client.PostAsJsonAsync($"{Categories}/create", new { operatorId = op, integrationId = integration, name, isDefault }).CreatedAsync();
 }

@@ -57,8 +57,7 @@ public class PushNotificationsTests(ApiFixture app)
         string[] tokens = [Unique("tok"), Unique("tok")];
         foreach (var (token, platform) in tokens.Zip(new[] { "Android", "iOS" }))
         {
-            string name = await UserAsync(admin, operatorId);
-            await DeviceLoginAsync(name, platform, token);
+            await app.OperatorUserAsync(admin, operatorId, deviceId: token, platform: platform, pushToken: token);
         }
 
         string title = Unique("Storm");
@@ -78,11 +77,7 @@ public class PushNotificationsTests(ApiFixture app)
         Assert.NotNull(notification.GetProperty("sentAt").GetString());
         Assert.Equal(["Android", "iOS"], notification.GetProperty("recipients").EnumerateArray().Select(r => r.GetProperty("platform").GetString()).Order());
 
-        var link = await admin.PostAsync("/api/v1/directory/Links/create", new MultipartFormDataContent
-        {
-            { new StringContent(operatorId.ToString()), "operatorId" }, { new StringContent(title), "title" }, { new StringContent("https://wx.example/"), "url" }
-        });
-        Assert.Equal(HttpStatusCode.Created, link.StatusCode);
+        await admin.PostAsync("/api/v1/directory/Links/create", Form(("operatorId", operatorId), ("title", title), ("url", "https://wx.example/"))).CreatedAsync();
         foreach (var token in tokens)
         {
             Assert.Single(await SentAsync(token), m => m.GetProperty("message").GetProperty("data").GetProperty("module").GetString() == "Link");
@@ -93,10 +88,10 @@ public class PushNotificationsTests(ApiFixture app)
     public async Task A_push_token_is_registered_for_a_device_of_the_user_and_an_unknown_device_is_refused()
     {
         var admin = await app.LoginAsync();
-        string name = await UserAsync(admin, (await OperatorsTests.CreateAsync(admin)).Id);
-        var user = await DeviceLoginAsync(name, "Android", null);
+        string device = Unique("dev");
+        var user = await app.OperatorUserAsync(admin, (await OperatorsTests.CreateAsync(admin)).Id, deviceId: device, platform: "Android");
         string token = Unique("tok");
-        var registered = await user.PostAsJsonAsync("/api/v1/notifications/PushToken/register", new { deviceId = name, pushToken = token, platform = "iOS" });
+        var registered = await user.PostAsJsonAsync("/api/v1/notifications/PushToken/register", new { deviceId = device, pushToken = token, platform = "iOS" });
         Assert.Equal(HttpStatusCode.OK, registered.StatusCode);
         Assert.Equal("iOS", await app.ScalarAsync("""SELECT platform FROM "Pelrilia"."UserMobileDeviceInfo" WHERE push_token = @t""", ("t", token)));
         var unknown = await user.PostAsJsonAsync("/api/v1/notifications/PushToken/register", new { deviceId = "other", pushToken = token });
@@ -118,16 +113,6 @@ public class PushNotificationsTests(ApiFixture app)
         Assert.Contains("App &lt;crashes&gt;", mail.HtmlBody);
     }
 
-    /// <summary>Logs the user in from a device named like the user, as the mobile app does.</summary>
-    private async Task<HttpClient> DeviceLoginAsync(string name, string platform, string? pushToken)
-    {
-        var client = app.Client();
-        var login = await client.PostAsJsonAsync("/api/v1/auth/tokens/login", new { email = $"{name}@tenant.example", password = "Secret123", deviceId = name, platform, pushToken });
-        var token = (await login.Json()).GetProperty("token").GetString();
-        client.DefaultRequestHeaders.Authorization = new("Bearer", token);
-        return client;
-    }
-
     private async Task<JsonElement[]> SentAsync(string token) =>
         (await new HttpClient().GetFromJsonAsync<JsonElement[]>($"{app.StandInUrl}/fcm/sent"))!
             .Where(m => m.GetProperty("message").GetProperty("token").GetString() == token).ToArray();
@@ -142,21 +127,4 @@ public class PushNotificationsTests(ApiFixture app)
             ["client_id"] = "1", ["token_uri"] = $"{app.StandInUrl}/google/token"
         });
     }
-
-    private static async Task<string> UserAsync(HttpClient admin, Guid operatorId)
-    {
-        string name = Unique("crew");
-        var form = new MultipartFormDataContent
-        {
-            { new StringContent("Crew"), "firstName" }, { new StringContent("Member"), "lastName" },
-            { new StringContent($"{name}@tenant.example"), "email" }, { new StringContent(name), "userName" },
-            { new StringContent("Secret123"), "password" }, { new StringContent("Operator"), "roleName" },
-            { new StringContent(operatorId.ToString()), "operatorId" }
-        };
-        var created = await admin.PostAsync("/api/v1/users/create", form);
-        Assert.True(created.IsSuccessStatusCode, await created.Content.ReadAsStringAsync());
-        return name;
-    }
-
-    private static string Unique(string prefix) => $"{prefix}{Guid.NewGuid():N}"[..20];
 }

@@ -23,8 +23,8 @@ public class UsersTests(ApiFixture app)
         var admin = await app.LoginAsync();
         string name = Unique("user");
         string email = $"{name}@tenant.example";
-        string operatorId = Guid.NewGuid().ToString();
-        string id = await CreateUserAsync(admin, name, "Operator", operatorId);
+        var operatorId = Guid.NewGuid();
+        string id = await app.CreateUserAsync(admin, name, operatorId);
 
         Assert.Contains(await ListAsync(admin, "all?role=Operator"), u => u.GetProperty("id").GetString() == id);
         var admins = await ListAsync(admin, "admins?isActive=true");
@@ -42,10 +42,10 @@ public class UsersTests(ApiFixture app)
         roles = await admin.GetFromJsonAsync<JsonElement[]>($"{Users}/{id}/roles");
         Assert.True(roles!.Single(r => r.GetProperty("roleName").GetString() == "Admin").GetProperty("enabled").GetBoolean());
 
-        var updated = await admin.PutAsync($"{Users}/{id}", new MultipartFormDataContent { { new StringContent("Renamed"), "firstName" } });
+        var updated = await admin.PutAsync($"{Users}/{id}", Form(("firstName", "Renamed")));
         Assert.Equal(HttpStatusCode.OK, updated.StatusCode);
         var self = await app.LoginAsync(email, "Secret123");
-        Assert.Equal(HttpStatusCode.OK, (await self.PutAsync($"{Users}/me", new MultipartFormDataContent { { new StringContent("Myself"), "lastName" } })).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await self.PutAsync($"{Users}/me", Form(("lastName", "Myself")))).StatusCode);
         user = await admin.GetFromJsonAsync<JsonElement>($"{Users}/{id}");
         Assert.Equal("Renamed Myself", $"{user.GetProperty("firstName")} {user.GetProperty("lastName")}");
 
@@ -69,7 +69,7 @@ public class UsersTests(ApiFixture app)
         Assert.Equal("Cabin crew", role.GetProperty("name").GetString());
 
         string name = Unique("crew");
-        await CreateUserAsync(admin, name, role.GetProperty("identityName").GetString()!, operatorId.ToString());
+        await app.CreateUserAsync(admin, name, operatorId, role.GetProperty("identityName").GetString()!);
         var member = await app.LoginAsync($"{name}@tenant.example", "Secret123");
         Assert.Equal(HttpStatusCode.Forbidden, (await member.GetAsync($"{Users}/all")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await admin.PutAsJsonAsync($"{Roles}/{id}/permissions", new { roleId = id, permissions = new[] { "Permissions.Users.View" } })).StatusCode);
@@ -172,7 +172,7 @@ public class UsersTests(ApiFixture app)
         var admin = await app.LoginAsync();
         string name = Unique("pwd");
         string email = $"{name}@tenant.example";
-        string userId = await CreateUserAsync(admin, name, "Operator");
+        string userId = await app.CreateUserAsync(admin, name);
 
         Assert.Equal(HttpStatusCode.OK, (await admin.PostAsync($"{Users}/{userId}/send-password", null)).StatusCode);
         string mailed = Regex.Match((await app.Mail.WaitForAsync(email, "Your login details")).HtmlBody, "Password: (\\w+)").Groups[1].Value;
@@ -191,27 +191,6 @@ public class UsersTests(ApiFixture app)
         var resetDone = await anonymous.PostAsJsonAsync($"{Users}/reset-password?userId={userId}", new { password = "Reset1234", token = reset["code"].ToString() });
         Assert.Equal(HttpStatusCode.OK, resetDone.StatusCode);
         await app.LoginAsync(email, "Reset1234");
-    }
-
-    private async Task<string> CreateUserAsync(HttpClient admin, string name, string roleName, string? operatorId = null)
-    {
-        var form = new MultipartFormDataContent
-        {
-            { new StringContent("First"), "firstName" },
-            { new StringContent("Last"), "lastName" },
-            { new StringContent($"{name}@tenant.example"), "email" },
-            { new StringContent(name), "userName" },
-            { new StringContent("Secret123"), "password" },
-            { new StringContent(roleName), "roleName" }
-        };
-        if (operatorId is not null)
-        {
-            form.Add(new StringContent(operatorId), "operatorId");
-        }
-
-        var created = await admin.PostAsync($"{Users}/create", form);
-        Assert.True(created.IsSuccessStatusCode, await created.Content.ReadAsStringAsync());
-        return (string)(await app.ScalarAsync("SELECT \"Id\" FROM \"Identity\".\"Users\" WHERE \"UserName\" = @u", ("u", name)))!;
     }
 
     private static async Task<JsonElement[]> ListAsync(HttpClient client, string route) =>
@@ -244,6 +223,4 @@ public class UsersTests(ApiFixture app)
 
     private static Uri LinkIn(MimeKit.MimeMessage message) =>
         new(WebUtility.HtmlDecode(Regex.Match(message.HtmlBody, "href=\"([^\"]+)\"").Groups[1].Value));
-
-    private static string Unique(string prefix) => $"{prefix}{Guid.NewGuid():N}"[..20];
 }
