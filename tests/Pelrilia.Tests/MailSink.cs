@@ -7,7 +7,7 @@ using MimeKit;
 namespace Pelrilia.Tests;
 
 /// <summary>
-/// A minimal SMTP server on a loopback port that keeps every message it is given.
+/// A minimal SMTP server on a loopback port that keeps every message it is given, but those it refuses.
 /// </summary>
 public sealed class MailSink : IDisposable
 {
@@ -19,6 +19,9 @@ public sealed class MailSink : IDisposable
         _listener.Start();
         _ = AcceptAsync();
     }
+
+    /// <summary>A message whose subject holds this is refused, as by a server that is down.</summary>
+    public const string Refused = "Refused";
 
     public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
@@ -67,7 +70,14 @@ public sealed class MailSink : IDisposable
                     data.Append(text.StartsWith('.') ? text[1..] : text).Append("\r\n");
                 }
 
-                _messages.Enqueue(MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(data.ToString()))));
+                var message = MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(data.ToString())));
+                if (message.Subject.Contains(Refused))
+                {
+                    await writer.WriteLineAsync("554 refused");
+                    continue;
+                }
+
+                _messages.Enqueue(message);
             }
 
             await writer.WriteLineAsync(verb == "QUIT" ? "221 bye" : "250 ok");

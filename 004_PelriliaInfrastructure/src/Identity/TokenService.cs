@@ -17,6 +17,7 @@ using Pelrilia.Application.Identity.Tokens;
 using Pelrilia.Domain.Schema;
 using Pelrilia.Infrastructure.Auth;
 using Pelrilia.Shared.Authorization;
+using UAParser;
 
 namespace Pelrilia.Infrastructure.Identity;
 
@@ -26,6 +27,7 @@ namespace Pelrilia.Infrastructure.Identity;
 /// </summary>
 internal class TokenService : ITokenService
 {
+    private static readonly Parser UserAgentParser = Parser.GetDefault();
     private readonly UserManager<ApplicationUser> _userManager;
     private readonly RoleManager<ApplicationRole> _roleManager;
     private readonly ILookupNormalizer _normalizer;
@@ -71,9 +73,11 @@ internal class TokenService : ITokenService
                     ? "E-Mail not confirmed."
                     : null;
 
+        var browser = string.IsNullOrWhiteSpace(request.UserAgent) ? null : UserAgentParser.ParseUserAgent(request.UserAgent);
+        string? browserVersion = browser is null ? null : string.Join('.', new[] { browser.Major, browser.Minor, browser.Patch }.Where(v => !string.IsNullOrEmpty(v)));
         var history = new LoginHistory(user?.Id ?? string.Empty, request.Email, ipAddress, failure is null, failure)
             .SetDeviceInfo(request.DeviceId, request.DeviceType, request.DeviceModel, request.Platform, request.OsVersion, request.AppVersion, request.BuildNumber)
-            .SetBrowserInfo(request.UserAgent, null, null)
+            .SetBrowserInfo(request.UserAgent, browser?.Family, string.IsNullOrEmpty(browserVersion) ? null : browserVersion)
             .SetLocationInfo(request.Country, request.City, request.Latitude, request.Longitude)
             .SetAuthMethod("Password");
 
