@@ -166,7 +166,7 @@ public class UpdateOccurrenceRequestHandler : IRequestHandler<UpdateOccurrenceRe
 
     public async Task<Guid> Handle(UpdateOccurrenceRequest request, CancellationToken cancellationToken)
     {
-        var occurrence = await _repository.GetByIdAsync(request.Id, cancellationToken);
+        var occurrence = await _repository.FirstOrDefaultAsync(new OccurrenceWithMappingsByIdSpecification(request.Id), cancellationToken);
 
         if (occurrence == null)
         {
@@ -356,4 +356,10 @@ public class UpdateOccurrenceRequestHandler : IRequestHandler<UpdateOccurrenceRe
 
         return await _fileStorage.UploadAsync<T>(uploadRequest, supportedFileType, cancellationToken);
     }
+}
+
+public class OccurrenceWithMappingsByIdSpecification : Specification<SchemaOccurrence>, ISingleResultSpecification<SchemaOccurrence>
+{
+    public OccurrenceWithMappingsByIdSpecification(Guid id) =>
+        Query.Where(o => o.Id == id).Include(o => o.CategoryMappings).Include(o => o.ReportTypeMappings);
 }
