@@ -23,6 +23,9 @@ public class DocumentIntegrationsTests(ApiFixture app)
         var refused = await Validate(client, new { provider = "GoogleDrive", baseUrl = app.StandInUrl, username = email, password = ApiFixture.Pem });
         Assert.Equal("CONNECTION_FAILED", refused.GetProperty("errorCode").GetString());
         Assert.True((await Validate(client, new { provider = "ClickHelp", baseUrl = clickHelp, username = "api-user", apiKey = "ch-key" })).GetProperty("isValid").GetBoolean());
+        var site = new { provider = "SharePoint", baseUrl = "https://standin.sharepoint.com/sites/standin", username = "tenant", password = "wrong-secret", apiKey = "client" };
+        Assert.Equal("CONNECTION_FAILED", (await Validate(client, site)).GetProperty("errorCode").GetString());
+        Assert.True((await Validate(client, site with { password = "sp-secret" })).GetProperty("isValid").GetBoolean());
 
         var project = "p" + Guid.NewGuid().ToString("N");
         Directory.CreateDirectory(Path.Combine(app.StandInData, "clickhelp"));

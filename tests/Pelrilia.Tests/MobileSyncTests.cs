@@ -36,6 +36,24 @@ public class MobileSyncTests(ApiFixture app)
     }
 
     [Fact]
+    public async Task Delta_pages_go_on_after_the_newest_sync_of_the_last_page()
+    {
+        var (admin, user, integration, folder, _) = await SyncedOperatorAsync("a.pdf");
+        foreach (var file in new[] { "b.pdf", "c.pdf" })
+        {
+            File.WriteAllText(Path.Combine(folder, file), file);
+            File.SetLastWriteTimeUtc(Path.Combine(folder, file), DateTime.UtcNow.AddMinutes(5));
+        }
+
+        await admin.SyncAsync(integration, 2);
+        var first = await DeltaAsync(user, "?deviceId=d1&pageSize=2");
+        Assert.True(first.GetProperty("hasMore").GetBoolean());
+        var second = await DeltaAsync(user, "?deviceId=d1&pageSize=2");
+        Assert.Equal(["a.pdf", "b.pdf", "c.pdf"], Names(first).Concat(Names(second)).Order());
+        Assert.False(second.GetProperty("hasMore").GetBoolean());
+    }
+
+    [Fact]
     public async Task A_document_downloads_with_its_bytes_only_for_a_user_its_roles_may_see()
     {
         var (admin, user, integration, _, operatorId) = await SyncedOperatorAsync("a.pdf", "b.pdf");

@@ -4,8 +4,8 @@ using Pelrilia.Core.Domain.Schema;
 namespace Pelrilia.Application.Requests.Mobile;
 
 /// <summary>
-/// Rows for the caller's operator synced strictly after the given time, newest external update
-/// first, at most pageSize rows.
+/// Rows for the caller's operator synced strictly after the given time, oldest sync first, at
+/// most pageSize rows, so that the next page goes on after the newest sync of this one.
 /// </summary>
 public class GetDocumentsSyncedAfterSpecification : Specification<SyncedDocument>
 {
@@ -33,7 +33,7 @@ public class GetDocumentsSyncedAfterSpecification : Specification<SyncedDocument
         ApplyRoleDocumentFilter(allowedDocumentIds);
 
         Query
-            .OrderByDescending(d => d.ExternalUpdatedAt)
+            .OrderBy(d => d.SyncedAt)
             .Take(pageSize)
             .Include(d => d.Folder); // Include folder for path info
     }

@@ -309,7 +309,9 @@ public class SharePointValidationAdapter : IDocumentSourceAdapter
     {
         try
         {
-            return ConnectionValidationResult.Success();
+            return await _client.TestConnectionAsync(cancellationToken)
+                ? ConnectionValidationResult.Success()
+                : ConnectionValidationResult.Failure("Failed to connect to SharePoint", "CONNECTION_FAILED");
         }
         catch (Exception ex)
         {
