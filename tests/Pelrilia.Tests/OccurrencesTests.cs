@@ -49,14 +49,14 @@ public class OccurrencesTests(ApiFixture app)
         var update = Form(("id", id), ("operatorId", operatorId), ("location", "Runway 27"), ("files", new Upload("more.png", "more", "image/png")));
         Assert.Equal(HttpStatusCode.OK, (await client.PutAsync($"{Occurrences}/{id}", update)).StatusCode);
         Assert.Equal(3, (await client.GetDataAsync($"{Occurrences}/{id}")).GetProperty("files").GetArrayLength());
-        async Task<string?> MappingsAsync() => (string?)await app.ScalarAsync("SELECT string_agg(m::text, ',' ORDER BY m::text) FROM (SELECT category_id AS m FROM \"Pelrilia\".\"OccurrenceCategoryMapping\" WHERE occurrence_id = @o AND \"DeletedOn\" IS NULL"
-            + " UNION ALL SELECT report_type_id FROM \"Pelrilia\".\"OccurrenceReportTypeMapping\" WHERE occurrence_id = @o AND \"DeletedOn\" IS NULL) x", ("o", id));
-        Assert.Equal(string.Join(",", new[] { categoryId, typeId }.Select(g => g.ToString()).Order()), await MappingsAsync());
+        async Task<IEnumerable<Guid>> MappingsAsync() => ((string)(await app.ScalarAsync("SELECT string_agg(m::text, ',') FROM (SELECT category_id AS m FROM \"Pelrilia\".\"OccurrenceCategoryMapping\" WHERE occurrence_id = @o AND \"DeletedOn\" IS NULL"
+            + " UNION ALL SELECT report_type_id FROM \"Pelrilia\".\"OccurrenceReportTypeMapping\" WHERE occurrence_id = @o AND \"DeletedOn\" IS NULL) x", ("o", id)))!).Split(',').Select(Guid.Parse).Order();
+        Assert.Equal(new[] { categoryId, typeId }.Order(), await MappingsAsync());
         var otherType = await client.PostAsJsonAsync($"{ReportTypes}/create", new { operatorId, name = "Incident" }).CreatedAsync();
         var otherCategory = await client.PostAsJsonAsync($"{Categories}/create", new { operatorId, name = "Drones" }).CreatedAsync();
         var replace = Form(("id", id), ("operatorId", operatorId), ("categoryIds", otherCategory), ("reportTypeIds", otherType));
         Assert.Equal(HttpStatusCode.OK, (await client.PutAsync($"{Occurrences}/{id}", replace)).StatusCode);
-        Assert.Equal(string.Join(",", new[] { otherCategory, otherType }.Select(g => g.ToString()).Order()), await MappingsAsync());
+        Assert.Equal(new[] { otherCategory, otherType }.Order(), await MappingsAsync());
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsync($"{Occurrences}/{id}/submit", null)).StatusCode);
         occurrence = await client.GetDataAsync($"{Occurrences}/{id}");
         Assert.Equal("Runway 27", occurrence.GetProperty("location").GetString());

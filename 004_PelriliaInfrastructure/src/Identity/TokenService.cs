@@ -74,10 +74,10 @@ internal class TokenService : ITokenService
                     : null;
 
         var browser = string.IsNullOrWhiteSpace(request.UserAgent) ? null : UserAgentParser.ParseUserAgent(request.UserAgent);
-        string? browserVersion = browser is null ? null : string.Join('.', new[] { browser.Major, browser.Minor, browser.Patch }.Where(v => !string.IsNullOrEmpty(v)));
+        string? browserVersion = string.IsNullOrEmpty(browser?.Major) ? null : string.Join('.', new[] { browser.Major, browser.Minor, browser.Patch }.Where(v => !string.IsNullOrEmpty(v)));
         var history = new LoginHistory(user?.Id ?? string.Empty, request.Email, ipAddress, failure is null, failure)
             .SetDeviceInfo(request.DeviceId, request.DeviceType, request.DeviceModel, request.Platform, request.OsVersion, request.AppVersion, request.BuildNumber)
-            .SetBrowserInfo(request.UserAgent, browser?.Family, string.IsNullOrEmpty(browserVersion) ? null : browserVersion)
+            .SetBrowserInfo(request.UserAgent, browser?.Family, browserVersion)
             .SetLocationInfo(request.Country, request.City, request.Latitude, request.Longitude)
             .SetAuthMethod("Password");
 
