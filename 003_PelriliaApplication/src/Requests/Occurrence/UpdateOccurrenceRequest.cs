@@ -361,5 +361,5 @@ public class UpdateOccurrenceRequestHandler : IRequestHandler<UpdateOccurrenceRe
 public class OccurrenceWithMappingsByIdSpecification : Specification<SchemaOccurrence>, ISingleResultSpecification<SchemaOccurrence>
 {
     public OccurrenceWithMappingsByIdSpecification(Guid id) =>
-        Query.Where(o => o.Id == id).Include(o => o.CategoryMappings).Include(o => o.ReportTypeMappings);
+        Query.Where(o => o.Id == id).Include(o => o.CategoryMappings).Include(o => o.ReportTypeMappings).Include(o => o.Files).AsTracking();
 }
