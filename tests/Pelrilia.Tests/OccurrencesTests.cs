@@ -49,8 +49,8 @@ public class OccurrencesTests(ApiFixture app)
         var update = Form(("id", id), ("operatorId", operatorId), ("location", "Runway 27"), ("files", new Upload("more.png", "more", "image/png")));
         Assert.Equal(HttpStatusCode.OK, (await client.PutAsync($"{Occurrences}/{id}", update)).StatusCode);
         Assert.Equal(3, (await client.GetDataAsync($"{Occurrences}/{id}")).GetProperty("files").GetArrayLength());
-        var keep = Form(("id", id), ("operatorId", operatorId), ("deleteExistingFiles", "true"), ("files", new Upload("b1.pdf", "pdf", "application/pdf")));
-        Assert.Equal(HttpStatusCode.OK, (await client.PutAsync($"{Occurrences}/{id}", keep)).StatusCode);
+        var replaceFiles = Form(("id", id), ("operatorId", operatorId), ("deleteExistingFiles", "true"), ("files", new Upload("b1.pdf", "pdf", "application/pdf")));
+        Assert.Equal(HttpStatusCode.OK, (await client.PutAsync($"{Occurrences}/{id}", replaceFiles)).StatusCode);
         var kept = Assert.Single((await client.GetDataAsync($"{Occurrences}/{id}")).GetProperty("files").EnumerateArray());
         Assert.Equal("b1.pdf", kept.GetProperty("fileName").GetString());
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync(photo.GetProperty("fileUrl").GetString())).StatusCode);

@@ -358,8 +358,13 @@ public class UpdateOccurrenceRequestHandler : IRequestHandler<UpdateOccurrenceRe
     }
 }
 
-public class OccurrenceWithMappingsByIdSpecification : Specification<SchemaOccurrence>, ISingleResultSpecification<SchemaOccurrence>
+/// <summary>
+/// The occurrence with its files and mappings, tracked, so that those the handler removes from its
+/// collections are deleted when it saves.
+/// </summary>
+public class OccurrenceWithMappingsByIdSpecification : OccurrenceByIdSpecification
 {
-    public OccurrenceWithMappingsByIdSpecification(Guid id) =>
-        Query.Where(o => o.Id == id).Include(o => o.CategoryMappings).Include(o => o.ReportTypeMappings).Include(o => o.Files).AsTracking();
+    public OccurrenceWithMappingsByIdSpecification(Guid id)
+        : base(id) =>
+        Query.Include(o => o.CategoryMappings).Include(o => o.ReportTypeMappings).AsTracking();
 }
