@@ -102,6 +102,8 @@ public class UsersTests(ApiFixture app)
         var root = await app.LoginAsync();
         string id = Unique("tenant");
         string adminEmail = $"{id}@tenant.example";
+        var anonymous = await app.Client().PostAsJsonAsync($"{Tenants}/create", new { id, name = "New tenant", adminEmail });
+        Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
         var created = await root.PostAsJsonAsync($"{Tenants}/create", new { id, name = "New tenant", adminEmail });
         Assert.Equal(HttpStatusCode.OK, created.StatusCode);
 
@@ -132,7 +134,7 @@ public class UsersTests(ApiFixture app)
     {
         string name = Unique("self");
         string email = $"{name}@tenant.example";
-        await app.Client().PostAsJsonAsync($"{Tenants}/create", new { id = name, name, adminEmail = $"admin.{email}" });
+        await (await app.LoginAsync()).PostAsJsonAsync($"{Tenants}/create", new { id = name, name, adminEmail = $"admin.{email}" });
         var anonymous = app.Client(name);
         var registered = await anonymous.PostAsJsonAsync($"{Users}/self-register", new
         {

@@ -14,7 +14,6 @@ public class TenantsController : UsersBaseController
     public Task<TenantDto> GetAsync(string id) =>
         Mediator.Send(new GetTenantRequest(id));
 
-    [AllowAnonymous]
     [HttpPost("create")]
     [MustHavePermission(Action.Create, Resource.Tenants)]
     [OpenApiOperation("Create a new tenant.", "")]
