@@ -18,9 +18,7 @@ public static class CacheServiceExtensions
         // A cached null cannot be told apart from a miss, so a stored null or default-valued entry
         // always falls through to the callback.
         T? value = cache.Get<T>(key);
-        // For a value type, a stored default such as 0 counts as present here; only reference
-        // types and nullables can miss.
-        if (value is not null)
+        if (!EqualityComparer<T>.Default.Equals(value, default))
             return value;
 
         value = getItemCallback();
@@ -50,7 +48,7 @@ public static class CacheServiceExtensions
         CancellationToken cancellationToken = default)
     {
         T? value = await cache.GetAsync<T>(key, cancellationToken);
-        if (value is not null)
+        if (!EqualityComparer<T>.Default.Equals(value, default))
             return value;
 
         // Read and write are not atomic: two concurrent callers on a cold key may both run the
