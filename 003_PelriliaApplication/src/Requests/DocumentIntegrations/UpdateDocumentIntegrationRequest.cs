@@ -134,7 +134,7 @@ public class UpdateDocumentIntegrationRequestValidator : CustomValidator<UpdateD
             .NotEmpty()
             .MaximumLength(500)
             .WithMessage("Base URL must not be empty and not exceed 500 characters.")
-            .Must(url => (Uri.TryCreate(url, UriKind.Absolute, out _) || url.Contains(":/") || (url.Contains(",") && !url.StartsWith("http", System.StringComparison.OrdinalIgnoreCase))))
+            .Must(url => url == null || (Uri.TryCreate(url, UriKind.Absolute, out _) || url.Contains(":/") || (url.Contains(",") && !url.StartsWith("http", System.StringComparison.OrdinalIgnoreCase))))
             .WithMessage("Base URL must be a valid absolute URL, or for SharePoint, a valid Site ID format (hostname:/path or hostname,guid,guid).");
 
         // The default for int is 0, which falls outside 5 to 1440, so callers must always send the
