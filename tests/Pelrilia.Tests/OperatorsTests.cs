@@ -34,12 +34,14 @@ public class OperatorsTests(ApiFixture app)
         var list = await (await client.GetAsync($"{Operators}/list?pageNumber=1&pageSize=10&searchTerm={code}")).Data();
         Assert.Equal(id, Assert.Single(list.GetProperty("data").EnumerateArray()).GetProperty("id").GetGuid());
 
-        var updated = await client.PutAsync($"{Operators}/{id}", Form(("id", id), ("name", "Renamed " + code), ("code", code), ("logo", new Upload("logo.png", "second-logo", "image/png"))));
+        var updated = await client.PutAsync($"{Operators}/{id}", Form(("id", id), ("name", "Renamed " + code), ("code", code), ("logo", new Upload("logo.png", "second-logo", "image/png")), ("mobileBackground", new Upload("bg.png", "background", "image/png"))));
         Assert.Equal(HttpStatusCode.OK, updated.StatusCode);
         op = await (await client.GetAsync($"{Operators}/{id}")).Data();
         Assert.Equal("Renamed " + code, op.GetProperty("name").GetString());
         Assert.Equal("second-logo", await client.GetStringAsync(op.GetProperty("logoUrl").GetString()));
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync(logoUrl)).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await client.PutAsync($"{Operators}/{id}", Form(("id", id), ("name", "Renamed " + code), ("code", code)))).StatusCode);
+        Assert.Equal("background", await client.GetStringAsync(op.GetProperty("mobileBackgroundUrl").GetString())); // kept when no new one is sent
 
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsync($"{Operators}/{id}/deactivate", null)).StatusCode);
         var active = await (await client.GetAsync($"{Operators}/dropdown?isActive=true")).Data();

@@ -229,8 +229,7 @@ public class UpdateOperatorRequestHandler : IRequestHandler<UpdateOperatorReques
             logoUrl = await UploadImageAsync(request.Logo, cancellationToken);
         }
 
-        // When no new file is sent, the stored background is removed and the URL cleared, unlike
-        // the logo which is kept.
+        // When no new file is sent, the stored background URL is kept, like the logo.
         string? mobileBackgroundUrl = null;
         if (request.MobileBackground is not null)
         {
@@ -239,11 +238,10 @@ public class UpdateOperatorRequestHandler : IRequestHandler<UpdateOperatorReques
         }
         else
         {
-            await _fileStorage.RemoveAsync(entity.MobileBackgroundUrl, cancellationToken);
-            mobileBackgroundUrl = null;
+            mobileBackgroundUrl = entity.MobileBackgroundUrl;
         }
 
-        // Same removal-when-absent rule as the mobile background.
+        // Same keep-when-absent rule as the mobile background.
         string? tabletBackgroundUrl;
         if (request.TabletBackground is not null)
         {
@@ -252,8 +250,7 @@ public class UpdateOperatorRequestHandler : IRequestHandler<UpdateOperatorReques
         }
         else
         {
-            await _fileStorage.RemoveAsync(entity.TabletBackgroundUrl, cancellationToken);
-            tabletBackgroundUrl = null;
+            tabletBackgroundUrl = entity.TabletBackgroundUrl;
         }
 
         entity.Update(
