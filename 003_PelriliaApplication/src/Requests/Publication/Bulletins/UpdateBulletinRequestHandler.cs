@@ -88,8 +88,7 @@ public class UpdateBulletinRequestHandler : IRequestHandler<UpdateBulletinReques
         {
             var newFileUrl = await UploadPdfAsync(request.File, cancellationToken);
             
-            // An empty URL means the upload failed and was logged; the bulletin keeps its old
-            // file.
+            // An empty URL leaves the bulletin with its old file.
             if (!string.IsNullOrWhiteSpace(newFileUrl))
             {
                 // Remove the old file before saving the new one, and after confirming
@@ -119,7 +118,7 @@ public class UpdateBulletinRequestHandler : IRequestHandler<UpdateBulletinReques
     }
 
     /// <summary>
-    /// Sends the file as a data URL; returns an empty string on any failure instead of throwing.
+    /// Sends the file as a data URL; any failure is logged and then rethrown.
     /// </summary>
     private async Task<string> UploadPdfAsync(IFormFile file, CancellationToken cancellationToken)
     {
@@ -145,7 +144,7 @@ public class UpdateBulletinRequestHandler : IRequestHandler<UpdateBulletinReques
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error uploading PDF {FileName}", file.FileName);
-            return string.Empty;
+            throw;
         }
     }
 }
