@@ -97,6 +97,8 @@ public class PublicationsTests(ApiFixture app)
         Assert.Equal(new Dictionary<string, bool> { ["Checklists"] = false, ["News"] = true }, dropdown);
 
         var otherAdmin = await app.OperatorUserAsync(admin, other);
+        Assert.Equal(HttpStatusCode.OK, (await otherAdmin.GetAsync($"{Categories}/list?operatorId={other}")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await otherAdmin.GetAsync($"{Categories}/list?operatorId={op}")).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await otherAdmin.DeleteAsync($"{Categories}/{first}")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync($"{Categories}/{first}")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await admin.DeleteAsync($"{Categories}/{second}")).StatusCode);

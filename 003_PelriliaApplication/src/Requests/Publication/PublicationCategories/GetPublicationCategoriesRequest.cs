@@ -86,14 +86,20 @@ namespace Pelrilia.Application.Requests.Publication.PublicationCategories
             CancellationToken cancellationToken)
         {
             // Only a missing operator id falls back to the caller's operator; an id the caller
-            // sends is kept as is. Guid.Parse throws if the claim holds text that is not a GUID.
+            // sends must be the caller's own operator unless the caller is Admin. Guid.Parse throws
+            // if the claim holds text that is not a GUID.
+            var currentOperatorId = _currentUser.GetOperatorId();
             if (!request.OperatorId.HasValue)
             {
-                var currentOperatorId = _currentUser.GetOperatorId();
                 if (!string.IsNullOrEmpty(currentOperatorId))
                 {
                     request.OperatorId = Guid.Parse(currentOperatorId);
                 }
+            }
+            else if (!_currentUser.IsInRole("Admin")
+                && (!Guid.TryParse(currentOperatorId, out var callerOperatorId) || callerOperatorId != request.OperatorId.Value))
+            {
+                throw new ForbiddenException("You cannot list categories for this operator.");
             }
 
             // A missing tenant becomes an empty string, so the filter then matches only rows whose
