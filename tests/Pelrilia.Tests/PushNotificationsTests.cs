@@ -42,6 +42,8 @@ public class PushNotificationsTests(ApiFixture app)
         await File.AppendAllTextAsync(Path.Combine(app.StandInData, "fcm", "unregistered.txt"), gone + "\n");
         tested = await (await admin.PostAsJsonAsync($"{Push}/{id}/test", new { testPushToken = gone })).Data();
         Assert.Equal("Device token is no longer valid", tested.GetProperty("error").GetString());
+        var recorded = await (await admin.GetAsync($"{Push}/{id}")).Data();
+        Assert.Equal(("Device token is no longer valid", "Device token is no longer valid"), (recorded.GetProperty("lastTestResult").GetString(), recorded.GetProperty("lastError").GetString()));
 
         Assert.Equal(HttpStatusCode.OK, (await admin.PostAsJsonAsync($"{Push}/{id}/toggle-status", new { id, isEnabled = false })).StatusCode);
         Assert.False((await (await admin.GetAsync($"{Push}/{id}")).Data()).GetProperty("isEnabled").GetBoolean());

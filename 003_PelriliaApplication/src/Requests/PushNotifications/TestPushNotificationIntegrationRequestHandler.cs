@@ -14,14 +14,14 @@ namespace Pelrilia.Application.Requests.PushNotifications;
 /// </summary>
 public class TestPushNotificationIntegrationRequestHandler : IRequestHandler<TestPushNotificationIntegrationRequest, TestPushNotificationResult>
 {
-    private readonly IReadRepository<PushNotificationIntegration> _repository;
+    private readonly IRepository<PushNotificationIntegration> _repository;
     private readonly IPushNotificationService _pushNotificationService;
     private readonly ICurrentUser _currentUser;
     private readonly IUserService _userService;
     private readonly ILogger<TestPushNotificationIntegrationRequestHandler> _logger;
 
     public TestPushNotificationIntegrationRequestHandler(
-        IReadRepository<PushNotificationIntegration> repository,
+        IRepository<PushNotificationIntegration> repository,
         IPushNotificationService pushNotificationService,
         ICurrentUser currentUser,
         IUserService userService,
@@ -104,6 +104,8 @@ public class TestPushNotificationIntegrationRequestHandler : IRequestHandler<Tes
                 integration.ClearError();
             }
 
+            await _repository.UpdateAsync(integration, cancellationToken);
+
             return new TestPushNotificationResult
             {
                 Success = result.Success,
@@ -114,9 +116,8 @@ public class TestPushNotificationIntegrationRequestHandler : IRequestHandler<Tes
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error testing push notification integration {IntegrationId}", request.Id);
-            // The integration is loaded through a read repository and nothing here saves it, so
-            // whether these recorded values persist depends on the repository's change tracking.
             integration.RecordError(ex.Message, DateTime.UtcNow);
+            await _repository.UpdateAsync(integration, cancellationToken);
             return new TestPushNotificationResult
             {
                 Success = false,
