@@ -73,6 +73,7 @@ public class FoundationTests(ApiFixture app)
         var dropdown = await (await client.GetAsync($"{plans}/dropdown")).Data();
         Assert.Contains(dropdown.EnumerateArray(), p => p.GetProperty("name").GetString() == "Plan A");
 
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PutAsJsonAsync($"{plans}/{id}", new { id, maxUsers = -5 })).StatusCode);
         var updated = await client.PutAsJsonAsync($"{plans}/{id}", new { id, name = "Plan A+", price = 20m, maxUsers = 20, maxStorageMb = 900 });
         Assert.Equal(HttpStatusCode.OK, updated.StatusCode);
         var plan = await (await client.GetAsync($"{plans}/{id}")).Data();

@@ -28,14 +28,13 @@ public class CreateSubscriptionPlanRequestValidator : CustomValidator<CreateSubs
             .GreaterThanOrEqualTo(0)
             .WithMessage("Price must be zero or greater.");
 
-        // Any nonzero value passes, so -1 (unlimited) is accepted, but so is any other negative
-        // value.
+        // Only positive values or -1 (unlimited) are accepted.
         RuleFor(x => x.MaxUsers)
-            .NotEqual(0)
+            .Must(v => v > 0 || v == -1)
             .WithMessage("Max users must be positive or -1 for unlimited.");
 
         RuleFor(x => x.MaxStorageMb)
-            .NotEqual(0)
+            .Must(v => v > 0 || v == -1)
             .WithMessage("Max storage must be positive or -1 for unlimited.");
     }
 

@@ -51,14 +51,14 @@ public class UpdateSubscriptionPlanRequestValidator : CustomValidator<UpdateSubs
             .When(x => x.Price.HasValue)
             .WithMessage("Price must be zero or greater.");
 
-        // Only zero is rejected here; null skips the rule entirely.
+        // Only positive values or -1 are accepted here; null skips the rule entirely.
         RuleFor(x => x.MaxUsers)
-            .NotEqual(0)
+            .Must(v => v > 0 || v == -1)
             .When(x => x.MaxUsers.HasValue)
             .WithMessage("Max users must be positive or -1 for unlimited.");
 
         RuleFor(x => x.MaxStorageMb)
-            .NotEqual(0)
+            .Must(v => v > 0 || v == -1)
             .When(x => x.MaxStorageMb.HasValue)
             .WithMessage("Max storage must be positive or -1 for unlimited.");
     }
