@@ -27,8 +27,8 @@ public class OccurrenceReportNumberService : IOccurrenceReportNumberService, ITr
     /// </summary>
     public async Task<string> GenerateNextReportNumberAsync(Guid operatorId, CancellationToken cancellationToken = default)
     {
-        // The year is read once, so the sequence lookup, the new row and the fallback number all
-        // use the same year even if the call runs across midnight on New Year.
+        // The year is read once, so the sequence lookup and the new row both use the same year
+        // even if the call runs across midnight on New Year.
         var currentYear = DateTime.UtcNow.Year;
             
         try
@@ -67,16 +67,11 @@ public class OccurrenceReportNumberService : IOccurrenceReportNumberService, ITr
         }
         catch (Exception ex)
         {
-            // Any failure, a cancelled token included, is logged and answered with a time-based
-            // number, so callers always receive a string and never an exception.
+            // Any failure, a cancelled token included, is logged and passed on to the caller.
             _logger.LogError(ex, "Error generating report number for operator {OperatorId} year {Year}", 
                 operatorId, currentYear);
                 
-            // Fallback: generate based on current time
-            var fallbackNumber = $"OR-{currentYear}-{DateTime.UtcNow:MMddHHmmss}";
-            _logger.LogWarning("Using fallback report number: {ReportNumber}", fallbackNumber);
-            
-            return fallbackNumber;
+            throw;
         }
     }
 
