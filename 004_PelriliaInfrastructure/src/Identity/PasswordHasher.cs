@@ -20,8 +20,8 @@ internal class PasswordHasher : IPasswordHasher, ITransientService
     public bool VerifyPassword(string password, string hashedPassword)
     {
         var user = new ApplicationUser();
-        // Only an exact Success counts. A hash that verifies but returns SuccessRehashNeeded
-        // yields false here.
-        return _identityPasswordHasher.VerifyHashedPassword(user, hashedPassword, password) == PasswordVerificationResult.Success;
+        // Success and SuccessRehashNeeded both count as a match. A hash that verifies but returns
+        // SuccessRehashNeeded yields true here.
+        return _identityPasswordHasher.VerifyHashedPassword(user, hashedPassword, password) != PasswordVerificationResult.Failed;
     }
 }
