@@ -536,12 +536,22 @@ internal class RoleService : IRoleService, ITransientService
             }
         }
 
+        await using var transaction = await _db.Database.BeginTransactionAsync();
         // First delete document access records
         await _db.Set<RoleDocumentAccess>()
             .Where(x => x.RoleId == id)
             .ExecuteDeleteAsync();
         // Then delete the role
-        await _roleManager.DeleteAsync(role);
+        var deleteResult = await _roleManager.DeleteAsync(role);
+
+        if (!deleteResult.Succeeded)
+        {
+            throw new InternalServerException(
+                _localizer["Delete role failed"],
+                deleteResult.GetErrors(_localizer));
+        }
+
+        await transaction.CommitAsync();
 
         await _events.PublishAsync(new ApplicationRoleDeletedEvent(role.Id, roleName ?? string.Empty));
 
