@@ -32,7 +32,9 @@ internal partial class UserService : IUserService, ITransientService
         var adminRoleForCheck = await _roleManager.FindByNameAsync("Admin");
 
         if (await _userManager.IsInRoleAsync(user, "Admin")
-            && request.UserRoles.Any(a => !a.Enabled && a.RoleId == adminRoleForCheck.Id))
+            && request.UserRoles.Any(a => !a.Enabled && (string.IsNullOrWhiteSpace(a.RoleId)
+                ? string.Equals(a.RoleName, "Admin", StringComparison.OrdinalIgnoreCase)
+                : a.RoleId == adminRoleForCheck.Id)))
         {
             // The count includes this user, so a value of 2 means removal would leave one admin,
             // and it is rejected.
