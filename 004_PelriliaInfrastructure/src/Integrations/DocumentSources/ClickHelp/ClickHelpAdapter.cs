@@ -364,10 +364,10 @@ namespace Pelrilia.Infrastructure.Integrations.DocumentSources.ClickHelp;
                         p.Id.StartsWith(baseFolder + "_", StringComparison.OrdinalIgnoreCase)).ToList();
                 }
 
-                // Only CreatedOn is compared, with a strict greater-than. Publications with no
-                // CreatedOn are never reported, and one created exactly at lastSync is skipped.
+                // ModifiedOn, or CreatedOn when it is missing, is compared with a strict greater-than.
+                // Publications with neither date are never reported, and one changed exactly at lastSync is skipped.
                 var updatedPublications = publications
-                    .Where(p => p.CreatedOn.HasValue && p.CreatedOn.Value > lastSync)
+                    .Where(p => (p.ModifiedOn ?? p.CreatedOn) > lastSync)
                     .Select(p => MapProjectToDocumentMetadata(p))
                     .ToList();
 
