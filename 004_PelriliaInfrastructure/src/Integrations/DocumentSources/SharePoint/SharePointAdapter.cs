@@ -101,8 +101,8 @@ public class SharePointAdapter : IDocumentSourceAdapter
             string? folderId = null;
             string? driveId = null;
 
-            // Resolve folder path if configured and no delta link exists
-            if (!string.IsNullOrEmpty(_settings.FolderPath) && string.IsNullOrEmpty(_deltaLink))
+            // Resolve folder path if configured
+            if (!string.IsNullOrEmpty(_settings.FolderPath))
             {
                 (folderId, driveId) = await ResolveFolderAsync(cancellationToken);
             }
