@@ -1095,7 +1095,7 @@ public sealed class JotformService : IJotformService, IScopedService
         List<JotformFormDto> forms,
         CancellationToken cancellationToken)
     {
-        // A database failure here is logged and not rethrown. SyncFormsFromApiAsync still returns
+        // A database failure here is logged and rethrown, so SyncFormsFromApiAsync does not report
         // the API form count after such a failure.
         try
         {
@@ -1196,6 +1196,7 @@ public sealed class JotformService : IJotformService, IScopedService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error syncing forms to database");
+            throw;
         }
     }
 
