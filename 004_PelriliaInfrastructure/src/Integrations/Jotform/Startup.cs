@@ -7,8 +7,8 @@ namespace Pelrilia.Infrastructure.Integrations.Jotform;
 internal static class Startup
 {
     /// <summary>
-    /// Registers a typed HttpClient for JotformService and separately maps IJotformService to
-    /// JotformService with a scoped lifetime.
+    /// Registers a typed HttpClient for JotformService and resolves IJotformService through it,
+    /// with a scoped lifetime.
     /// </summary>
     internal static IServiceCollection AddJotformIntegration(
         this IServiceCollection services,
@@ -20,7 +20,7 @@ internal static class Startup
         });
         
         // Register Jotform service as scoped
-        services.AddScoped<IJotformService, JotformService>();
+        services.AddScoped<IJotformService>(sp => sp.GetRequiredService<JotformService>());
         
         return services;
     }
