@@ -88,9 +88,13 @@ public class ModuleRouteConvention : IApplicationModelConvention
             segments[1] = moduleVersionSegment;
         }
 
-        // Any second segment starting with "v" is taken as a version, so "api/values/..." also
-        // puts the module after "values".
-        if (segments.Count > 1 && segments[1].StartsWith("v", StringComparison.OrdinalIgnoreCase))
+        // A second segment that is the module version or "v" followed by a digit is taken as a
+        // version, so the module goes after it.
+        if (segments.Count > 1
+            && (segments[1].Equals(moduleVersionSegment, StringComparison.OrdinalIgnoreCase)
+                || (segments[1].Length > 1
+                    && segments[1].StartsWith("v", StringComparison.OrdinalIgnoreCase)
+                    && char.IsDigit(segments[1][1]))))
         {
             insertionIndex = 2;
         }
