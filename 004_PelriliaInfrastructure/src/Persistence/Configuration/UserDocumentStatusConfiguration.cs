@@ -38,7 +38,7 @@ public class UserDocumentStatusConfiguration : IEntityTypeConfiguration<UserDocu
 
         // Relationship to SyncedDocument
         builder.HasOne(uds => uds.Document)
-            .WithMany()
+            .WithMany(d => d.UserStatuses)
             .HasForeignKey(uds => uds.DocumentId)
             .OnDelete(DeleteBehavior.Cascade);
     }
