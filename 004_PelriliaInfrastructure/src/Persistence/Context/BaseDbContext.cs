@@ -319,8 +319,8 @@ public abstract class BaseDbContext : IdentityDbContext<ApplicationUser, Applica
                     entry.Entity.LastModifiedBy = userId;
                     break;
                 case EntityState.Modified:
-                    entry.Entity.LastModifiedOn = utcNow;
-                    entry.Entity.LastModifiedBy = userId;
+                    entry.Property(e => e.LastModifiedOn).CurrentValue = utcNow;
+                    entry.Property(e => e.LastModifiedBy).CurrentValue = userId;
                     break;
                 case EntityState.Deleted:
                     if (entry.Entity is ISoftDelete s)
@@ -361,7 +361,9 @@ public abstract class BaseDbContext : IdentityDbContext<ApplicationUser, Applica
                 UserId = userId
             };
             
-            var isSoftDelete = entry.Entity is ISoftDelete;
+            var isSoftDelete = entry.Entity is ISoftDelete
+                && entry.Property(nameof(ISoftDelete.DeletedOn)).OriginalValue == null
+                && entry.Property(nameof(ISoftDelete.DeletedOn)).CurrentValue != null;
             foreach (var property in entry.Properties)
             {
                 // Temporary values, such as keys the database has yet to generate, are only known
