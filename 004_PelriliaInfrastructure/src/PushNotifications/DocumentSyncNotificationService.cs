@@ -432,11 +432,12 @@ public class DocumentSyncNotificationService(
             var categoryName = category ?? "Uncategorized";
 
             // Find the operator's roles with access to these documents
+            var loadedDocIds = docs.Select(d => d.Id).ToList();
             var roleIdAndNames = await db.RoleDocumentAccesses
                 .AsNoTracking()
                 .Where(r =>
                     r.TenantId == tenantId
-                    && documentIds.Contains(r.DocumentId))
+                    && loadedDocIds.Contains(r.DocumentId))
                 .Join(
                     db.Roles.AsNoTracking(),
                     r => r.RoleId,
