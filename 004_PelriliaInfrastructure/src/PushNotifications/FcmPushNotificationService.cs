@@ -5,6 +5,8 @@ using Google.Apis.Auth.OAuth2;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using System.Collections.Concurrent;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using Pelrilia.Application.Common.Interfaces;
 using Pelrilia.Application.Common.Persistence;
@@ -13,7 +15,7 @@ using Pelrilia.Domain.Schema;
 namespace Pelrilia.Infrastructure.PushNotifications;
 
 /// <summary>
-/// Sends through one FirebaseApp per FCM project ID, using the current tenant's integration. Every
+/// Sends through one FirebaseApp per tenant, FCM project ID and credentials, using the current tenant's integration. Every
 /// send path returns one PushNotificationResult per attempted device, and its ErrorMessage always
 /// comes from a fixed set of strings.
 /// </summary>
@@ -39,9 +41,8 @@ public class FcmPushNotificationService(
     // Thread-safe cache for Firebase app instances
     private static readonly ConcurrentDictionary<string, FirebaseApp> _appCache = new();
     /// <summary>
-    /// Static, so the cache and lock are shared by all instances and tenants in the process. Two
-    /// tenants with the same FcmProjectId share whichever app was cached first, along with its
-    /// credentials.
+    /// Static, so the cache and lock are shared by all instances and tenants in the process. Entries
+    /// are keyed by tenant, FcmProjectId and stored credentials, so tenants never share an app.
     /// </summary>
     private static readonly SemaphoreSlim _appCreationLock = new(1, 1);
 
@@ -514,10 +515,15 @@ public class FcmPushNotificationService(
             var payload = notification.Payload.RootElement;
             foreach (var prop in payload.EnumerateObject())
             {
-                // Payload values must be JSON strings or null, since GetString throws on other
-                // kinds. Payload keys are written last, so they replace notification_id, type,
+                // String values are used as-is, null becomes empty, and other kinds use their raw
+                // JSON text. Payload keys are written last, so they replace notification_id, type,
                 // msg_type, module or action_url when the names collide.
-                data[prop.Name] = prop.Value.GetString() ?? string.Empty;
+                data[prop.Name] = prop.Value.ValueKind switch
+                {
+                    JsonValueKind.String => prop.Value.GetString() ?? string.Empty,
+                    JsonValueKind.Null => string.Empty,
+                    _ => prop.Value.GetRawText()
+                };
             }
         }
 
@@ -580,8 +586,9 @@ public class FcmPushNotificationService(
             throw new InvalidOperationException("FCM ProjectId is required");
         }
 
-        // Create unique app name based on project ID to avoid conflicts
-        var appName = integration.FcmProjectId;
+        // Create unique app name based on tenant, project ID and credentials to avoid conflicts
+        var credentialHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(integration.FcmServiceAccountJson ?? string.Empty)));
+        var appName = $"{_currentTenant?.Id}:{integration.FcmProjectId}:{credentialHash}";
 
         // Check cache first
         if (_appCache.TryGetValue(appName, out var cachedApp))
