@@ -1,39 +1,9 @@
-using Pelrilia.Application.Common.Exceptions;
+using MediatR;
 
 namespace Pelrilia.Application.Requests.Directory.Contacts;
 
-public class ActivateContactRequestValidator : CustomValidator<ActivateContactRequest>
-{
-    public ActivateContactRequestValidator()
-    {
-        _ = RuleFor(x => x.Id)
-            .NotEmpty()
-            .WithMessage("Contact ID is required.");
-    }
-}
-
-public class ActivateContactRequestHandler(
-    IRepository<Domain.Schema.OperatorContact> repository,
-    ICurrentUser currentUser,
-    IStringLocalizer<ActivateContactRequestHandler> localizer)
-    : IRequestHandler<ActivateContactRequest>
-{
-    public async Task Handle(ActivateContactRequest request, CancellationToken cancellationToken)
-    {
-        var tenantId = currentUser.GetTenant()!;
-
-        var entity = await repository.GetByIdAsync(request.Id, cancellationToken)
-            ?? throw new NotFoundException(localizer["Contact not found."]);
-
-        // Verify access permission
-        if (entity.TenantId != tenantId)
-        {
-            throw new UnauthorizedException(localizer["Access denied."]);
-        }
-
-        // Activate the contact
-        entity.Activate();
-
-        await repository.UpdateAsync(entity, cancellationToken);
-    }
-}
+/// <summary>
+/// Запрос на активацию контакта.
+/// </summary>
+/// <param name="Id">Идентификатор.</param>
+public record ActivateContactRequest(Guid Id) : IRequest;
