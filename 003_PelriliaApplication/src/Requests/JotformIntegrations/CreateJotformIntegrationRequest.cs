@@ -1,143 +1,122 @@
+using System;
 using MediatR;
-using Microsoft.Extensions.Logging;
-using Pelrilia.Application.Common.Exceptions;
-using Pelrilia.Application.Common.Interfaces;
-using Pelrilia.Application.Common.Persistence;
-using Pelrilia.Application.Common.Specification;
-using Pelrilia.Application.Identity.Users;
-using Pelrilia.Core.Domain.Schema;
+using Pelrilia.Application.Common.Validation;
 
-namespace Pelrilia.Application.Requests.JotformIntegrations;
-
-/// <summary>
-/// Handler for creating a new Jotform integration.
-/// </summary>
-public class CreateJotformIntegrationRequestHandler : IRequestHandler<CreateJotformIntegrationRequest, Guid>
+namespace Pelrilia.Application.Requests.JotformIntegrations
 {
-    private readonly IRepository<JotformIntegration> _repository;
-    private readonly ICurrentUser _currentUser;
-    private readonly ICredentialEncryptionService _encryptionService;
-    private readonly IUserService _userService;
-    private readonly ILogger<CreateJotformIntegrationRequestHandler> _logger;
-
     /// <summary>
-    /// Initializes a new instance of the <see cref="CreateJotformIntegrationRequestHandler"/> class.
+    /// Request to create a new Jotform integration.
     /// </summary>
-    /// <param name="repository">The repository for JotformIntegration entities.</param>
-    /// <param name="currentUser">The current user service.</param>
-    /// <param name="encryptionService">The credential encryption service.</param>
-    /// <param name="userService">Used to resolve the operator for non-admin users.</param>
-    /// <param name="logger">The logger instance.</param>
-    public CreateJotformIntegrationRequestHandler(
-        IRepository<JotformIntegration> repository,
-        ICurrentUser currentUser,
-        ICredentialEncryptionService encryptionService,
-        IUserService userService,
-        ILogger<CreateJotformIntegrationRequestHandler> logger)
+    public class CreateJotformIntegrationRequest : IRequest<Guid>
     {
-        _repository = repository;
-        _currentUser = currentUser;
-        _encryptionService = encryptionService;
-        _userService = userService;
-        _logger = logger;
+        /// <summary>
+        /// Gets or sets the operator ID that this integration belongs to.
+        /// </summary>
+        public Guid OperatorId { get; set; }
+
+        /// <summary>
+        /// Gets or sets the integration name for identification purposes.
+        /// </summary>
+        public string Name { get; set; } = null!;
+
+        /// <summary>
+        /// Gets or sets the Jotform API key for authentication.
+        /// </summary>
+        public string ApiKey { get; set; } = null!;
+
+        /// <summary>
+        /// Gets or sets the Jotform team ID (optional).
+        /// </summary>
+        public string? TeamId { get; set; }
+
+        /// <summary>
+        /// Gets or sets the base URL for the Jotform API.
+        /// </summary>
+        public string? BaseUrl { get; set; }
+
+        /// <summary>
+        /// Gets or sets the request timeout in seconds.
+        /// </summary>
+        public int? TimeoutSeconds { get; set; }
+
+        /// <summary>
+        /// Gets or sets the maximum number of retries for failed requests.
+        /// </summary>
+        public int? MaxRetries { get; set; }
+
+        /// <summary>
+        /// Gets or sets the maximum number of concurrent API requests.
+        /// </summary>
+        public int? MaxConcurrentRequests { get; set; }
+
+        /// <summary>
+        /// Gets or sets whether request logging is enabled.
+        /// </summary>
+        public bool? EnableRequestLogging { get; set; }
     }
 
     /// <summary>
-    /// Handles the creation of a new Jotform integration request.
+    /// Validator for CreateJotformIntegrationRequest.
     /// </summary>
-    /// <param name="request">The create Jotform integration request.</param>
-    /// <param name="cancellationToken">The cancellation token.</param>
-    /// <returns>The unique identifier of the created Jotform integration.</returns>
-    /// <exception cref="UnauthorizedException">Thrown when the user tries to create integration for a different operator.</exception>
-    /// <exception cref="ConflictException">
-    /// Thrown when the operator already has an active integration or when an integration with the same name 
-    /// already exists for the same operator.
-    /// </exception>
-    public async Task<Guid> Handle(CreateJotformIntegrationRequest request, CancellationToken cancellationToken)
+    public class CreateJotformIntegrationRequestValidator : CustomValidator<CreateJotformIntegrationRequest>
     {
-        // The operator is taken from the request even for admins, so an empty ID is rejected
-        // before any role check or lookup runs.
-        var operatorId = request.OperatorId;
-        if (operatorId == Guid.Empty)
+        /// <summary>
+        /// Initializes a new instance of the <see cref="CreateJotformIntegrationRequestValidator"/> class.
+        /// </summary>
+        public CreateJotformIntegrationRequestValidator()
         {
-            throw new UnauthorizedException("Operator ID is required.");
+            // NotEmpty on a Guid rejects Guid.Empty, so a request that omits the operator is
+            // refused here rather than reaching the handler with an all-zero ID.
+            RuleFor(p => p.OperatorId)
+                .NotEmpty()
+                .WithMessage("Operator ID is required.");
+
+            // The single message covers both rules, so an empty name and a 201-character name
+            // produce the same text.
+            RuleFor(p => p.Name)
+                .NotEmpty()
+                .MaximumLength(200)
+                .WithMessage("Integration name is required and must not exceed 200 characters.");
+
+            // The length check applies to the raw string, so a ten-space key fails NotEmpty but
+            // any ten visible characters pass.
+            RuleFor(p => p.ApiKey)
+                .NotEmpty()
+                .MinimumLength(10)
+                .WithMessage("API Key is required and must be at least 10 characters.");
+
+            // A null or empty team ID skips the rule entirely; only a supplied value is limited to
+            // 100 characters.
+            RuleFor(p => p.TeamId)
+                .MaximumLength(100)
+                .When(p => !string.IsNullOrEmpty(p.TeamId));
+
+            // Only absolute URLs pass, so a relative path such as "/api" is rejected while any
+            // scheme, not just https, is accepted.
+            RuleFor(p => p.BaseUrl)
+                .Must(url => string.IsNullOrEmpty(url) || Uri.TryCreate(url, UriKind.Absolute, out _))
+                .WithMessage("Base URL must be a valid absolute URL.")
+                .When(p => !string.IsNullOrEmpty(p.BaseUrl));
+
+            // A null timeout is not checked, leaving the default to whatever consumes the request;
+            // a supplied value must be 1 to 300 inclusive.
+            RuleFor(p => p.TimeoutSeconds)
+                .InclusiveBetween(1, 300)
+                .WithMessage("Timeout must be between 1 and 300 seconds.")
+                .When(p => p.TimeoutSeconds.HasValue);
+
+            // Zero is allowed, meaning a failed call is not retried; the upper bound is 10.
+            RuleFor(p => p.MaxRetries)
+                .InclusiveBetween(0, 10)
+                .WithMessage("Max retries must be between 0 and 10.")
+                .When(p => p.MaxRetries.HasValue);
+
+            // The lower bound is 1 because zero concurrent requests would leave no call able to
+            // run.
+            RuleFor(p => p.MaxConcurrentRequests)
+                .InclusiveBetween(1, 50)
+                .WithMessage("Max concurrent requests must be between 1 and 50.")
+                .When(p => p.MaxConcurrentRequests.HasValue);
         }
-
-        // Admins may create for any operator; everyone else must match the operator resolved for
-        // their own account.
-        if (!_currentUser.IsInRole("Admin"))
-        {
-            var currentUserOperatorId = await JotformIntegrationOperatorAccess.ResolveCurrentUserOperatorIdAsync(
-                _currentUser,
-                _userService,
-                cancellationToken);
-            if (operatorId != currentUserOperatorId)
-            {
-                throw new UnauthorizedException("You can only create Jotform integrations for your own operator.");
-            }
-        }
-
-        // Check if operator already has an active integration
-        var existingActiveIntegration = await _repository
-            .FirstOrDefaultAsync(new GetActiveJotformIntegrationByOperatorSpecification(operatorId, _currentUser.GetTenant()), cancellationToken);
-        // Only one active integration per operator is allowed, so this check comes before the name
-        // check and reports the active one by name.
-        if (existingActiveIntegration is not null)
-        {
-            throw new ConflictException(
-                $"Your operator already has an active Jotform integration ('{existingActiveIntegration.Name}'). " +
-                "Please deactivate it before creating a new one, or update the existing integration instead.");
-        }
-
-        // Check for duplicate name per operator
-        var existingIntegration = await _repository
-            .FirstOrDefaultAsync(new GetJotformIntegrationByNameSpecification(request.Name, operatorId, _currentUser.GetTenant()), cancellationToken);
-        // Names are unique per operator and tenant, not globally; inactive integrations still
-        // count as duplicates.
-        if (existingIntegration is not null)
-        {
-            throw new ConflictException($"A Jotform integration with name '{request.Name}' already exists for your operator.");
-        }
-
-        // Encrypt the API key
-        var encryptedApiKey = _encryptionService.Encrypt(request.ApiKey);
-
-        // Create the integration
-        var integration = new JotformIntegration(operatorId, request.Name, encryptedApiKey);
-
-        // If custom configuration is provided, update it
-        if (!string.IsNullOrEmpty(request.BaseUrl) ||
-            !string.IsNullOrEmpty(request.TeamId) ||
-            request.TimeoutSeconds.HasValue ||
-            request.MaxRetries.HasValue ||
-            request.MaxConcurrentRequests.HasValue ||
-            request.EnableRequestLogging.HasValue)
-        {
-            // Update returns the integration, and the result replaces the local so the configured
-            // instance is the one saved. The block runs only when at least one optional setting
-            // was sent, so a bare request keeps the entity's own defaults.
-            integration = integration.Update(
-                integration.Name,
-                request.TeamId,
-                !string.IsNullOrEmpty(request.BaseUrl) ? request.BaseUrl : integration.BaseUrl,
-                request.TimeoutSeconds ?? integration.TimeoutSeconds,
-                request.MaxRetries ?? integration.MaxRetries,
-                request.MaxConcurrentRequests ?? integration.MaxConcurrentRequests,
-                integration.IsActive,
-                request.EnableRequestLogging ?? integration.EnableRequestLogging);
-        }
-
-        // Nothing is stored until every check above has passed, so a conflict leaves no partial
-        // row behind.
-        await _repository.AddAsync(integration, cancellationToken);
-
-        _logger.LogInformation(
-            "Created Jotform integration {IntegrationId} for operator {OperatorId}",
-            integration.Id,
-            operatorId);
-
-        // The ID is read after AddAsync so any value the repository assigns on insert is the one
-        // returned.
-        return integration.Id;
     }
 }

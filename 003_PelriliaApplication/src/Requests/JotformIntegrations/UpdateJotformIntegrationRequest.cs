@@ -1,125 +1,123 @@
+using System;
 using MediatR;
-using Microsoft.Extensions.Logging;
-using Pelrilia.Application.Common.Exceptions;
-using Pelrilia.Application.Common.Interfaces;
-using Pelrilia.Application.Common.Persistence;
-using Pelrilia.Application.Common.Specification;
-using Pelrilia.Application.Identity.Users;
-using Pelrilia.Core.Domain.Schema;
+using Pelrilia.Application.Common.Validation;
 
-namespace Pelrilia.Application.Requests.JotformIntegrations;
-
-/// <summary>
-/// Handler for updating an existing Jotform integration.
-/// </summary>
-public class UpdateJotformIntegrationRequestHandler : IRequestHandler<UpdateJotformIntegrationRequest, Guid>
+namespace Pelrilia.Application.Requests.JotformIntegrations
 {
-    private readonly IRepository<JotformIntegration> _repository;
-    private readonly ICurrentUser _currentUser;
-    private readonly ICredentialEncryptionService _encryptionService;
-    private readonly IUserService _userService;
-    private readonly ILogger<UpdateJotformIntegrationRequestHandler> _logger;
-
     /// <summary>
-    /// Initializes a new instance of the <see cref="UpdateJotformIntegrationRequestHandler"/> class.
+    /// Request to update an existing Jotform integration.
     /// </summary>
-    /// <param name="repository">The repository for JotformIntegration entities.</param>
-    /// <param name="currentUser">The current user service.</param>
-    /// <param name="encryptionService">The credential encryption service.</param>
-    /// <param name="userService">Used to resolve the operator for non-admin users.</param>
-    /// <param name="logger">The logger instance.</param>
-    public UpdateJotformIntegrationRequestHandler(
-        IRepository<JotformIntegration> repository,
-        ICurrentUser currentUser,
-        ICredentialEncryptionService encryptionService,
-        IUserService userService,
-        ILogger<UpdateJotformIntegrationRequestHandler> logger)
+    public class UpdateJotformIntegrationRequest : IRequest<Guid>
     {
-        _repository = repository;
-        _currentUser = currentUser;
-        _encryptionService = encryptionService;
-        _userService = userService;
-        _logger = logger;
+        /// <summary>
+        /// Gets or sets the integration ID to update.
+        /// </summary>
+        public Guid Id { get; set; }
+
+        /// <summary>
+        /// Gets or sets the integration name for identification purposes.
+        /// </summary>
+        public string Name { get; set; } = null!;
+
+        /// <summary>
+        /// Gets or sets the Jotform API key for authentication.
+        /// </summary>
+        public string? ApiKey { get; set; }
+
+        /// <summary>
+        /// Gets or sets the Jotform team ID (optional).
+        /// </summary>
+        public string? TeamId { get; set; }
+
+        /// <summary>
+        /// Gets or sets the base URL for the Jotform API.
+        /// </summary>
+        public string? BaseUrl { get; set; }
+
+        /// <summary>
+        /// Gets or sets the request timeout in seconds.
+        /// </summary>
+        public int? TimeoutSeconds { get; set; }
+
+        /// <summary>
+        /// Gets or sets the maximum number of retries for failed requests.
+        /// </summary>
+        public int? MaxRetries { get; set; }
+
+        /// <summary>
+        /// Gets or sets the maximum number of concurrent API requests.
+        /// </summary>
+        public int? MaxConcurrentRequests { get; set; }
+
+        /// <summary>
+        /// Gets or sets whether the integration is active.
+        /// </summary>
+        public bool IsActive { get; set; }
+
+        /// <summary>
+        /// Gets or sets whether request logging is enabled.
+        /// </summary>
+        public bool? EnableRequestLogging { get; set; }
     }
 
     /// <summary>
-    /// Handles the update of a Jotform integration request.
+    /// Validator for UpdateJotformIntegrationRequest.
     /// </summary>
-    /// <param name="request">The update Jotform integration request.</param>
-    /// <param name="cancellationToken">The cancellation token.</param>
-    /// <returns>The unique identifier of the updated Jotform integration.</returns>
-    /// <exception cref="UnauthorizedException">Thrown when the user tries to update integration for a different operator.</exception>
-    /// <exception cref="NotFoundException">Thrown when the Jotform integration with the specified ID is not found.</exception>
-    public async Task<Guid> Handle(UpdateJotformIntegrationRequest request, CancellationToken cancellationToken)
+    public class UpdateJotformIntegrationRequestValidator : CustomValidator<UpdateJotformIntegrationRequest>
     {
-        // The lookup is scoped to the caller's tenant, so an integration in another tenant reports
-        // not found rather than unauthorized.
-        var getByIdSpec = new GetJotformIntegrationByIdSpecification(request.Id, _currentUser.GetTenant());
-        var integration = await _repository
-            .FirstOrDefaultAsync(getByIdSpec, cancellationToken);
-
-        if (integration is null)
+        /// <summary>
+        /// Initializes a new instance of the <see cref="UpdateJotformIntegrationRequestValidator"/> class.
+        /// </summary>
+        public UpdateJotformIntegrationRequestValidator()
         {
-            throw new NotFoundException("Jotform integration not found.");
+            // Guid.Empty is rejected, so the handler always receives a real ID to look up.
+            RuleFor(p => p.Id)
+                .NotEmpty()
+                .WithMessage("Integration ID is required.");
+
+            // Name is required on every update, unlike the other fields, so callers must resend
+            // the current name even when changing something else.
+            RuleFor(p => p.Name)
+                .NotEmpty()
+                .MaximumLength(200)
+                .WithMessage("Integration name is required and must not exceed 200 characters.");
+
+            // A null or empty key skips validation, which lets an update leave the stored key
+            // alone; a supplied key must have at least 10 characters.
+            RuleFor(p => p.ApiKey)
+                .NotEmpty()
+                .MinimumLength(10)
+                .WithMessage("API Key must be at least 10 characters if provided.")
+                .When(p => !string.IsNullOrEmpty(p.ApiKey));
+
+            // The team ID limit of 100 characters applies only when a value is given.
+            RuleFor(p => p.TeamId)
+                .MaximumLength(100)
+                .When(p => !string.IsNullOrEmpty(p.TeamId));
+
+            // Blank base URLs are allowed; a supplied one must parse as an absolute URI.
+            RuleFor(p => p.BaseUrl)
+                .Must(url => string.IsNullOrEmpty(url) || Uri.TryCreate(url, UriKind.Absolute, out _))
+                .WithMessage("Base URL must be a valid absolute URL.")
+                .When(p => !string.IsNullOrEmpty(p.BaseUrl));
+
+            // Same 1 to 300 second range as on create; null skips the check.
+            RuleFor(p => p.TimeoutSeconds)
+                .InclusiveBetween(1, 300)
+                .WithMessage("Timeout must be between 1 and 300 seconds.")
+                .When(p => p.TimeoutSeconds.HasValue);
+
+            // Zero retries is valid; a null value is not checked.
+            RuleFor(p => p.MaxRetries)
+                .InclusiveBetween(0, 10)
+                .WithMessage("Max retries must be between 0 and 10.")
+                .When(p => p.MaxRetries.HasValue);
+
+            // At least one concurrent request, at most 50, when a value is supplied.
+            RuleFor(p => p.MaxConcurrentRequests)
+                .InclusiveBetween(1, 50)
+                .WithMessage("Max concurrent requests must be between 1 and 50.")
+                .When(p => p.MaxConcurrentRequests.HasValue);
         }
-
-        // Ownership is checked only after the integration is loaded, because its operator is what
-        // the caller is compared against.
-        if (!_currentUser.IsInRole("Admin"))
-        {
-            var currentUserOperatorId = await JotformIntegrationOperatorAccess.ResolveCurrentUserOperatorIdAsync(
-                _currentUser,
-                _userService,
-                cancellationToken);
-            JotformIntegrationOperatorAccess.EnsureNonAdminOwnsIntegration(
-                _currentUser,
-                currentUserOperatorId,
-                integration);
-        }
-
-        // Check for duplicate name within the same operator (scoped query)
-        if (!string.IsNullOrEmpty(request.Name) && integration.Name != request.Name)
-        {
-            var existingIntegration = await _repository
-                .FirstOrDefaultAsync(new GetJotformIntegrationByNameSpecification(request.Name, integration.OperatorId, _currentUser.GetTenant()), cancellationToken);
-
-            // The ID comparison keeps the integration's own record from counting as a duplicate of
-            // itself.
-            if (existingIntegration is not null && existingIntegration.Id != request.Id)
-            {
-                throw new ConflictException($"A Jotform integration with name '{request.Name}' already exists for your operator.");
-            }
-        }
-
-        // Update the integration configuration
-        string? encryptedApiKey = null;
-
-        // An empty or missing key leaves the stored key untouched; only a non-empty value replaces
-        // it.
-        if (!string.IsNullOrEmpty(request.ApiKey))
-        {
-            encryptedApiKey = _encryptionService.Encrypt(request.ApiKey);
-            integration.UpdateApiKey(encryptedApiKey);
-        }
-
-        // TeamId and IsActive are passed straight through, so omitting TeamId clears it and
-        // omitting IsActive sets false. Other optional fields fall back to the current values when
-        // absent.
-        integration.Update(
-            !string.IsNullOrEmpty(request.Name) ? request.Name : integration.Name,
-            request.TeamId,
-            !string.IsNullOrEmpty(request.BaseUrl) ? request.BaseUrl : integration.BaseUrl,
-            request.TimeoutSeconds ?? integration.TimeoutSeconds,
-            request.MaxRetries ?? integration.MaxRetries,
-            request.MaxConcurrentRequests ?? integration.MaxConcurrentRequests,
-            request.IsActive,
-            request.EnableRequestLogging ?? integration.EnableRequestLogging);
-
-        // The key change and the settings change are saved together in this single update.
-        await _repository.UpdateAsync(integration, cancellationToken);
-
-        _logger.LogInformation("Updated Jotform integration {IntegrationId}", integration.Id);
-
-        return integration.Id;
     }
 }
