@@ -1,3 +1,0 @@
-namespace Pelrilia.Application.Requests.Operators;
-
-public record ActivateOperatorRequest(Guid Id) : IRequest;

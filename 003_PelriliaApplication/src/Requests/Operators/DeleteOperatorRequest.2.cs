@@ -1,7 +1,0 @@
-using MediatR;
-
-namespace Pelrilia.Application.Requests.Operators;
-/// <summary>
-/// Record equality compares Id, so two requests for one operator are equal.
-/// </summary>
-public record DeleteOperatorRequest(Guid Id) : IRequest;
