@@ -20,8 +20,7 @@ internal class PasswordHasher : IPasswordHasher, ITransientService
     public bool VerifyPassword(string password, string hashedPassword)
     {
         var user = new ApplicationUser();
-        // Success and SuccessRehashNeeded both count as a match. A hash that verifies but returns
-        // SuccessRehashNeeded yields true here.
+        // Success and SuccessRehashNeeded both count as a match.
         return _identityPasswordHasher.VerifyHashedPassword(user, hashedPassword, password) != PasswordVerificationResult.Failed;
     }
 }
