@@ -48,6 +48,9 @@ public class OccurrencesTests(ApiFixture app)
 
         var update = Form(("id", id), ("operatorId", operatorId), ("location", "Runway 27"), ("files", new Upload("more.png", "more", "image/png")));
         Assert.Equal(HttpStatusCode.OK, (await client.PutAsync($"{Occurrences}/{id}", update)).StatusCode);
+        var stranger = await app.OperatorUserAsync(client, (await OperatorsTests.CreateAsync(client)).Id);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await stranger.PutAsync($"{Occurrences}/{id}", Form(("id", id), ("operatorId", operatorId), ("location", "Elsewhere")))).StatusCode);
+        Assert.Empty((await stranger.GetDataAsync($"{Occurrences}/list?operatorId={operatorId}")).GetProperty("data").EnumerateArray());
         Assert.Equal(3, (await client.GetDataAsync($"{Occurrences}/{id}")).GetProperty("files").GetArrayLength());
         var replaceFiles = Form(("id", id), ("operatorId", operatorId), ("deleteExistingFiles", "true"), ("files", new Upload("b1.pdf", "pdf", "application/pdf")));
         Assert.Equal(HttpStatusCode.OK, (await client.PutAsync($"{Occurrences}/{id}", replaceFiles)).StatusCode);
@@ -106,6 +109,12 @@ public class OccurrencesTests(ApiFixture app)
         Assert.DoesNotContain(active.EnumerateArray(), t => t.GetProperty("id").GetGuid() == second);
         var dropdown = await client.GetDataAsync($"{ReportTypes}/dropdown?operatorId={operatorId}");
         Assert.Equal("Incidents", Assert.Single(dropdown.EnumerateArray()).GetProperty("name").GetString());
+        var stranger = await app.OperatorUserAsync(client, (await OperatorsTests.CreateAsync(client)).Id);
+        Assert.Empty((await stranger.GetDataAsync($"{ReportTypes}/list?operatorId={operatorId}")).GetProperty("data").EnumerateArray());
+        Assert.Empty((await stranger.GetDataAsync($"{ReportTypes}/dropdown?operatorId={operatorId}")).EnumerateArray());
+        var noOperator = Unique("n");
+        await app.CreateUserAsync(client, noOperator);
+        Assert.Empty((await (await app.LoginAsync($"{noOperator}@tenant.example", "Secret123")).GetDataAsync($"{ReportTypes}/active")).EnumerateArray());
 
         Assert.Equal(HttpStatusCode.OK, (await client.DeleteAsync($"{ReportTypes}/{id}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"{ReportTypes}/{id}")).StatusCode);
@@ -130,6 +139,8 @@ public class OccurrencesTests(ApiFixture app)
         Assert.Equal(child, Assert.Single(tree.GetProperty("children").EnumerateArray()).GetProperty("id").GetGuid());
         Assert.Equal(root, Assert.Single((await client.GetDataAsync($"{Categories}/root?operatorId={operatorId}")).EnumerateArray()).GetProperty("id").GetGuid());
         Assert.Equal(2, (await client.GetDataAsync($"{Categories}/dropdown?operatorId={operatorId}")).GetArrayLength());
+        var stranger = await app.OperatorUserAsync(client, (await OperatorsTests.CreateAsync(client)).Id);
+        Assert.Empty((await stranger.GetDataAsync($"{Categories}/dropdown?operatorId={operatorId}")).EnumerateArray());
 
         var update = await client.PutAsJsonAsync($"{Categories}/{child}", new { id = child, name = "Icing", isActive = false });
         Assert.Equal(HttpStatusCode.OK, update.StatusCode);

@@ -11,8 +11,19 @@ public class GetOccurrencesRequestHandler(IReadRepository<Domain.Schema.Occurren
 {
     public async Task<PaginationResponse<OccurrenceDto>> Handle(GetOccurrencesRequest request, CancellationToken cancellationToken)
     {
+        // Non-admins see only their own operator's occurrences; without a usable operator id the
+        // list is empty.
+        if (!currentUser.IsInRole("Admin"))
+        {
+            if (!Guid.TryParse(currentUser.GetOperatorId(), out var operatorId))
+            {
+                return new PaginationResponse<OccurrenceDto>(new List<OccurrenceDto>(), 0, request.PageNumber, request.PageSize);
+            }
+
+            request.OperatorId = operatorId;
+        }
         // As for report types: without an operator in the query, the user's own operator.
-        if (!request.OperatorId.HasValue && !string.IsNullOrEmpty(currentUser.GetOperatorId()))
+        else if (!request.OperatorId.HasValue && !string.IsNullOrEmpty(currentUser.GetOperatorId()))
         {
             request.OperatorId = Guid.Parse(currentUser.GetOperatorId()!);
         }

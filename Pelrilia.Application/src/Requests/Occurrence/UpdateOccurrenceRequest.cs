@@ -173,6 +173,26 @@ public class UpdateOccurrenceRequestHandler : IRequestHandler<UpdateOccurrenceRe
             throw new NotFoundException(_t["Occurrence not found."]);
         }
 
+        if (occurrence.TenantId != _currentUser.GetTenant())
+        {
+            throw new UnauthorizedException(_t["Access denied."]);
+        }
+
+        // Non-admins may update only occurrences of their own operator
+        if (!_currentUser.IsInRole("Admin"))
+        {
+            var operatorIdClaim = _currentUser.GetOperatorId();
+            if (string.IsNullOrWhiteSpace(operatorIdClaim) || !Guid.TryParse(operatorIdClaim, out var userOperatorId))
+            {
+                throw new UnauthorizedException(_t["Operator ID not found."]);
+            }
+
+            if (occurrence.OperatorId != userOperatorId)
+            {
+                throw new UnauthorizedException(_t["Access denied."]);
+            }
+        }
+
         // Handle file deletion if requested
         if (request.DeleteExistingFiles)
         {

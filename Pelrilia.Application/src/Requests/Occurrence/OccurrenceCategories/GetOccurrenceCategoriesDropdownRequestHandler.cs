@@ -20,12 +20,23 @@ public class GetOccurrenceCategoriesDropdownRequestHandler(
         CancellationToken cancellationToken
     )
     {
-        // Get current operator ID from user context if available and not overridden in request
-        if (!request.OperatorId.HasValue && !string.IsNullOrEmpty(currentUser.GetOperatorId()))
+        // Non-admins see only their own operator's categories; without a usable operator id the
+        // list is empty.
+        if (!currentUser.IsInRole("Admin"))
         {
-            // An explicit request operator overrides the user's own. With neither, the list covers
-            // all operators in the tenant. A non-Guid operator claim makes Guid.Parse throw a
-            // FormatException.
+            if (!Guid.TryParse(currentUser.GetOperatorId(), out var operatorId))
+            {
+                return new List<OccurrenceCategoryDropdownDto>();
+            }
+
+            request.OperatorId = operatorId;
+        }
+        // Get current operator ID from user context if available and not overridden in request
+        else if (!request.OperatorId.HasValue && !string.IsNullOrEmpty(currentUser.GetOperatorId()))
+        {
+            // An admin's explicit request operator overrides the admin's own. With neither, the
+            // list covers all operators in the tenant. A non-Guid operator claim makes Guid.Parse
+            // throw a FormatException.
             request.OperatorId = Guid.Parse(currentUser.GetOperatorId()!);
         }
 

@@ -51,8 +51,19 @@ public class GetActiveOccurrenceReportTypesRequestHandler : IRequestHandler<GetA
     /// <returns>A list of occurrence report type DTOs that are marked as active</returns>
     public async Task<List<OccurrenceReportTypeDto>> Handle(GetActiveOccurrenceReportTypesRequest request, CancellationToken cancellationToken)
     {
+        // Non-admins see only their own operator's report types; without a usable operator id the
+        // list is empty.
+        if (!_currentUser.IsInRole("Admin"))
+        {
+            if (!Guid.TryParse(_currentUser.GetOperatorId(), out var operatorId))
+            {
+                return new List<OccurrenceReportTypeDto>();
+            }
+
+            request.OperatorId = operatorId;
+        }
         // If OperatorId is not provided in request, use the one from the current user
-        if (!request.OperatorId.HasValue && !string.IsNullOrEmpty(_currentUser.GetOperatorId()))
+        else if (!request.OperatorId.HasValue && !string.IsNullOrEmpty(_currentUser.GetOperatorId()))
         {
             request.OperatorId = Guid.Parse(_currentUser.GetOperatorId()!);
         }

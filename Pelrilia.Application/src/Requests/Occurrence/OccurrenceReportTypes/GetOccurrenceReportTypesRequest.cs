@@ -101,8 +101,19 @@ public class GetOccurrenceReportTypesRequestHandler : IRequestHandler<GetOccurre
     /// <returns>A paginated response containing a list of occurrence report type DTOs and pagination metadata.</returns>
     public async Task<PaginationResponse<OccurrenceReportTypeDto>> Handle(GetOccurrenceReportTypesRequest request, CancellationToken cancellationToken)
     {
+        // Non-admins see only their own operator's report types; without a usable operator id the
+        // list is empty.
+        if (!_currentUser.IsInRole("Admin"))
+        {
+            if (!Guid.TryParse(_currentUser.GetOperatorId(), out var operatorId))
+            {
+                return new PaginationResponse<OccurrenceReportTypeDto>(new List<OccurrenceReportTypeDto>(), 0, request.PageNumber, request.PageSize);
+            }
+
+            request.OperatorId = operatorId;
+        }
         // If OperatorId is not provided in request, use the one from the current user
-        if (!request.OperatorId.HasValue && !string.IsNullOrEmpty(_currentUser.GetOperatorId()))
+        else if (!request.OperatorId.HasValue && !string.IsNullOrEmpty(_currentUser.GetOperatorId()))
         {
             request.OperatorId = Guid.Parse(_currentUser.GetOperatorId()!);
         }
