@@ -110,6 +110,8 @@ public class UsersTests(ApiFixture app)
         var tenantAdmin = await app.LoginAsync(adminEmail, app.AdminPassword, id);
         var own = await ListAsync(tenantAdmin, "all");
         Assert.Equal(adminEmail, Assert.Single(own).GetProperty("email").GetString());
+        await OperatorsTests.CreateAsync(root);
+        Assert.Empty(await tenantAdmin.ListAsync("/api/v1/operators/dropdown"));
         var lastAdmin = await tenantAdmin.PostAsJsonAsync($"{Users}/{own[0].GetProperty("id").GetString()}/roles", new { userRoles = new[] { new { roleName = "Admin", enabled = false } } });
         Assert.Equal(HttpStatusCode.Conflict, lastAdmin.StatusCode);
         Assert.Contains(await root.GetFromJsonAsync<JsonElement[]>($"{Tenants}/list") ?? [], t => t.GetProperty("id").GetString() == id);
