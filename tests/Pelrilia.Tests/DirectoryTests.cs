@@ -42,6 +42,7 @@ public class DirectoryTests(ApiFixture app)
 
         Assert.Equal(HttpStatusCode.OK, (await user.PostAsync($"{Links}/{id}/deactivate", null)).StatusCode);
         Assert.Empty((await (await user.GetAsync($"{Links}/list?operatorId={op}&isActive=true")).Data()).GetProperty("data").EnumerateArray());
+        Assert.Equal(HttpStatusCode.Unauthorized, (await (await app.OperatorUserAsync(admin, other)).PostAsync($"{Links}/{id}/activate", null)).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await user.PostAsync($"{Links}/{id}/activate", null)).StatusCode);
         Assert.True((await (await user.GetAsync($"{Links}/{id}")).Data()).GetProperty("isActive").GetBoolean());
 
@@ -82,6 +83,12 @@ public class DirectoryTests(ApiFixture app)
 
         Assert.Equal(HttpStatusCode.OK, (await admin.PutAsync($"{Contacts}/{quick}", Form(("id", quick), ("name", "Chief"), ("gridPosition", 3)))).StatusCode);
         Assert.Equal("Chief", (await (await admin.GetAsync($"{Contacts}/{quick}")).Data()).GetProperty("name").GetString());
+
+        var stranger = await app.OperatorUserAsync(admin, (await OperatorsTests.CreateAsync(admin)).Id);
+        foreach (var action in new[] { "deactivate", "activate" })
+        {
+            Assert.Equal(HttpStatusCode.Unauthorized, (await stranger.PostAsync($"{Contacts}/{quick}/{action}", null)).StatusCode);
+        }
 
         Assert.Equal(HttpStatusCode.OK, (await admin.PostAsync($"{Contacts}/{quick}/deactivate", null)).StatusCode);
         Assert.Empty(await admin.ListAsync($"{Contacts}/quick-call?operatorId={op}"));

@@ -31,6 +31,21 @@ public class ActivateContactRequestHandler(
             throw new UnauthorizedException(localizer["Access denied."]);
         }
 
+        // Authorization check: non-admins can only activate contacts for their own operator
+        if (!currentUser.IsInRole("Admin"))
+        {
+            var operatorIdClaim = currentUser.GetOperatorId();
+            if (string.IsNullOrWhiteSpace(operatorIdClaim) || !Guid.TryParse(operatorIdClaim, out var currentOperatorId))
+            {
+                throw new UnauthorizedException(localizer["Operator ID not found."]);
+            }
+
+            if (entity.OperatorId != currentOperatorId)
+            {
+                throw new UnauthorizedException(localizer["Access denied."]);
+            }
+        }
+
         // Activate the contact
         entity.Activate();
 

@@ -55,6 +55,21 @@ public class DeactivateContactRequestHandler(
             throw new UnauthorizedException(localizer["Access denied."]);
         }
 
+        // Authorization check: non-admins can only deactivate contacts for their own operator
+        if (!currentUser.IsInRole("Admin"))
+        {
+            var operatorIdClaim = currentUser.GetOperatorId();
+            if (string.IsNullOrWhiteSpace(operatorIdClaim) || !Guid.TryParse(operatorIdClaim, out var currentOperatorId))
+            {
+                throw new UnauthorizedException(localizer["Operator ID not found."]);
+            }
+
+            if (contact.OperatorId != currentOperatorId)
+            {
+                throw new UnauthorizedException(localizer["Access denied."]);
+            }
+        }
+
         contact.Deactivate();
         await repository.UpdateAsync(contact, cancellationToken);
     }

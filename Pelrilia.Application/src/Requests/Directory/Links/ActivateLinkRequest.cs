@@ -58,6 +58,17 @@ public class ActivateLinkRequestHandler : IRequestHandler<ActivateLinkRequest>
             throw new UnauthorizedException(_localizer["Access denied."]);
         }
 
+        // Operator Ownership Check
+        if (!_currentUser.IsInRole("Admin"))
+        {
+            var operatorIdString = _currentUser.GetOperatorId();
+            if (string.IsNullOrWhiteSpace(operatorIdString) || !Guid.TryParse(operatorIdString, out var currentUserOperatorId))
+                throw new UnauthorizedException(_localizer["Operator ID not found."]);
+
+            if (operatorLink.OperatorId != currentUserOperatorId)
+                throw new UnauthorizedException(_localizer["Access denied."]);
+        }
+
         // The state change happens on the loaded entity, so it is only persisted by the
         // UpdateAsync that follows.
         operatorLink.Activate();
