@@ -32,6 +32,7 @@ public class PublicationsTests(ApiFixture app)
 
         var list = await (await admin.GetAsync($"{Bulletins}/list?pageNumber=1&pageSize=10&operatorId={op}")).Data();
         Assert.Equal(id, Assert.Single(list.GetProperty("data").EnumerateArray()).GetProperty("id").GetGuid());
+        Assert.Equal(HttpStatusCode.Unauthorized, (await (await app.OperatorUserAsync(admin, other)).GetAsync($"{Bulletins}/list?operatorId={op}")).StatusCode);
 
         var updated = await opAdmin.PutAsync($"{Bulletins}/{id}", Form(("id", id), ("operatorId", op), ("title", "Spring ops"), ("file", new Upload("second.pdf", "second.pdf"))));
         Assert.Equal(HttpStatusCode.OK, updated.StatusCode);
@@ -41,6 +42,8 @@ public class PublicationsTests(ApiFixture app)
         Assert.Equal("second.pdf", await admin.GetStringAsync(secondUrl));
         Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync(firstUrl)).StatusCode);
 
+        Assert.Equal(HttpStatusCode.OK, (await opAdmin.PutAsync($"{Bulletins}/{id}", Form(("id", id), ("operatorId", op), ("isEnabled", "true")))).StatusCode);
+        Assert.Equal("Spring ops", (await (await admin.GetAsync($"{Bulletins}/{id}")).Data()).GetProperty("title").GetString());
         Assert.Equal(HttpStatusCode.OK, (await opAdmin.PostAsync($"{Bulletins}/{id}/toggle-enabled", null)).StatusCode);
         var disabled = await (await admin.GetAsync($"{Bulletins}/list?pageNumber=1&pageSize=10&operatorId={op}&isEnabled=false")).Data();
         Assert.Equal(id, Assert.Single(disabled.GetProperty("data").EnumerateArray()).GetProperty("id").GetGuid());

@@ -35,6 +35,15 @@ public class GetBulletinsRequestHandler : IRequestHandler<GetBulletinsRequest, P
 
     public async Task<PaginationResponse<BulletinDto>> Handle(GetBulletinsRequest request, CancellationToken cancellationToken)
     {
+        // A non-admin may name only the caller's own operator.
+        if (!_currentUser.IsInRole("Admin") && request.OperatorId.HasValue)
+        {
+            var currentOperatorId = _currentUser.GetOperatorId();
+            if (string.IsNullOrWhiteSpace(currentOperatorId) || !Guid.TryParse(currentOperatorId, out var currentOperatorIdGuid))
+                throw new UnauthorizedException("Operator ID not found.");
+            if (request.OperatorId.Value != currentOperatorIdGuid)
+                throw new UnauthorizedException("Access denied.");
+        }
         if (!request.OperatorId.HasValue && !string.IsNullOrEmpty(_currentUser.GetOperatorId()))
             request.OperatorId = Guid.Parse(_currentUser.GetOperatorId()!);
 

@@ -4,7 +4,7 @@ public class UpdateBulletinRequest : IRequest<Guid>
 {
     public Guid Id { get; set; }
     public Guid OperatorId { get; set; }
-    public string Title { get; set; } = string.Empty;
+    public string? Title { get; set; }
     public bool? IsEnabled { get; set; }
 
     /// <summary>Optional PDF file to upload.</summary>
