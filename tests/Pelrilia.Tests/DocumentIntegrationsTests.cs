@@ -79,6 +79,16 @@ public class DocumentIntegrationsTests(ApiFixture app)
         Assert.Equal(new Dictionary<string, bool> { ["a.pdf"] = false, ["b.pdf"] = true, ["c.pdf"] = false }, documents);
 
         Assert.Equal("Root", (await (await client.GetAsync($"{Dms}/{id}/folders")).Data()).GetProperty("data")[0].GetProperty("name").GetString());
+        await app.ScalarAsync("""
+            INSERT INTO "Pelrilia"."DocumentIntegrationFolder" ("Id", integration_id, external_folder_id, "Name", "Path", "IsActive", "CreatedBy", "CreatedOn", "LastModifiedBy", "TenantId")
+            VALUES (gen_random_uuid(), @i, 'sub', 'Sub', '/Sub', true, @i, now(), @i, @tenant)
+            """, ("i", id), ("tenant", app.RootTenant));
+        // One page each: two of the three documents, one of the two logs and of the two folders.
+        foreach (var (route, count) in new[] { ("documents?pageSize=2", 2), ("sync-logs?pageSize=1", 1), ("folders?pageSize=1", 1) })
+        {
+            Assert.Equal(count, (await (await client.GetAsync($"{Dms}/{id}/{route}")).Data()).GetProperty("data").GetArrayLength());
+        }
+
         Assert.True((await (await client.GetAsync($"{Dms}/health")).Data()).GetProperty("totalIntegrations").GetInt32() >= 1);
 
         var library = Guid.NewGuid().ToString("N");
@@ -89,6 +99,8 @@ public class DocumentIntegrationsTests(ApiFixture app)
             username = "tenant", password = "sp-secret", apiKey = "client", baseFolder = library, isAutoSync = false
         })).Data()).GetGuid();
         Assert.Equal(1, (await client.SyncAsync(sharePoint, 1)).GetProperty("documentsAdded").GetInt32());
+        Assert.Single((await (await client.GetAsync($"{Dms}/list?pageSize=1")).Data()).GetProperty("data").EnumerateArray());
+        Assert.Single((await (await client.GetAsync($"/api/v1/integrations/Sync/documents?pageSize=1&integrationId={id}")).Data()).GetProperty("data").EnumerateArray());
         Assert.Equal("s.pdf", await ReadStoredAsync(sharePoint, "s.pdf"));
     }
 

@@ -80,5 +80,6 @@ public class GetAllSyncedDocumentsSpecification : Specification<SyncedDocument>
         // queries do not filter IsDeleted.
         Query.Where(sd => !sd.IsDeleted);
         Query.OrderByDescending(sd => sd.SyncedAt);
+        Query.Skip((request.PageNumber - 1) * request.PageSize).Take(request.PageSize);
     }
 }

@@ -32,8 +32,7 @@ public class GetDocumentIntegrationFoldersSpecification : Specification<Document
     }
 
     /// <summary>
-    /// Same filters as the request-based constructor; pageNumber and pageSize are accepted but
-    /// never applied, so paging has to happen outside this specification.
+    /// Same filters as the request-based constructor, and one page of pageSize folders.
     /// </summary>
     public GetDocumentIntegrationFoldersSpecification(
         Guid integrationId,
@@ -58,5 +57,6 @@ public class GetDocumentIntegrationFoldersSpecification : Specification<Document
 
         // Order by Path
         Query.OrderBy(df => df.Path);
+        Query.Skip((pageNumber - 1) * pageSize).Take(pageSize);
     }
 }

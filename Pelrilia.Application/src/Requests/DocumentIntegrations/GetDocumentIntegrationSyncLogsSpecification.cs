@@ -6,8 +6,7 @@ namespace Pelrilia.Application.Requests.DocumentIntegrations;
 public class GetDocumentIntegrationSyncLogsSpecification : Specification<DocumentSyncLog>
 {
     /// <summary>
-    /// Parameter form of the log query; pageNumber and pageSize are taken but not applied in this
-    /// specification.
+    /// Parameter form of the log query, one page of pageSize logs.
     /// </summary>
     public GetDocumentIntegrationSyncLogsSpecification(Guid integrationId, int pageNumber, int pageSize, string? status, DateTime? startDate, DateTime? endDate, string tenant)
     {
@@ -31,5 +30,6 @@ public class GetDocumentIntegrationSyncLogsSpecification : Specification<Documen
         }
 
         Query.OrderByDescending(sl => sl.StartedAt);
+        Query.Skip((pageNumber - 1) * pageSize).Take(pageSize);
     }
 }

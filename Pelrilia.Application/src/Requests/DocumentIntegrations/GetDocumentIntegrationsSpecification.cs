@@ -37,8 +37,7 @@ public class GetDocumentIntegrationsSpecification : Specification<DocumentIntegr
     }
 
     /// <summary>
-    /// Parameter form of the query; it adds a provider filter, and its paging arguments are not
-    /// applied here.
+    /// Parameter form of the query; it adds a provider filter and takes one page of pageSize rows.
     /// </summary>
     public GetDocumentIntegrationsSpecification(int pageNumber, int pageSize, string? searchString, Guid? operatorId, bool? isActive, string? provider, string tenant)
     {
@@ -71,5 +70,6 @@ public class GetDocumentIntegrationsSpecification : Specification<DocumentIntegr
 
         Query.Include(di => di.Operator);
         Query.OrderByDescending(di => di.CreatedOn);
+        Query.Skip((pageNumber - 1) * pageSize).Take(pageSize);
     }
 }

@@ -50,8 +50,7 @@ public class GetSyncedDocumentsSpecification : Specification<SyncedDocument>
     }
 
     /// <summary>
-    /// pageNumber and pageSize are unused here; results come back unpaged and ordered newest
-    /// SyncedAt first.
+    /// One page of pageSize documents, ordered newest SyncedAt first.
     /// </summary>
     public GetSyncedDocumentsSpecification(
         Guid integrationId,
@@ -94,6 +93,7 @@ public class GetSyncedDocumentsSpecification : Specification<SyncedDocument>
 
         // Order by most recently synced first
         Query.OrderByDescending(sd => sd.SyncedAt);
+        Query.Skip((pageNumber - 1) * pageSize).Take(pageSize);
     }
 
     /// <summary>
