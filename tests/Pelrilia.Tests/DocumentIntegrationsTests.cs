@@ -51,6 +51,10 @@ public class DocumentIntegrationsTests(ApiFixture app)
         await (await client.PostAsJsonAsync($"{Dms}/{id}/active", new { isActive = true })).Data();
         await (await client.PostAsJsonAsync($"{Dms}/{id}/auto-sync", new { isAutoSync = true })).Data();
         Assert.True(await IsScheduledAsync(id.GetGuid()));
+        await (await client.PostAsJsonAsync($"{Dms}/{id}/active", new { isActive = false })).Data();
+        Assert.False(await IsScheduledAsync(id.GetGuid()));
+        await (await client.PostAsJsonAsync($"{Dms}/{id}/active", new { isActive = true })).Data();
+        Assert.True(await IsScheduledAsync(id.GetGuid()));
         await (await client.DeleteAsync($"{Dms}/{id}")).Data();
         Assert.False(await IsScheduledAsync(id.GetGuid()));
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"{Dms}/{id}")).StatusCode);

@@ -16,15 +16,18 @@ public class SetIntegrationActiveStatusRequestHandler : IRequestHandler<SetInteg
 	private readonly IRepository<DocumentIntegration> _repository;
 	private readonly ICurrentUser _currentUser;
 	private readonly IUserService _userService;
+	private readonly IRecurringJobScheduler _recurringJobScheduler;
 
 	public SetIntegrationActiveStatusRequestHandler(
 		IRepository<DocumentIntegration> repository,
 		ICurrentUser currentUser,
-		IUserService userService)
+		IUserService userService,
+		IRecurringJobScheduler recurringJobScheduler)
 	{
 		_repository = repository;
 		_currentUser = currentUser;
 		_userService = userService;
+		_recurringJobScheduler = recurringJobScheduler;
 	}
 
 	public async Task<Guid> Handle(SetIntegrationActiveStatusRequest request, CancellationToken cancellationToken)
@@ -52,10 +55,18 @@ public class SetIntegrationActiveStatusRequestHandler : IRequestHandler<SetInteg
 			DocumentIntegrationOperatorAccess.EnsureNonAdminOwnsIntegration(_currentUser, currentUserOperatorId, integration);
 		}
 
-		// Only the active flag changes here; no recurring job is scheduled or removed, even when
-		// auto sync is on.
 		integration.SetActive(request.IsActive);
 		await _repository.UpdateAsync(integration, cancellationToken);
+
+		// The recurring job runs only while the integration is both active and set to auto sync.
+		if (integration.IsActive && integration.IsAutoSync)
+		{
+			_recurringJobScheduler.ScheduleSyncJob(integration.Id, integration.TenantId, integration.SyncIntervalMinutes);
+		}
+		else
+		{
+			_recurringJobScheduler.UnscheduleSyncJob(integration.Id);
+		}
 
 		return integration.Id;
 	}
