@@ -51,6 +51,21 @@ public class MobileSyncTests(ApiFixture app)
         var second = await DeltaAsync(user, "?deviceId=d1&pageSize=2");
         Assert.Equal(["a.pdf", "b.pdf", "c.pdf"], Names(first).Concat(Names(second)).Order());
         Assert.False(second.GetProperty("hasMore").GetBoolean());
+
+        // Paged by continuation token from a fixed time, with b and c synced at the same instant.
+        await app.ScalarAsync("UPDATE \"Pelrilia\".\"SyncedDocument\" SET \"SyncedAt\" = (SELECT max(\"SyncedAt\") FROM \"Pelrilia\".\"SyncedDocument\" WHERE integration_id = @i)"
+            + " WHERE integration_id = @i AND \"FileName\" IN ('b.pdf', 'c.pdf')", ("i", integration));
+        var since = $"?pageSize=2&lastSyncTimestamp={DateTime.UtcNow.AddHours(-1):O}";
+        var names = new List<string>();
+        var page = await DeltaAsync(user, since);
+        names.AddRange(Names(page));
+        for (var calls = 1; calls < 4 && page.GetProperty("hasMore").GetBoolean(); calls++)
+        {
+            page = await DeltaAsync(user, since + $"&continuationToken={Uri.EscapeDataString(page.GetProperty("nextPageToken").GetString()!)}");
+            names.AddRange(Names(page));
+        }
+
+        Assert.Equal(["a.pdf", "b.pdf", "c.pdf"], names.Order());
     }
 
     [Fact]

@@ -52,8 +52,8 @@ public class GetDeltaSyncRequestHandler : IRequestHandler<GetDeltaSyncRequest, M
 
         // Get or create device sync state if DeviceId is provided
         DeviceSyncState? deviceState = null;
-        // Precedence: the request timestamp, then the stored device timestamp, then
-        // DateTime.MinValue for a full sync.
+        // Precedence: a continuation token, then the request timestamp, then the stored device
+        // timestamp, then DateTime.MinValue for a full sync.
         DateTime lastSync;
 
         if (!string.IsNullOrEmpty(request.DeviceId))
@@ -89,6 +89,12 @@ public class GetDeltaSyncRequestHandler : IRequestHandler<GetDeltaSyncRequest, M
                 lastSync);
         }
 
+        // A continuation token from the previous page goes on after the newest SyncedAt it returned.
+        if (DateTime.TryParse(request.ContinuationToken, null, System.Globalization.DateTimeStyles.RoundtripKind, out var continueAfter))
+        {
+            lastSync = continueAfter;
+        }
+
         // Get all allowed document IDs (null if user has unrestricted access)
         var allowedDocumentIds = await _documentAccessService.GetAllowedDocumentIdsAsync(cancellationToken);
 
@@ -116,11 +122,25 @@ public class GetDeltaSyncRequestHandler : IRequestHandler<GetDeltaSyncRequest, M
         // The query includes deleted documents, so deletions reach the device in the same page
         // stream.
         var allDocuments = await _documentRepository
-            .ListAsync(new GetDocumentsSyncedAfterSpecification(operatorId, lastSync, request.PageSize, true, allowedDocumentIds), cancellationToken);
+            .ListAsync(new GetDocumentsSyncedAfterSpecification(operatorId, lastSync, request.PageSize + 1, true, allowedDocumentIds), cancellationToken);
 
         _logger.LogInformation(
             "Found {Count} documents synced after {LastSync}",
             allDocuments.Count, lastSync);
+
+        // One row past the page tells whether more remain. The next page starts after the newest
+        // SyncedAt returned, so a page that would end inside a run of equal SyncedAt values leaves
+        // that run to the next page; a page that is one run throughout still goes on after it.
+        var hasMore = allDocuments.Count > request.PageSize;
+        if (hasMore)
+        {
+            var next = allDocuments[^1].SyncedAt;
+            allDocuments.RemoveAt(allDocuments.Count - 1);
+            if (allDocuments[0].SyncedAt != next)
+            {
+                allDocuments.RemoveAll(d => d.SyncedAt == next);
+            }
+        }
 
         // Separate active and deleted documents
         var activeDocuments = allDocuments.Where(d => !d.IsDeleted).ToList();
@@ -161,12 +181,8 @@ public class GetDeltaSyncRequestHandler : IRequestHandler<GetDeltaSyncRequest, M
         // Get deleted document IDs
         var deletedFileIds = deletedDocuments.Select(d => d.Id).ToList();
 
-        // A full page is taken to mean more may remain; a final page of exactly PageSize costs one
-        // extra empty call.
-        var hasMore = allDocuments.Count >= request.PageSize;
         // The next sync starts one tick after the newest SyncedAt returned, so that document is
-        // not resent. For example, 10:00:00.0000000 becomes 10:00:00.0000001. Documents sharing
-        // that exact SyncedAt but cut off by the page limit would be skipped.
+        // not resent. For example, 10:00:00.0000000 becomes 10:00:00.0000001.
         var syncTimestamp = allDocuments.Any()
             ? allDocuments.Max(d => d.SyncedAt).AddTicks(1) // Add 1 tick to avoid inclusive boundary
             : DateTime.UtcNow;
