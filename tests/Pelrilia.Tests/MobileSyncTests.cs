@@ -105,6 +105,15 @@ public class MobileSyncTests(ApiFixture app)
         await (await admin.PostAsJsonAsync($"{Sync}/documents/{a}", new { isEnabledForMobile = true })).Data();
         Assert.Equal(["a.pdf", "b.pdf"], Names(await DeltaAsync(user, "")));
 
+        foreach (var id in ids.Values)
+        {
+            await (await user.PostAsJsonAsync($"{Sync}/documents/{id}/favorite", new { isFavorite = true })).Data();
+        }
+
+        var page = await (await user.GetAsync($"{Sync}/documents/favorites?pageSize=1")).Data();
+        var next = await (await user.GetAsync($"{Sync}/documents/favorites?pageSize=1&continuationToken={Uri.EscapeDataString(page.GetProperty("nextPageToken").GetString()!)}")).Data();
+        Assert.Equal(ids.Values.Order(), new[] { page, next }.SelectMany(p => p.GetProperty("favoriteDocuments").EnumerateArray()).Select(d => d.GetProperty("id").GetGuid()).Order());
+
         var (otherAdmin, _, _, _, _) = await SyncedOperatorAsync("x.pdf");
         var other = await (await otherAdmin.GetAsync($"{Sync}/documents?pageSize=100&searchString=x.pdf")).Data();
         Assert.Equal(HttpStatusCode.Unauthorized, (await user.PostAsJsonAsync($"{Sync}/documents/{other.GetProperty("data")[0].GetProperty("id")}/favorite", new { isFavorite = true })).StatusCode);

@@ -28,13 +28,13 @@ public class FavoriteDocumentsResponseDto
 public class GetFavoriteUserDocumentStatusesSpecification : Ardalis.Specification.Specification<UserDocumentStatus>
 {
     /// <summary>
-    /// Newest favourite first; the page is cut by pageSize before documents are checked for
-    /// operator, deletion or access.
+    /// Newest favourite first, favourited before favoritedBefore when given; the page is cut by
+    /// pageSize before documents are checked for operator, deletion or access.
     /// </summary>
-    public GetFavoriteUserDocumentStatusesSpecification(string userId, int pageSize)
+    public GetFavoriteUserDocumentStatusesSpecification(string userId, int pageSize, DateTime? favoritedBefore = null)
     {
         Query
-            .Where(s => s.UserId == userId && s.IsFavorite)
+            .Where(s => s.UserId == userId && s.IsFavorite && (favoritedBefore == null || s.FavoritedAt < favoritedBefore))
             .OrderByDescending(s => s.FavoritedAt)
             .Take(pageSize);
     }
@@ -95,9 +95,11 @@ public class GetFavoriteDocumentsRequestHandler : IRequestHandler<GetFavoriteDoc
             "Processing favorite documents request for user {UserId}, operator {OperatorId}",
             userId, operatorId);
 
-        // Get favorite document IDs for this user (with pagination)
+        // Get favorite document IDs for this user (with pagination); a continuation token, the
+        // FavoritedAt of the previous page's last favourite, goes on with the older ones.
+        DateTime? favoritedBefore = DateTime.TryParse(request.ContinuationToken, null, System.Globalization.DateTimeStyles.RoundtripKind, out var before) ? before : null;
         var favoriteStatuses = await _statusRepository.ListAsync(
-            new GetFavoriteUserDocumentStatusesSpecification(userIdString, request.PageSize),
+            new GetFavoriteUserDocumentStatusesSpecification(userIdString, request.PageSize, favoritedBefore),
             cancellationToken);
 
         // No favourites, so the document and access lookups are skipped.
@@ -186,7 +188,7 @@ public class GetFavoriteDocumentsRequestHandler : IRequestHandler<GetFavoriteDoc
         {
             FavoriteDocuments = mobileDocuments,
             HasMore = hasMore,
-            NextPageToken = hasMore ? favoriteStatuses.Last().DocumentId.ToString() : null,
+            NextPageToken = hasMore ? favoriteStatuses.Last().FavoritedAt?.ToString("O") : null,
             TotalCount = mobileDocuments.Count
         };
 
