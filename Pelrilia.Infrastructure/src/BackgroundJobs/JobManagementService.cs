@@ -75,20 +75,15 @@ public class JobManagementService : IJobManagementService, ITransientService
             string[] states = { "Enqueued", "Failed", "Processing", "Scheduled", "Succeeded" };
             foreach (var s in states)
             {
-                // Every state is read from offset zero because the requested offset applies to the
-                // merged list. The states are appended in array order, so that order sets the
-                // order of the merged result.
-                var stateJobs = await GetJobsByStateInternalAsync(s, 0, count, cancellationToken);
+                // Every state is read from offset zero up to from + count because the requested
+                // offset applies to the merged list. The states are appended in array order, so
+                // that order sets the order of the merged result.
+                var stateJobs = await GetJobsByStateInternalAsync(s, 0, from + count, cancellationToken);
                 allJobs.AddRange(stateJobs.Jobs);
-                // TotalCount sums the sizes of the pages fetched from each state, not the number
-                // of jobs stored in each state.
+                // TotalCount sums the number of jobs stored in each state.
                 totalCount += stateJobs.TotalCount;
             }
 
-            // Each state contributed at most count jobs starting from its own first job, so
-            // skipping past from only reaches into that merged list. With count 20 the list holds
-            // at most 100 jobs, and from 100 or more returns an empty page even when TotalCount is
-            // larger.
             var pagedJobs = allJobs.Skip(from).Take(count).ToList();
 
             return new JobListDto
@@ -134,7 +129,7 @@ public class JobManagementService : IJobManagementService, ITransientService
         return new JobListDto
         {
             Jobs = enqueuedJobs.Select(j => MapToJobInfoDtoFromEnqueued(j.Key, j.Value)).ToList(),
-            TotalCount = enqueuedJobs.Count,
+            TotalCount = (int)_monitoringApi.EnqueuedCount("default"),
             From = from,
             Count = enqueuedJobs.Count
         };
@@ -150,7 +145,7 @@ public class JobManagementService : IJobManagementService, ITransientService
         return new JobListDto
         {
             Jobs = failedJobs.Select(j => MapToJobInfoDtoFromFailed(j.Key, j.Value)).ToList(),
-            TotalCount = failedJobs.Count,
+            TotalCount = (int)_monitoringApi.FailedCount(),
             From = from,
             Count = failedJobs.Count
         };
@@ -166,7 +161,7 @@ public class JobManagementService : IJobManagementService, ITransientService
         return new JobListDto
         {
             Jobs = processingJobs.Select(j => MapToJobInfoDtoFromProcessing(j.Key, j.Value)).ToList(),
-            TotalCount = processingJobs.Count,
+            TotalCount = (int)_monitoringApi.ProcessingCount(),
             From = from,
             Count = processingJobs.Count
         };
@@ -182,7 +177,7 @@ public class JobManagementService : IJobManagementService, ITransientService
         return new JobListDto
         {
             Jobs = scheduledJobs.Select(j => MapToJobInfoDtoFromScheduled(j.Key, j.Value)).ToList(),
-            TotalCount = scheduledJobs.Count,
+            TotalCount = (int)_monitoringApi.ScheduledCount(),
             From = from,
             Count = scheduledJobs.Count
         };
@@ -198,7 +193,7 @@ public class JobManagementService : IJobManagementService, ITransientService
         return new JobListDto
         {
             Jobs = succeededJobs.Select(j => MapToJobInfoDtoFromSucceeded(j.Key, j.Value)).ToList(),
-            TotalCount = succeededJobs.Count,
+            TotalCount = (int)_monitoringApi.SucceededListCount(),
             From = from,
             Count = succeededJobs.Count
         };
